@@ -31,6 +31,7 @@ namespace ESRI.Solutions.LRSServer
         internal const string NonLrsLayers = "nonLRSLayers";
         internal const string Tables = "tables";
         internal const string RedlineInfos = "redlineInfos";
+        internal const string Locks = "locks";
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ namespace ESRI.ArcGIS.Carto
 
   public partial interface IMapServerInit
   {
-    int MaxRecordCount { get; set; }
+    int MaxRecordCount { get; }
   }
 
   public partial interface IMapServerInfo

@@ -1,11 +1,10 @@
 // Stand-in for ArcGIS (ArcObjects Geodatabase): members that the LRS core library calls beyond the declarations of the other files.
-// Members added to interfaces that classes already implement have a default body, so that those classes build until they implement them.
 namespace ESRI.ArcGIS.Geodatabase
 {
   public partial interface IField
   {
     /// <summary>The geometry definition of a geometry field; null for other fields.</summary>
-    IGeometryDef GeometryDef => null;
+    IGeometryDef GeometryDef { get; }
   }
 
   public partial interface IGeometryDef

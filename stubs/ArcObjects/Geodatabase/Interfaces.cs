@@ -202,7 +202,6 @@ namespace ESRI.ArcGIS.Geodatabase
 
   public partial interface IRowSubtypes
   {
-    int SubtypeCode { get; set; }
     void InitDefaultValues();
   }
 
@@ -304,12 +303,12 @@ namespace ESRI.ArcGIS.Geodatabase
     IVersion DefaultVersion { get; }
     IVersion FindVersion(string name);
     IEnumVersionInfo Versions { get; }
-    bool IsParentVersionChanged(string parentVersionName, string childVersionName);
+    bool IsParentVersionChanged(IVersion parentVersion, IVersion childVersion);
   }
 
   public partial interface IVersion
   {
-    string VersionName { get; set; }
+    string VersionName { get; }
     string Description { get; set; }
     esriVersionAccess Access { get; set; }
     IVersionInfo VersionInfo { get; }
@@ -339,6 +338,7 @@ namespace ESRI.ArcGIS.Geodatabase
     esriVersionAccess Access { get; }
     IVersionInfo Parent { get; }
     IEnumVersionInfo Children { get; }
+    bool IsOwner();
   }
 
   public partial interface IEnumVersionInfo

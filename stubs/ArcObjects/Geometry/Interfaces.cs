@@ -48,6 +48,7 @@ namespace ESRI.ArcGIS.Geometry
   public partial interface ISpatialReferenceResolution
   {
     double get_XYResolution(bool standardUnits);
+    void set_XYResolution(bool standardUnits, double xyResolution);
     double MResolution { get; set; }
   }
 
@@ -70,7 +71,6 @@ namespace ESRI.ArcGIS.Geometry
     ISpatialReference SpatialReference { get; set; }
     bool IsEmpty { get; }
     IEnvelope Envelope { get; }
-    void SetEmpty();
     void Project(ISpatialReference newReferenceSystem);
     IGeometry Clone();
   }
@@ -81,7 +81,6 @@ namespace ESRI.ArcGIS.Geometry
     double Y { get; set; }
     double Z { get; set; }
     double M { get; set; }
-    void PutCoords(double x, double y);
     new IPoint Clone();
   }
 

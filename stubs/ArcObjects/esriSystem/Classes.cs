@@ -1,17 +1,23 @@
-// Stand-in for ArcGIS (ArcObjects esriSystem): the licence and UID classes that the LRS server extension creates.
+// Stand-in for ArcGIS (ArcObjects esriSystem): the licence and UID classes that the LRS server extension creates, and the indexed property helper.
 using System;
 
 namespace ESRI.ArcGIS.esriSystem
 {
+  /// <summary>The licence of this host: the server product, and no Location Referencing extension, ever.</summary>
   public partial class AoInitializeClass : IAoInitialize
   {
-    public esriLicenseProductCode InitializedProduct() { throw new NotImplementedException(); }
-    public esriLicenseStatus IsExtensionCodeAvailable(esriLicenseProductCode productCode, esriLicenseExtensionCode extensionCode) { throw new NotImplementedException(); }
+    public esriLicenseProductCode InitializedProduct() { return esriLicenseProductCode.esriLicenseProductCodeArcServer; }
+
+    public esriLicenseStatus IsExtensionCodeAvailable(esriLicenseProductCode productCode, esriLicenseExtensionCode extensionCode)
+    {
+      return esriLicenseStatus.esriLicenseNotLicensed;
+    }
   }
 
+  /// <summary>A class or interface id (a GUID or a ProgID) as text.</summary>
   public partial class UIDClass : UID
   {
-    public object Value { get { throw new NotImplementedException(); } set { throw new NotImplementedException(); } }
+    public object Value { get; set; }
   }
 
   /// <summary>A COM indexed property (<c>x.Value[i]</c>, <c>x.Field[i]</c>, ...) over the owner's get_/set_ accessors.</summary>

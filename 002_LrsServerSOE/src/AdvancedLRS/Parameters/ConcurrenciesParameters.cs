@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using ESRI.ArcGIS.Geometry;
 using ESRI.ArcGIS.SOESupport;
 using ESRI.Solutions.AdvancedLRS.Core;
@@ -34,7 +35,7 @@ namespace ESRI.Solutions.LRSServer.Parameters
             JsonUtil.TryGetStringEx(json, _routeIdProperty, out RouteId, null);
             if (string.IsNullOrEmpty(RouteId))
             {
-                throw new RestException(HttpStatusCode.BadRequest,
+                throw new RestException((int)HttpStatusCode.BadRequest,
                     string.Format(Properties.Resources.InvalidParameter, containingParamName),
                     string.Format(Properties.Resources.InvalidItemProperty, itemIndex + 1, _routeIdProperty));
             }
@@ -43,7 +44,7 @@ namespace ESRI.Solutions.LRSServer.Parameters
             {
                 if (!json.TryGetAsDouble(_fromMeasureProperty, out FromMeasure) || FromMeasure == null)
                 {
-                    throw new RestException(HttpStatusCode.BadRequest,
+                    throw new RestException((int)HttpStatusCode.BadRequest,
                         string.Format(Properties.Resources.InvalidParameter, containingParamName),
                         string.Format(Properties.Resources.InvalidItemProperty, itemIndex + 1, _fromMeasureProperty));
                 }
@@ -53,7 +54,7 @@ namespace ESRI.Solutions.LRSServer.Parameters
             {
                 if (!json.TryGetAsDouble(_toMeasureProperty, out ToMeasure) || ToMeasure == null)
                 {
-                    throw new RestException(HttpStatusCode.BadRequest,
+                    throw new RestException((int)HttpStatusCode.BadRequest,
                         string.Format(Properties.Resources.InvalidParameter, containingParamName),
                         string.Format(Properties.Resources.InvalidItemProperty, itemIndex + 1, _toMeasureProperty));
                 }

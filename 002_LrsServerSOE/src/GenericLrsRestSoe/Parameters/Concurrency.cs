@@ -24,7 +24,7 @@ namespace ESRI.Solutions.LRSServer.Parameters
             json.AddDateEx(JsonConstants.kToDate, ToDate);
             json.AddLong(JsonConstants.kSectionId, SectionId);
             json.AddBoolean(JsonConstants.kIsDominant, IsDominant);
-            if (DominanceError != DominanceError.esriDominanceNone)
+            if (DominanceError != DominanceError.OK)
                 json.AddString(JsonConstants.kDominanceError, DominanceError.ToString());
             return json;
         }

@@ -4,6 +4,7 @@ using System.Linq;
 using ESRI.ArcGIS.SOESupport;
 using ESRI.Solutions.AdvancedLRS.Core.Utils;
 using ESRI.Solutions.LRSServer.Properties;
+using Constants = ESRI.Solutions.LRSServer;
 
 namespace ESRI.Solutions.LRSServer.Parameters
 {

@@ -90,7 +90,7 @@ namespace ESRI.Solutions.LRSServer
 		/// <summary>
 		/// Convert an ArcObjects list of fields into a JSON array.
 		/// </summary>
-		public static JsonObject[] ToJsonArray(this IFields fields, bool detailed)
+		public static JsonObject[] ToJsonArray(this IFields fields, bool detailed = true)
 		{
 			int count = fields.FieldCount;
 			JsonObject[] jsonFields = new JsonObject[count];

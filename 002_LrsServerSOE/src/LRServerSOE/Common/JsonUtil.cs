@@ -131,7 +131,7 @@ namespace ESRI.Solutions.LRSServer
 		/// </summary>
 		/// <param name="fieldType"></param>
 		/// <returns></returns>
-		public static bool IsSimpleJsonType(esriFieldType fieldType)
+		public static bool IsSimpleJsonType(this esriFieldType fieldType)
 		{
 			return (fieldType == esriFieldType.esriFieldTypeString)
 				|| (fieldType == esriFieldType.esriFieldTypeDouble)

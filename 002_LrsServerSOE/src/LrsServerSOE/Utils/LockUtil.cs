@@ -159,7 +159,7 @@ namespace ESRI.Solutions.LRSServer.Utils
                 throw new RestException(500, Resources.LockRootVersionNotConfigured);
             try
             {
-                IVersion rootVer = LrsLayerUtil.GetVersionedWorkspace(lrs.FeatureWorkspace, rootVerName,
+                IVersion rootVer = (IVersion)LrsLayerUtil.GetVersionedWorkspace(lrs.FeatureWorkspace, rootVerName,
                                                                       VersionType.gdbVersion);
             }
             catch

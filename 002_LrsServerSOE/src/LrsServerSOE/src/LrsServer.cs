@@ -519,11 +519,11 @@ namespace ESRI.Solutions.LRSServer
         MakeOperationHandler<ReleaseLocksHandler>()
           );
 
-      RestResource allLayersResource = new RestResource(AllLayersHandler.ResourceName, false,
+      RestResource allLayersResource = new RestResource(RestCollections.Layers, false,
         MakeResourceHandler<AllLayersHandler>()
         );
 
-      RestResource networkLayersResource = new RestResource(NetworkLayersHandler.ResourceName, true,
+      RestResource networkLayersResource = new RestResource(RestCollections.Network, true,
         MakeResourceHandler<NetworkLayersHandler>()
         );
       networkLayersResource.operations.Add(geometryToMeasure);
@@ -533,37 +533,37 @@ namespace ESRI.Solutions.LRSServer
       networkLayersResource.operations.Add(queryAttributeSet);
       networkLayersResource.operations.Add(checkEvents);
 
-      RestResource eventLayersResource = new RestResource(EventLayersHandler.ResourceName, true,
+      RestResource eventLayersResource = new RestResource(RestCollections.Event, true,
         MakeResourceHandler<EventLayersHandler>()
         );
       eventLayersResource.operations.Add(geometryToStation);
       eventLayersResource.operations.Add(stationToGeometry);
 
-      RestResource redlineLayersResource = new RestResource(RedlineLayersHandler.ResourceName, true,
+      RestResource redlineLayersResource = new RestResource(RestCollections.Redline, true,
         MakeResourceHandler<RedlineLayersHandler>()
         );
 
-      RestResource centerlineLayersResource = new RestResource(CenterlineLayersHandler.ResourceName, true,
+      RestResource centerlineLayersResource = new RestResource(RestCollections.Centerline, true,
         MakeResourceHandler<CenterlineLayersHandler>()
         );
 
-      RestResource calibrationPointLayersResource = new RestResource(CalibrationPointLayersHandler.ResourceName, true,
+      RestResource calibrationPointLayersResource = new RestResource(RestCollections.CalibrationPoint, true,
         MakeResourceHandler<CalibrationPointLayersHandler>()
         );
 
-      RestResource intersectionLayersResource = new RestResource(IntersectionLayersHandler.ResourceName, true,
+      RestResource intersectionLayersResource = new RestResource(RestCollections.Intersection, true,
         MakeResourceHandler<IntersectionLayersHandler>()
         );
 
-      RestResource nonLRSLayersResource = new RestResource(NonLrsLayersHandler.ResourceName, true,
+      RestResource nonLRSLayersResource = new RestResource(RestCollections.NonLrsLayers, true,
         MakeResourceHandler<NonLrsLayersHandler>()
         );
 
-      RestResource tablesResource = new RestResource(TablesHandler.ResourceName, true,
+      RestResource tablesResource = new RestResource(RestCollections.Tables, true,
         MakeResourceHandler<TablesHandler>()
         );
 
-      RestResource locksResource = new RestResource(LocksHandler.ResourceName, false,
+      RestResource locksResource = new RestResource(RestCollections.Locks, false,
         MakeResourceHandler<LocksHandler>()
         );
       locksResource.operations.Add(queryLocks);

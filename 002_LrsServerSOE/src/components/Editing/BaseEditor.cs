@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -236,7 +237,7 @@ namespace ESRI.Solutions.LRSServer.Editing
     {
       if (!attributes.IsAttributeDefined(field.Name))
       {
-        throw new RestException(HttpStatusCode.BadRequest, string.Format(Resources.RecordMissingRequiredAttribute, field.Name));
+        throw new RestException((int)HttpStatusCode.BadRequest, string.Format(Resources.RecordMissingRequiredAttribute, field.Name));
       }
     }
 
@@ -249,7 +250,7 @@ namespace ESRI.Solutions.LRSServer.Editing
     {
       if (!attributes.IsMatchingType(fieldName, fieldType))
       {
-        throw new RestException(HttpStatusCode.BadRequest, string.Format(Resources.RecordAttributeHasWrongDataType, fieldName));
+        throw new RestException((int)HttpStatusCode.BadRequest, string.Format(Resources.RecordAttributeHasWrongDataType, fieldName));
       }
     }
   }

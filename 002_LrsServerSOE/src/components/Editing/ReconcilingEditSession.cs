@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Runtime.InteropServices;
 using System.Threading;
 using ESRI.ArcGIS.Geodatabase;
@@ -69,7 +70,7 @@ namespace ESRI.Solutions.LRSServer.Editing
           }
 
           LrsRestContext.LogErrorMessage(GetType().Name, "Unable to save the edit session even after retries.");
-          throw new RestException(HttpStatusCode.InternalServerError, string.Format(Resources.CannotSaveConcurrentVersionEdits, versionName));
+          throw new RestException((int)HttpStatusCode.InternalServerError, string.Format(Resources.CannotSaveConcurrentVersionEdits, versionName));
         }
         throw;
       }
@@ -98,13 +99,13 @@ namespace ESRI.Solutions.LRSServer.Editing
       catch (Exception ex)
       {
         LrsRestContext.LogErrorMessage(GetType().Name, "Unable to reconcile the edit session with the redefined edit version '" + versionName + "'. " + ex);
-        throw new RestException(HttpStatusCode.InternalServerError, string.Format(Resources.CannotSaveReconciledEdits, versionName), ex.Message);
+        throw new RestException((int)HttpStatusCode.InternalServerError, string.Format(Resources.CannotSaveReconciledEdits, versionName), ex.Message);
       }
 
       if (hasConflicts)
       {
         LrsRestContext.LogWarningMessage(GetType().Name, "Conflicts detected between the edit session and the redefined edit version '" + versionName + "'.");
-        throw new RestException(HttpStatusCode.InternalServerError, string.Format(Resources.CannotSaveConflictingEdits, versionName));
+        throw new RestException((int)HttpStatusCode.InternalServerError, string.Format(Resources.CannotSaveConflictingEdits, versionName));
       }
     }
   }

@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.Solutions.AdvancedLRS.Core.ExtensionMethods;
 using ESRI.Solutions.LRSServer.Parameters;
@@ -19,7 +20,7 @@ namespace ESRI.Solutions.LRSServer.Editing
 
       if (Transactions == null)
       {
-        throw new RestException(HttpStatusCode.InternalServerError, Resources.WorkspaceDoesNotSupportTransactions);
+        throw new RestException((int)HttpStatusCode.InternalServerError, Resources.WorkspaceDoesNotSupportTransactions);
       }
 
       StartTransaction();

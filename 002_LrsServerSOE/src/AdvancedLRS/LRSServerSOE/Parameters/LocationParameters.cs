@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Collections.Generic;
 using System.Linq;
 using ESRI.ArcGIS.Geodatabase;
@@ -130,7 +131,7 @@ namespace ESRI.Solutions.LRSServer.Parameters
                     if (jsonAttributeSet.TryGetAsLong(_layerIdProperty, out lLayerId) && lLayerId != null)
                         layerId = (int)lLayerId.Value;
                     else
-                        throw new RestException(HttpStatusCode.BadRequest,
+                        throw new RestException((int)HttpStatusCode.BadRequest,
                             String.Format(Properties.Resources.InvalidParameterProperty, _layerIdProperty, _attributeSetParam));
 
                     List<string> fields = new List<string>();
@@ -139,7 +140,7 @@ namespace ESRI.Solutions.LRSServer.Parameters
                         object[] jsonFields;
                         if (!jsonAttributeSet.TryGetArray(_fieldsProperty, out jsonFields))
                         {
-                            throw new RestException(HttpStatusCode.BadRequest,
+                            throw new RestException((int)HttpStatusCode.BadRequest,
                             String.Format(Properties.Resources.InvalidParameterProperty, _fieldsProperty,
                                 _attributeSetParam));
                         }
@@ -173,7 +174,7 @@ namespace ESRI.Solutions.LRSServer.Parameters
                     measure = objMeasure.ToNullableDouble(); // get the actual number so we have it's decimals
                 }
                 else if (measure == null)
-                    throw new RestException(HttpStatusCode.BadRequest,
+                    throw new RestException((int)HttpStatusCode.BadRequest,
                         String.Format(Properties.Resources.InvalidParameterProperty, _measureProperty,
                             _locationsParam));
             }
@@ -185,7 +186,7 @@ namespace ESRI.Solutions.LRSServer.Parameters
                     fromMeasure = objMeasure.ToNullableDouble();// get the actual number so we have it's decimals
                 }
                 else if (fromMeasure == null)
-                    throw new RestException(HttpStatusCode.BadRequest,
+                    throw new RestException((int)HttpStatusCode.BadRequest,
                         String.Format(Properties.Resources.InvalidParameterProperty, _fromMeasureProperty,
                             _locationsParam));
             }
@@ -197,7 +198,7 @@ namespace ESRI.Solutions.LRSServer.Parameters
                     toMeasure = objMeasure.ToNullableDouble();// get the actual number so we have it's decimals
                 }
                 else
-                    throw new RestException(HttpStatusCode.BadRequest,
+                    throw new RestException((int)HttpStatusCode.BadRequest,
                         String.Format(Properties.Resources.InvalidParameterProperty, _toMeasureProperty,
                             _locationsParam));
             }
@@ -219,7 +220,7 @@ namespace ESRI.Solutions.LRSServer.Parameters
 
             // list is already not empty if measure exists and firstItem measure doesn't - there is already a from to, invalid
             if (measuresList[0].Measure != null && newMeasures.Measure == null)
-                throw new RestException(HttpStatusCode.BadRequest,
+                throw new RestException((int)HttpStatusCode.BadRequest,
                     String.Format(Properties.Resources.InvalidParameter, _locationsParam));
 
 
@@ -362,7 +363,7 @@ namespace ESRI.Solutions.LRSServer.Parameters
                     }
                     else
                     {
-                        throw new RestException(HttpStatusCode.BadRequest,
+                        throw new RestException((int)HttpStatusCode.BadRequest,
                             string.Format(Properties.Resources.InvalidParameterProperty, _routeIdProperty, _locationsParam));
                     }
                 }
@@ -372,7 +373,7 @@ namespace ESRI.Solutions.LRSServer.Parameters
                 }
                 catch
                 {
-                    throw new RestException(HttpStatusCode.BadRequest,
+                    throw new RestException((int)HttpStatusCode.BadRequest,
                         string.Format(Properties.Resources.InvalidParameter, _locationsParam));
                 }
             }

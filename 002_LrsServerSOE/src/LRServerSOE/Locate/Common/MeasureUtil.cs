@@ -8,7 +8,7 @@ namespace ESRI.Solutions.LRSServer
 {
 	internal static class MeasureUtil
 	{
-		public static double? GetMeasure(IPoint atPoint, IPolyline onLine)
+		public static double? GetMeasure(this IPoint atPoint, IPolyline onLine)
 		{
 			if (atPoint.IsNullOrEmpty())
 				return null;

@@ -739,7 +739,7 @@ namespace ESRI.Solutions.LRSServer.Handlers
 
         private IGeometry LocateGeometry(IPolyline routePolyline, double fromMeasure, double? toMeasure, double mTolerance, ISpatialReference outSR = null)
         {
-            var geom = !toMeasure.HasValue ? routePolyline.GetFirstPointAtM(fromMeasure) :
+            IGeometry geom = !toMeasure.HasValue ? routePolyline.GetFirstPointAtM(fromMeasure) :
                        routePolyline.GetSubcurveBetweenMsWithLocError(fromMeasure, toMeasure ?? Double.NaN, mTolerance, out LocatingError locError);
 
             if (geom != null && outSR != null)

@@ -208,8 +208,8 @@ namespace ESRI.Solutions.LRSServer.Handlers
                 IEventEditor editor;
                 switch (le.LayerInfo.LayerType)
                 {
-                    case esriLRSLayerType.esriLRSLayerTypeEvent:
-                    case esriLRSLayerType.esriLRSLayerTypePointEvent:
+                    case esriLRSLayerType.esriLRSLinearEventLayer:
+                    case esriLRSLayerType.esriLRSPointEventLayer:
                         editor = new EventEditor(_context, le, cache);
                         break;
                     default:

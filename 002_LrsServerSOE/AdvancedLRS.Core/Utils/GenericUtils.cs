@@ -1,0 +1,44 @@
+using System;
+
+namespace ESRI.Solutions.AdvancedLRS.Core
+{
+  /// <summary>
+  /// Small numeric helpers shared by the LRS code.
+  /// </summary>
+  public static class GenericUtils
+  {
+    /// <summary>
+    /// True when the two values differ by no more than the tolerance.
+    /// </summary>
+    public static bool IsWithinTolerance(double value1, double value2, double tolerance)
+    {
+      return Math.Abs(value1 - value2) <= tolerance;
+    }
+
+    /// <summary>
+    /// Orders the two values so that the first is not greater than the second.
+    /// </summary>
+    public static void OrderValues(ref double first, ref double second)
+    {
+      if (first > second)
+      {
+        double temp = first;
+        first = second;
+        second = temp;
+      }
+    }
+
+    /// <summary>
+    /// Orders the two values so that the first is not greater than the second; a null value is left in place.
+    /// </summary>
+    public static void OrderValues(ref double? first, ref double? second)
+    {
+      if (first.HasValue && second.HasValue && first.Value > second.Value)
+      {
+        double? temp = first;
+        first = second;
+        second = temp;
+      }
+    }
+  }
+}

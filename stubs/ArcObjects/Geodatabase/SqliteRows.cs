@@ -1,0 +1,216 @@
+// Stand-in for ArcGIS (ArcObjects Geodatabase): rows, row buffers and the search, update and insert cursors over SQLite tables.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ESRI.ArcGIS.esriSystem;
+using ESRI.ArcGIS.Geometry;
+using Microsoft.Data.Sqlite;
+
+namespace ESRI.ArcGIS.Geodatabase
+{
+  /// <summary>The values of a row not yet stored.</summary>
+  internal class SqliteRowBuffer : IRowBuffer, IRowSubtypes
+  {
+    internal readonly SqliteTable Owner;
+    internal readonly object[] Values;
+    internal readonly HashSet<int> Changed = new HashSet<int>();
+
+    internal SqliteRowBuffer(SqliteTable table)
+    {
+      Owner = table;
+      Values = Enumerable.Repeat((object)DBNull.Value, table.FieldSet.FieldCount).ToArray();
+      Value = new IndexedProperty<object>(get_Value, set_Value);
+    }
+
+    public IFields Fields { get { return Owner.FieldSet; } }
+    public IndexedProperty<object> Value { get; }
+    public object get_Value(int index) { return Values[index]; }
+
+    public void set_Value(int index, object value)
+    {
+      Values[index] = value ?? DBNull.Value;
+      Changed.Add(index);
+    }
+
+    public void InitDefaultValues()
+    {
+      for (int i = 0; i < Values.Length; i++)
+      {
+        object value = Owner.FieldSet.get_Field(i).DefaultValue;
+        if (value != null && !(value is DBNull)) set_Value(i, value);
+      }
+    }
+
+    protected IGeometry GetShape() { return Owner.ShapeIndex < 0 ? null : Values[Owner.ShapeIndex] as IGeometry; }
+    protected void SetShape(IGeometry shape) { set_Value(Owner.ShapeIndex, shape); }
+  }
+
+  internal sealed class SqliteFeatureBuffer : SqliteRowBuffer, IFeatureBuffer
+  {
+    internal SqliteFeatureBuffer(SqliteTable table) : base(table) { }
+    public IGeometry Shape { get { return GetShape(); } set { SetShape(value); } }
+  }
+
+  /// <summary>A row of a table; a new row (from CreateRow) is inserted by its first Store.</summary>
+  internal class SqliteRow : SqliteRowBuffer, IRow, IObject
+  {
+    long _oid = -1;
+
+    internal SqliteRow(SqliteTable table) : base(table) { }
+
+    internal void Loaded(long oid)
+    {
+      _oid = oid;
+      Changed.Clear();
+    }
+
+    public bool HasOID { get { return Owner.OidIndex >= 0; } }
+    public int OID { get { return (int)_oid; } }
+    public ITable Table { get { return Owner; } }
+
+    public void Store()
+    {
+      if (_oid < 0)
+      {
+        _oid = Owner.InsertValues(get_Value);
+        if (Owner.OidIndex >= 0) Values[Owner.OidIndex] = (int)_oid;
+      }
+      else Owner.UpdateValues(_oid, Changed, get_Value);
+      Changed.Clear();
+    }
+
+    public void Delete()
+    {
+      if (_oid >= 0) Owner.DeleteOid(_oid);
+      _oid = -1;
+    }
+  }
+
+  internal sealed class SqliteFeature : SqliteRow, IFeature
+  {
+    internal SqliteFeature(SqliteTable table) : base(table) { }
+    public IGeometry Shape { get { return GetShape(); } set { SetShape(value); } }
+  }
+
+  /// <summary>A search, update or insert cursor; the SQLite reader is released when the cursor is exhausted or disposed.</summary>
+  internal sealed class SqliteCursor : ICursor, IFeatureCursor, IDisposable
+  {
+    readonly SqliteTable _table;
+    readonly ISpatialFilter _spatial;
+    readonly Dictionary<string, ISpatialReference> _outputSR;
+    SqliteCommand _command;
+    SqliteDataReader _reader;
+    int[] _fieldOfColumn;
+    SqliteRow _current;
+
+    internal SqliteCursor(SqliteTable table, IQueryFilter filter, bool insert)
+    {
+      _table = table;
+      if (insert) return;
+      _spatial = filter as ISpatialFilter;
+      if (_spatial != null && _spatial.Geometry == null) _spatial = null;
+      _outputSR = (filter as QueryFilterClass)?.OutputSpatialReferences;
+
+      string prefix = (filter as IQueryFilterDefinition)?.PrefixClause;
+      bool distinct = !string.IsNullOrWhiteSpace(prefix);
+      string columns = "*";
+      string subFields = filter?.SubFields;
+      if (!string.IsNullOrWhiteSpace(subFields) && subFields.Trim() != "*")
+      {
+        var indexes = new List<int>();
+        foreach (string name in subFields.Split(','))
+        {
+          int index = table.FindField(name);
+          if (index >= 0 && !indexes.Contains(index)) indexes.Add(index);
+        }
+        if (!distinct && table.OidIndex >= 0 && !indexes.Contains(table.OidIndex)) indexes.Insert(0, table.OidIndex);
+        if (_spatial != null && table.ShapeIndex >= 0 && !indexes.Contains(table.ShapeIndex)) indexes.Add(table.ShapeIndex);
+        if (indexes.Count > 0) columns = string.Join(", ", indexes.Select(i => SqliteTable.Quote(table.FieldSet.get_Field(i).Name)));
+      }
+      string sql = "SELECT " + (distinct ? prefix.Trim() + " " : "") + columns + " FROM " + SqliteTable.Quote(table.TableName) + SqliteTable.WhereSql(filter);
+      _command = table.Ws.Command(sql);
+      try
+      {
+        _reader = _command.ExecuteReader();
+      }
+      catch
+      {
+        _command.Dispose();
+        throw;
+      }
+      _fieldOfColumn = Enumerable.Range(0, _reader.FieldCount).Select(i => table.FindField(_reader.GetName(i))).ToArray();
+    }
+
+    public IFields Fields { get { return _table.FieldSet; } }
+    public int FindField(string name) { return _table.FindField(name); }
+    public IFeature NextFeature() { return NextRow() as IFeature; }
+
+    public IRow NextRow()
+    {
+      while (_reader != null && _reader.Read())
+      {
+        SqliteRow row = _table.NewRow(null);
+        long oid = -1;
+        for (int column = 0; column < _fieldOfColumn.Length; column++)
+        {
+          int index = _fieldOfColumn[column];
+          if (index < 0) continue;
+          object stored = _reader.GetValue(column);
+          row.Values[index] = _table.ReadValue(index, stored);
+          if (index == _table.OidIndex && !(stored is DBNull)) oid = Convert.ToInt64(stored);
+        }
+        row.Loaded(oid);
+        IGeometry shape = _table.ShapeIndex >= 0 ? row.Values[_table.ShapeIndex] as IGeometry : null;
+        if (_spatial != null && !Intersects(_spatial.Geometry, shape)) continue;
+        if (shape != null && _outputSR != null && _outputSR.Count > 0)
+        {
+          ISpatialReference sr;
+          if (_outputSR.TryGetValue(_table.FieldSet.get_Field(_table.ShapeIndex).Name, out sr) || _outputSR.TryGetValue("", out sr))
+            if (sr != null) shape.Project(sr);
+        }
+        _current = row;
+        return row;
+      }
+      Dispose();
+      _current = null;
+      return null;
+    }
+
+    static bool Intersects(IGeometry filter, IGeometry shape)
+    {
+      if (shape == null || shape.IsEmpty || filter.IsEmpty) return false;
+      if (filter is IRelationalOperator op) return !op.Disjoint(shape);
+      if (shape is IRelationalOperator op2) return !op2.Disjoint(filter);
+      return true;
+    }
+
+    public object InsertRow(IRowBuffer buffer)
+    {
+      return (int)_table.InsertValues(buffer.get_Value);
+    }
+
+    public void UpdateRow(IRow row)
+    {
+      var source = row as SqliteRowBuffer;
+      var indexes = source != null ? (IEnumerable<int>)source.Changed.ToList() : Enumerable.Range(0, _table.FieldSet.FieldCount);
+      _table.UpdateValues(row.OID, indexes, row.get_Value);
+      source?.Changed.Clear();
+    }
+
+    public void DeleteRow()
+    {
+      if (_current == null) throw new InvalidOperationException("The cursor has no current row.");
+      _table.DeleteOid(_current.OID);
+    }
+
+    public void Flush() { }
+
+    public void Dispose()
+    {
+      _reader?.Dispose();
+      _reader = null;
+      _command?.Dispose();
+      _command = null;
+    }
+  }
+}
