@@ -27,7 +27,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Cache
     {
       _featureClass = routeFeatureClass;
 
-      IFields fields = route_featureClass.Fields;
+      IFields fields = routeFeatureClass.Fields;
       RouteIdField = new FieldInfo(network.PersistedFeatureClassRouteIdFieldName, fields);
       _routeNameField = new FieldInfo(network.RouteNameFieldName, fields);
       _fromDateField = new FieldInfo(network.FromDateFieldName, fields);
