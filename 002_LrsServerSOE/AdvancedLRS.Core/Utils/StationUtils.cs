@@ -23,7 +23,9 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Utils
       int plus = text.IndexOf('+');
       if (plus < 0)
       {
-        return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out station) && !station.IsNaNOrInfinity();
+        if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out station) && !station.IsNaNOrInfinity()) return true;
+        station = double.NaN;
+        return false;
       }
 
       string hundredsText = text.Substring(0, plus).Trim();

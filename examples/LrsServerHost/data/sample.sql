@@ -9,6 +9,10 @@ INSERT INTO GDB_Domains VALUES
 ('dRouteType', 'esriFieldTypeInteger', '{"type":"codedValue","codedValues":[{"name":"Interstate","code":1},{"name":"US Highway","code":2},{"name":"State Route","code":3}]}'),
 ('dActivityType', 'esriFieldTypeInteger', '{"type":"codedValue","codedValues":[{"name":"Create Route","code":1},{"name":"Calibrate Route","code":2},{"name":"Retire Route","code":4},{"name":"Extend Route","code":5}]}');
 
+CREATE TABLE GDB_Subtypes (TableName TEXT, FieldName TEXT, Code INTEGER, Name TEXT, IsDefault INTEGER);
+INSERT INTO GDB_Subtypes VALUES
+('LRSE_Crash', 'Severity', 1, 'Fatal', 0), ('LRSE_Crash', 'Severity', 2, 'Injury', 0), ('LRSE_Crash', 'Severity', 3, 'Property Damage', 1);
+
 INSERT INTO GDB_Catalog VALUES
 ('LRSN_EngineeringNetwork', 'Engineering Network', 'esriGeometryPolyline', 'Shape', 1, 0, 3857, 0.001, 0.001, 0.0001, 0.0001, 1, '{"RouteType":{"domain":"dRouteType"}}'),
 ('LRSN_CountyNetwork', 'County Network', 'esriGeometryPolyline', 'Shape', 1, 0, 3857, 0.001, 0.001, 0.0001, 0.0001, 1, NULL),

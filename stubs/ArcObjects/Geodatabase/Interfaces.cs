@@ -329,6 +329,8 @@ namespace ESRI.ArcGIS.Geodatabase
     bool Reconcile4(string targetVersionName, bool acquireLock, bool abortIfConflicts, bool childWins, bool columnLevel);
     bool CanPost();
     void Post(string targetVersionName);
+    /// <summary>Stand-in member: whether the version holds edits not yet posted to its parent.</summary>
+    bool HasUnpostedEdits();
   }
 
   public partial interface IVersionInfo

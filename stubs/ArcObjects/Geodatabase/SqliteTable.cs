@@ -192,17 +192,46 @@ namespace ESRI.ArcGIS.Geodatabase
     public IWorkspace Workspace { get { return Ws; } }
     public bool IsRegisteredAsVersioned { get { return Versioned; } }
     public IVersion Version { get { return Ws; } }
-    public bool HasSubtype { get { return false; } }
-    public int DefaultSubtypeCode { get { return 0; } }
-    public string SubtypeFieldName { get { return ""; } }
-    public IEnumSubtype Subtypes { get { return new EnumSubtype(); } }
-    public object get_DefaultValue(int subtypeCode, string fieldName) { int i = FindField(fieldName); return i < 0 ? DBNull.Value : FieldSet.get_Field(i).DefaultValue; }
+    public bool HasSubtype { get { return SubtypeRows.Count > 0; } }
+    public int DefaultSubtypeCode { get { return SubtypeRows.Where(s => s.IsDefault).Select(s => s.Code).FirstOrDefault(); } }
+    public string SubtypeFieldName { get { return SubtypeRows.Count == 0 ? "" : SubtypeRows[0].FieldName; } }
+    public IEnumSubtype Subtypes { get { return new EnumSubtype(SubtypeRows); } }
+    public object get_DefaultValue(int subtypeCode, string fieldName)
+    {
+      int i = FindField(fieldName);
+      if (i >= 0 && HasSubtype && i == FindField(SubtypeFieldName)) return subtypeCode;
+      return i < 0 ? DBNull.Value : FieldSet.get_Field(i).DefaultValue;
+    }
     public IDomain get_Domain(int subtypeCode, string fieldName) { int i = FindField(fieldName); return i < 0 ? null : FieldSet.get_Field(i).Domain; }
+
+    /// <summary>The table's rows of GDB_Subtypes (TableName, FieldName, Code, Name, IsDefault), when the workspace has that table.</summary>
+    List<(string FieldName, int Code, string Name, bool IsDefault)> SubtypeRows
+    {
+      get
+      {
+        if (_subtypes != null) return _subtypes;
+        _subtypes = new List<(string, int, string, bool)>();
+        if (Ws.ResolveTableName("GDB_Subtypes") == null) return _subtypes;
+        using (var cmd = Ws.Command("SELECT FieldName, Code, Name, IsDefault FROM GDB_Subtypes WHERE TableName = @p0 COLLATE NOCASE ORDER BY Code", TableName))
+        using (var reader = cmd.ExecuteReader())
+          while (reader.Read())
+            _subtypes.Add((reader.GetString(0), reader.GetInt32(1), reader.GetString(2), !reader.IsDBNull(3) && reader.GetInt64(3) != 0));
+        return _subtypes;
+      }
+    }
+    List<(string FieldName, int Code, string Name, bool IsDefault)> _subtypes;
 
     sealed class EnumSubtype : IEnumSubtype
     {
-      public void Reset() { }
-      public string Next(out int subtypeCode) { subtypeCode = 0; return null; }
+      readonly List<(string FieldName, int Code, string Name, bool IsDefault)> _rows;
+      int _next;
+      public EnumSubtype(List<(string FieldName, int Code, string Name, bool IsDefault)> rows) { _rows = rows; }
+      public void Reset() { _next = 0; }
+      public string Next(out int subtypeCode)
+      {
+        subtypeCode = _next < _rows.Count ? _rows[_next].Code : 0;
+        return _next < _rows.Count ? _rows[_next++].Name : null;
+      }
     }
 
     // Writing
@@ -272,7 +301,7 @@ namespace ESRI.ArcGIS.Geodatabase
       switch (field.Type)
       {
         case esriFieldType.esriFieldTypeGeometry:
-          return value is IGeometry geometry ? Conversion.ToJsonObject(geometry, true).ToJson() : value.ToString();
+          return value is IGeometry geometry ? Conversion.ToJsonObject(StoredShape(geometry), true).ToJson() : value.ToString();
         case esriFieldType.esriFieldTypeDate:
           if (value is string text) value = DateTime.Parse(text, CultureInfo.InvariantCulture);
           return Convert.ToDateTime(value, CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
@@ -308,6 +337,8 @@ namespace ESRI.ArcGIS.Geodatabase
     }
 
     internal virtual object ReadValue(int index, object stored) { return FromStorage(FieldSet.get_Field(index).Type, stored); }
+
+    internal virtual IGeometry StoredShape(IGeometry shape) { return shape; }
   }
 
   /// <summary>A feature class: a table whose geometry column holds ESRI JSON text.</summary>
@@ -325,6 +356,17 @@ namespace ESRI.ArcGIS.Geodatabase
     public string ShapeFieldName { get { return FieldSet.get_Field(ShapeIndex).Name; } }
     public ISpatialReference SpatialReference { get { return _entry.SpatialReference; } }
     public IFeatureCursor Search(IQueryFilter filter, bool recycling) { return new SqliteCursor(this, filter, false); }
+
+    /// <summary>As a geodatabase stores a shape: without the M and Z values that the feature class lacks.</summary>
+    internal override IGeometry StoredShape(IGeometry shape)
+    {
+      bool dropM = !_entry.HasM && shape is IMAware m && m.MAware, dropZ = !_entry.HasZ && shape is IZAware z && z.ZAware;
+      if (!dropM && !dropZ || !(shape is GeometryBase geometry)) return shape;
+      IGeometry copy = geometry.Clone();
+      if (dropM) ((IMAware)copy).MAware = false;
+      if (dropZ) ((IZAware)copy).ZAware = false;
+      return copy;
+    }
 
     internal override object ReadValue(int index, object stored)
     {

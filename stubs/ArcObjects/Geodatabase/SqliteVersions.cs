@@ -130,6 +130,7 @@ namespace ESRI.ArcGIS.Geodatabase
     public void Delete()
     {
       if (Root == this) throw new COMException("The DEFAULT version cannot be deleted.", unchecked((int)0x80040219));
+      if (!VersionInfo.IsOwner()) throw new COMException("The version '" + _versionName + "' is owned by another user.", unchecked((int)0x8004021C));
       if (Root.ReadVersions().Any(v => string.Equals(v.Parent, _versionName, StringComparison.OrdinalIgnoreCase)))
         throw new COMException("The version '" + _versionName + "' has child versions.", unchecked((int)0x8004021A));
       if (_editing) throw new COMException("The version '" + _versionName + "' is in use.", unchecked((int)0x8004021B));
@@ -142,7 +143,7 @@ namespace ESRI.ArcGIS.Geodatabase
     public bool IsParentVersionChanged(IVersion childVersion)
     {
       var child = (SqliteWorkspace)childVersion;
-      return MaxSeq() > child.BaseSeq(_versionName);
+      return child != this && MaxSeq() > child.BaseSeq(_versionName);
     }
 
     // Edit log: every edit of a versioned table is logged (GDB_EditLog); edits made in a child version are also its pending edits (GDB_VersionEdits).
@@ -226,6 +227,12 @@ namespace ESRI.ArcGIS.Geodatabase
       SetBaseSeq(target._versionName, targetSeq);
       _reconciledWith = target._versionName;
       return conflicts;
+    }
+
+    /// <summary>Whether rows edited in this version are still to be posted to its parent (DEFAULT has none).</summary>
+    public bool HasUnpostedEdits()
+    {
+      return Root != this && Convert.ToInt64(Scalar("SELECT COUNT(*) FROM GDB_VersionEdits")) > 0;
     }
 
     public bool CanPost()

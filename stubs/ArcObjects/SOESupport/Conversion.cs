@@ -9,13 +9,13 @@ namespace ESRI.ArcGIS.SOESupport
   /// Converts between ESRI JSON and the stand-in's geometries: points <c>{"x","y","z","m"}</c>, multipoints
   /// <c>{"points"}</c>, polylines <c>{"paths"}</c>, polygons <c>{"rings"}</c> (vertices <c>[x, y, z?, m?]</c> as
   /// <c>hasZ</c>/<c>hasM</c> say) and envelopes <c>{"xmin","ymin","xmax","ymax"}</c>, with an optional
-  /// <c>spatialReference {"wkid"}</c>.
+  /// <c>spatialReference {"wkid"}</c>. A null geometry gives null.
   /// </summary>
   public static partial class Conversion
   {
     public static JsonObject ToJsonObject(IGeometry geometry, bool includeSpatialReference)
     {
-      if (geometry == null) throw new ArgumentNullException("geometry");
+      if (geometry == null) return null;
       bool hasM = geometry is IMAware && ((IMAware)geometry).MAware;
       bool hasZ = geometry is IZAware && ((IZAware)geometry).ZAware;
       var json = new JsonObject();

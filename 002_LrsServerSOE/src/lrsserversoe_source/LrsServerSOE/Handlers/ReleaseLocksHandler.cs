@@ -39,10 +39,11 @@ namespace ESRI.Solutions.LRSServer.Handlers
             IWorkspace workspace = (IWorkspace) _lrsInfo.Lrs.FeatureWorkspace;
 
             // The locks of a version that no longer exists are released by its name
+            IVersion editVersion = null;
             string editVersionName;
             try
             {
-                IVersion editVersion = ValidationUtil.GetVersion(workspace, context.OperationInput, _editVersionParameter, true);
+                editVersion = ValidationUtil.GetVersion(workspace, context.OperationInput, _editVersionParameter, true);
                 editVersionName = editVersion.VersionName;
             }
             catch
@@ -57,15 +58,22 @@ namespace ESRI.Solutions.LRSServer.Handlers
                                                            context.MapInfo,
                                                            _lrsInfo.Id,
                                                            false);
-            ReleaseLocks(workspace, editVersionName);
+            ReleaseLocks(workspace, editVersion, editVersionName);
 
             return _lockResults.ToJson();
         }
 
-        private void ReleaseLocks(IWorkspace workspace, string editVersionName)
+        private void ReleaseLocks(IWorkspace workspace, IVersion editVersion, string editVersionName)
         {
             if (_releaseLocks.IsEmpty())
                 return;
+
+            // The locks protect the edits of the version until they are posted
+            if (editVersion is IVersionEdit4 versionEdit && versionEdit.HasUnpostedEdits())
+            {
+                _lockResults.ReleaseStatus = esriLockReleaseStatus.esriPostRequired;
+                return;
+            }
 
             string username = LockUtil.GetLockUsername(_context);
             _context.LogDebug(GetType().Name, "Conflict prevention username: " + username);
