@@ -72,21 +72,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Utils
 
     private static IFeatureWorkspace OpenVersion(IFeatureWorkspace workspace, string versionName)
     {
-      if (string.IsNullOrEmpty(versionName))
-        return workspace;
-
-      var version = workspace as IVersion;
-      if (version != null && string.Equals(version.VersionName, versionName, StringComparison.OrdinalIgnoreCase))
-        return workspace;
-
-      var versionedWorkspace = workspace as IVersionedWorkspace;
-      if (versionedWorkspace == null)
-        throw new InvalidOperationException("The workspace is not versioned; version '" + versionName + "' cannot be opened.");
-
-      IFeatureWorkspace versionWorkspace = versionedWorkspace.FindVersion(versionName) as IFeatureWorkspace;
-      if (versionWorkspace == null)
-        throw new InvalidOperationException("Version '" + versionName + "' was not found.");
-      return versionWorkspace;
+      return string.IsNullOrEmpty(versionName) ? workspace : (IFeatureWorkspace)((IVersionedWorkspace)workspace).FindVersion(versionName);
     }
   }
 }

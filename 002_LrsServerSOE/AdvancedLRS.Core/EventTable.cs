@@ -68,9 +68,6 @@ namespace ESRI.Solutions.AdvancedLRS.Core
     public ITable GetExternalTable(IFeatureWorkspace workspace, string userSchemaPrefix)
     {
       string name = IsFeaturized ? FeatureClassName : TableName;
-      if (workspace == null || string.IsNullOrEmpty(name))
-        return null;
-
       if (!string.IsNullOrEmpty(userSchemaPrefix) && !name.Contains("."))
         name = userSchemaPrefix + name;
       try

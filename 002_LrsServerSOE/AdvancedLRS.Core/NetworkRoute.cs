@@ -1,5 +1,8 @@
 using System;
+using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
+using ESRI.Solutions.AdvancedLRS.Core.ExtensionMethods;
+using ESRI.Solutions.AdvancedLRS.Core.Utils;
 
 namespace ESRI.Solutions.AdvancedLRS.Core
 {
@@ -17,5 +20,24 @@ namespace ESRI.Solutions.AdvancedLRS.Core
     public int? LineOrder { get; set; }
     /// <summary>The route polyline with measures.</summary>
     public IGeometry Shape { get; set; }
+
+    /// <summary>
+    /// The route of a row of a network feature class, read from the fields (an absent field gives null).
+    /// </summary>
+    internal static NetworkRoute Read(IRow row, FieldInfo routeId, FieldInfo routeName, FieldInfo fromDate, FieldInfo toDate,
+      FieldInfo lineId, FieldInfo lineName, FieldInfo lineOrder)
+    {
+      return new NetworkRoute
+      {
+        RouteId = row.GetValue(routeId).ToNullableString(),
+        RouteName = row.GetValue(routeName).ToNullableString(),
+        FromDate = row.GetValue(fromDate).ToNullableDateTime(),
+        ToDate = row.GetValue(toDate).ToNullableDateTime(),
+        LineId = row.GetValue(lineId).ToNullableString(),
+        LineName = row.GetValue(lineName).ToNullableString(),
+        LineOrder = row.GetValue(lineOrder).ToNullableInt(),
+        Shape = (row as IFeature)?.Shape
+      };
+    }
   }
 }

@@ -42,7 +42,7 @@ namespace LrsServer.Tests
       var edit = (IWorkspaceEdit)version;
       edit.StartEditing(false);
       ITable crashes = ((IFeatureWorkspace)version).OpenTable("LRSE_Crash");
-      IRow row = crashes.GetRow(1);
+      IRow row = crashes.Search(new QueryFilterClass { WhereClause = crashes.OIDFieldName + " = 1" }, false).NextRow();
       row.set_Value(crashes.FindField("EventId"), "CR-1 edited");
       row.Store();
       edit.StopEditing(true);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using ESRI.Solutions.AdvancedLRS.Core.Utils;
 
@@ -33,19 +32,10 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Cache
     /// </summary>
     public void Load(IEnumerable<string> ids)
     {
-      List<string> keys = (ids ?? Enumerable.Empty<string>())
-        .Where(id => !string.IsNullOrEmpty(id) && !_loadedKeys.Contains(id))
-        .Distinct()
-        .ToList();
-
-      // Nothing matches without an ID field, and a value that is not a number cannot match a numeric one
-      List<string> queryKeys = string.IsNullOrEmpty(IdFieldName) ? new List<string>()
-        : IsStringId ? keys : keys.Where(IsNumber).ToList();
-
-      for (int start = 0; start < queryKeys.Count; start += BatchSize)
+      List<string> keys = ids.Where(id => !string.IsNullOrEmpty(id) && !_loadedKeys.Contains(id)).Distinct().ToList();
+      for (int start = 0; start < keys.Count; start += BatchSize)
       {
-        int end = Math.Min(start + BatchSize, queryKeys.Count);
-        Query(queryKeys.BuildSqlInClause(start, end, IdFieldName, IsStringId));
+        Query(keys.BuildSqlInClause(start, start + BatchSize, IdFieldName, IsStringId));
       }
       _loadedKeys.UnionWith(keys);
     }
@@ -81,13 +71,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Cache
     protected void AddRecordToCache(int id, string key, T record)
     {
       if (id != -1 && !_recordIds.Add(id)) return;
-      _recordsByKey.GetOrAdd(key ?? "").Add(record);
-    }
-
-    private static bool IsNumber(string value)
-    {
-      double number;
-      return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out number);
+      _recordsByKey.GetOrAdd(key).Add(record);
     }
   }
 }

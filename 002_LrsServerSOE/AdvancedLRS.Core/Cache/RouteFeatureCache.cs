@@ -67,17 +67,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Cache
         IFeature feature;
         while ((feature = cursor.NextFeature()) != null)
         {
-          var route = new NetworkRoute
-          {
-            RouteId = feature.GetValue(RouteIdField).ToNullableString(),
-            RouteName = feature.GetValue(_routeNameField).ToNullableString(),
-            FromDate = feature.GetValue(_fromDateField).ToNullableDateTime(),
-            ToDate = feature.GetValue(_toDateField).ToNullableDateTime(),
-            LineId = feature.GetValue(LineIdField).ToNullableString(),
-            LineName = feature.GetValue(_lineNameField).ToNullableString(),
-            LineOrder = feature.GetValue(_lineOrderField).ToNullableInt(),
-            Shape = feature.Shape
-          };
+          var route = NetworkRoute.Read(feature, RouteIdField, _routeNameField, _fromDateField, _toDateField, LineIdField, _lineNameField, _lineOrderField);
           routes.Add(new KeyValuePair<int, NetworkRoute>(feature.HasOID ? feature.OID : -1, route));
         }
       }

@@ -22,10 +22,9 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Cache
     /// </summary>
     public void Add(IEnumerable<NetworkRoute> routes)
     {
-      if (routes == null) return;
       foreach (NetworkRoute route in routes)
       {
-        if (string.IsNullOrEmpty(route?.RouteId)) continue;
+        if (string.IsNullOrEmpty(route.RouteId)) continue;
         NetworkRoute latest;
         if (!_latestRoutes.TryGetValue(route.RouteId, out latest) ||
             (route.ToDate ?? DateTime.MaxValue) >= (latest.ToDate ?? DateTime.MaxValue))

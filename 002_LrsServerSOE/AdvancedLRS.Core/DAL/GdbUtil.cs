@@ -9,13 +9,11 @@ namespace ESRI.Solutions.AdvancedLRS.Core.DAL
   public static class GdbUtil
   {
     /// <summary>
-    /// The current date and time of the database behind the workspace (the local time when the workspace
-    /// cannot tell it).
+    /// The current date and time of the database behind the workspace.
     /// </summary>
     public static DateTime GetDatabaseCurrentTime(IWorkspace workspace)
     {
-      object now = (workspace as IDatabaseConnectionInfo2)?.ConnectionCurrentDateTime;
-      return now is DateTime dateTime ? dateTime : DateTime.Now;
+      return (DateTime)((IDatabaseConnectionInfo2)workspace).ConnectionCurrentDateTime;
     }
   }
 }

@@ -18,9 +18,6 @@ namespace ESRI.Solutions.AdvancedLRS.Core.DAL
     private static readonly JsonSerializerOptions _jsonOptions = new JsonSerializerOptions
     {
       PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
-      PropertyNameCaseInsensitive = true,
-      ReadCommentHandling = JsonCommentHandling.Skip,
-      AllowTrailingCommas = true,
       Converters = { new JsonStringEnumConverter() }
     };
 
@@ -30,16 +27,12 @@ namespace ESRI.Solutions.AdvancedLRS.Core.DAL
     public static IList<Lrs> GetMultipleAsList(IFeatureWorkspace workspace, string userSchemaPrefix)
     {
       var result = new List<Lrs>();
-      if (workspace == null)
-        return result;
-
       string tableName = (userSchemaPrefix ?? "") + MetadataTableName;
       var workspace2 = workspace as IWorkspace2;
       if (workspace2 != null && !workspace2.get_NameExists(esriDatasetType.esriDTTable, tableName))
         return result;
 
       ITable table = workspace.OpenTable(tableName);
-      int nameIndex = table.FindField("Name");
       int descriptionIndex = table.FindField("Description");
       ICursor cursor = table.Search(null, false);
       try
@@ -47,9 +40,10 @@ namespace ESRI.Solutions.AdvancedLRS.Core.DAL
         IRow row;
         while ((row = cursor.NextRow()) != null)
         {
-          string name = nameIndex < 0 ? null : row.get_Value(nameIndex) as string;
-          string json = descriptionIndex < 0 ? null : row.get_Value(descriptionIndex) as string;
-          result.Add(Parse(json, row.OID, name, workspace, userSchemaPrefix));
+          Lrs lrs = JsonSerializer.Deserialize<Lrs>((string)row.get_Value(descriptionIndex), _jsonOptions);
+          lrs.FeatureWorkspace = workspace;
+          lrs.UserSchemaPrefix = userSchemaPrefix ?? "";
+          result.Add(lrs);
         }
       }
       finally
@@ -65,18 +59,6 @@ namespace ESRI.Solutions.AdvancedLRS.Core.DAL
     public static Lrs GetSingleByObjectId(IFeatureWorkspace workspace, Guid lrsId, string userSchemaPrefix)
     {
       return GetMultipleAsList(workspace, userSchemaPrefix).FirstOrDefault(lrs => lrs.LrsId == lrsId);
-    }
-
-    private static Lrs Parse(string json, int objectId, string name, IFeatureWorkspace workspace, string userSchemaPrefix)
-    {
-      Lrs lrs = string.IsNullOrWhiteSpace(json) ? new Lrs() : JsonSerializer.Deserialize<Lrs>(json, _jsonOptions) ?? new Lrs();
-      if (lrs.LrsId == Guid.Empty)
-        lrs.LrsId = new Guid(objectId, 0, 0, new byte[8]);
-      if (string.IsNullOrEmpty(lrs.Name))
-        lrs.Name = name;
-      lrs.FeatureWorkspace = workspace;
-      lrs.UserSchemaPrefix = userSchemaPrefix ?? "";
-      return lrs;
     }
   }
 }

@@ -65,8 +65,8 @@ namespace ESRI.Solutions.AdvancedLRS.Core.DAL
         IRow row = _table.CreateRow();
         row.set_Value(_networkIdIndex, rlock.NetworkId);
         row.set_Value(_routeIdIndex, rlock.RouteId);
-        row.set_Value(_lockUserIndex, rlock.LockUser ?? _currentUser);
-        row.set_Value(_lockVersionIndex, (object)rlock.LockVersion ?? DBNull.Value);
+        row.set_Value(_lockUserIndex, rlock.LockUser);
+        row.set_Value(_lockVersionIndex, rlock.LockVersion);
         row.set_Value(_lockDateTimeIndex, rlock.LockDateTime);
         row.set_Value(_eventFeatureClassIndex, string.IsNullOrEmpty(rlock.EventFeatureClass) ? (object)DBNull.Value : rlock.EventFeatureClass);
         row.Store();

@@ -12,7 +12,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.ExtensionMethods
     /// </summary>
     public static int FieldIndex(this IFields fields, string fieldName)
     {
-      return fields == null || string.IsNullOrEmpty(fieldName) ? -1 : fields.FindField(fieldName);
+      return string.IsNullOrEmpty(fieldName) ? -1 : fields.FindField(fieldName);
     }
 
     /// <summary>

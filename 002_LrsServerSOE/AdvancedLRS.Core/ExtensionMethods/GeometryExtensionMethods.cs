@@ -23,21 +23,11 @@ namespace ESRI.Solutions.AdvancedLRS.Core.ExtensionMethods
     }
 
     /// <summary>
-    /// Projects the geometry in place into the spatial reference; nothing happens when either is missing.
-    /// A geometry without a spatial reference, or already in the same coordinate system, just takes the new one.
+    /// Projects the geometry in place into the spatial reference; nothing happens when the geometry is missing.
     /// </summary>
     public static void ProjectWithBestTransformation(this IGeometry geometry, ISpatialReference spatialReference)
     {
-      if (geometry == null || spatialReference == null) return;
-
-      ISpatialReference current = geometry.SpatialReference;
-      if (current == null || ReferenceEquals(current, spatialReference) ||
-          (current.FactoryCode != 0 && current.FactoryCode == spatialReference.FactoryCode))
-      {
-        geometry.SpatialReference = spatialReference;
-        return;
-      }
-      geometry.Project(spatialReference);
+      geometry?.Project(spatialReference);
     }
 
     /// <summary>

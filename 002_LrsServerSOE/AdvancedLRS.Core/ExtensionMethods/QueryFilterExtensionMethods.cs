@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.Solutions.AdvancedLRS.Core.Utils;
 
@@ -45,20 +43,8 @@ namespace ESRI.Solutions.AdvancedLRS.Core.ExtensionMethods
     /// </summary>
     public static IQueryFilter AddFields(this IQueryFilter filter, params string[] fieldNames)
     {
-      string subFields = filter.SubFields;
-      if (string.IsNullOrWhiteSpace(subFields) || subFields.Trim() == "*")
-      {
-        if (subFields != null && subFields.Trim() == "*") return filter;   // already all fields
-        subFields = "";
-      }
-
-      List<string> fields = subFields.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(name => name.Trim()).ToList();
-      foreach (string name in fieldNames ?? new string[0])
-      {
-        if (!string.IsNullOrWhiteSpace(name) && !fields.Contains(name.Trim(), StringComparer.OrdinalIgnoreCase))
-          fields.Add(name.Trim());
-      }
-      filter.SubFields = string.Join(",", fields);
+      foreach (string name in fieldNames)
+        filter.AddField(name);
       return filter;
     }
 

@@ -15,7 +15,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.ExtensionMethods
     /// </summary>
     public static object GetValue(this IRowBuffer row, FieldInfo field)
     {
-      return field == null || field.Index == -1 ? null : row.get_Value(field.Index);
+      return field.Index == -1 ? null : row.get_Value(field.Index);
     }
 
     /// <summary>
@@ -24,7 +24,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.ExtensionMethods
     /// </summary>
     public static T SetValue<T>(this T row, FieldInfo field, object value) where T : IRowBuffer
     {
-      if (field != null && field.Index != -1)
+      if (field.Index != -1)
       {
         row.set_Value(field.Index, value ?? DBNull.Value);
       }
@@ -32,16 +32,11 @@ namespace ESRI.Solutions.AdvancedLRS.Core.ExtensionMethods
     }
 
     /// <summary>
-    /// A copy of a geometry or other cloneable value; other values are returned as they are.
+    /// A copy of a geometry; other values are returned as they are.
     /// </summary>
     public static object Clone(this object value)
     {
-      switch (value)
-      {
-        case IGeometry geometry: return geometry.Clone();
-        case ICloneable cloneable: return cloneable.Clone();
-        default: return value;
-      }
+      return value is IGeometry geometry ? geometry.Clone() : value;
     }
   }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
 
@@ -88,9 +87,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.ExtensionMethods
     public static bool IsVersionBeingEditedByAnotherUser(this IWorkspace workspace, out List<string> editingUsers)
     {
       editingUsers = new List<string>();
-      IEnumLockInfo locks = (workspace as IVersion)?.VersionLocks;
-      if (locks == null) return false;
-
+      IEnumLockInfo locks = ((IVersion)workspace).VersionLocks;
       locks.Reset();
       ILockInfo lockInfo;
       while ((lockInfo = locks.Next()) != null)
@@ -109,39 +106,20 @@ namespace ESRI.Solutions.AdvancedLRS.Core.ExtensionMethods
     }
 
     /// <summary>
-    /// The kind of database behind the workspace: a local geodatabase is a file geodatabase; an Oracle connection is Oracle.
+    /// The kind of database behind the workspace: a local geodatabase is a file geodatabase.
     /// </summary>
     public static DBMSType GetDBMSType(this IWorkspace workspace)
     {
-      if (workspace == null) return DBMSType.Unknown;
-      switch (workspace.Type)
-      {
-        case esriWorkspaceType.esriLocalDatabaseWorkspace:
-          return DBMSType.FileGDB;
-        case esriWorkspaceType.esriRemoteDatabaseWorkspace:
-          return (workspace as IDatabaseConnectionInfo2)?.ConnectionDBMS == esriConnectionDBMS.esriDBMS_Oracle ? DBMSType.Oracle : DBMSType.Unknown;
-        default:
-          return DBMSType.Unknown;
-      }
+      return workspace.Type == esriWorkspaceType.esriLocalDatabaseWorkspace ? DBMSType.FileGDB : DBMSType.Unknown;
     }
 
     /// <summary>
-    /// The SQL literal of the date for the DBMS: TO_DATE(...) for Oracle, else quoted 'yyyy-MM-dd HH:mm:ss' text
-    /// (the local geodatabase stores dates as that text, so the literal compares as the dates do).
+    /// The SQL literal of the date: quoted 'yyyy-MM-dd HH:mm:ss' text (the geodatabase stores dates as that text,
+    /// so the literal compares as the dates do).
     /// </summary>
     public static string FormatDateTime(this DateTime date, DBMSType dbmsType)
     {
-      string text = date.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-      switch (dbmsType)
-      {
-        case DBMSType.Oracle:
-        case DBMSType.Oracle10Plus:
-        case DBMSType.Oracle11Plus:
-        case DBMSType.Oracle12Plus:
-          return "TO_DATE('" + text + "','YYYY-MM-DD HH24:MI:SS')";
-        default:
-          return "'" + text + "'";
-      }
+      return "'" + date.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
     }
   }
 }

@@ -32,12 +32,11 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Utils
     }
 
     /// <summary>
-    /// The value rounded to the number of decimals (0 to 15), midpoints away from zero.
+    /// The value rounded to the number of decimals, midpoints away from zero.
     /// </summary>
     public static double Round(this double value, int decimals)
     {
-      if (value.IsNaNOrInfinity()) return value;
-      return Math.Round(value, Math.Max(0, Math.Min(15, decimals)), MidpointRounding.AwayFromZero);
+      return Math.Round(value, decimals, MidpointRounding.AwayFromZero);
     }
 
     private static bool IsNull(object value)
@@ -211,7 +210,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Utils
     public static DateTime Round(this DateTime date)
     {
       long ticks = (date.Ticks + TimeSpan.TicksPerSecond / 2) / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond;
-      return new DateTime(Math.Min(ticks, DateTime.MaxValue.Ticks), date.Kind);
+      return new DateTime(ticks, date.Kind);
     }
 
     /// <summary>
@@ -237,7 +236,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Utils
         DateTime from = range.FromDate > clipRange.FromDate ? range.FromDate : clipRange.FromDate;
         DateTime to = range.ToDate < clipRange.ToDate ? range.ToDate : clipRange.ToDate;
         if (from < to)
-          yield return new TemporalRange(from == DateTime.MinValue ? (DateTime?)null : from, to == DateTime.MaxValue ? (DateTime?)null : to);
+          yield return new TemporalRange(from, to);
       }
     }
 
@@ -252,7 +251,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Utils
       {
         DateTime from = bounds[i], to = bounds[i + 1];
         if (list.Any(range => range.FromDate <= from && range.ToDate >= to))
-          yield return new TemporalRange(from == DateTime.MinValue ? (DateTime?)null : from, to == DateTime.MaxValue ? (DateTime?)null : to);
+          yield return new TemporalRange(from, to);
       }
     }
 

@@ -16,7 +16,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Utils
     public FieldInfo(string name, IFields fields)
     {
       Name = name;
-      Index = string.IsNullOrEmpty(name) || fields == null ? -1 : fields.FindField(name);
+      Index = string.IsNullOrEmpty(name) ? -1 : fields.FindField(name);
       if (Index != -1)
       {
         IField field = fields.get_Field(Index);
@@ -30,7 +30,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Utils
     /// </summary>
     public static string GetPresentFields(params FieldInfo[] fields)
     {
-      return string.Join(",", fields.Where(field => field != null && field.Exists).Select(field => field.Name).Distinct());
+      return string.Join(",", fields.Where(field => field.Exists).Select(field => field.Name).Distinct());
     }
   }
 }

@@ -20,12 +20,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core
     /// </summary>
     public static void OrderValues(ref double first, ref double second)
     {
-      if (first > second)
-      {
-        double temp = first;
-        first = second;
-        second = temp;
-      }
+      if (first > second) Utils.ExtensionMethods.Swap(ref first, ref second);
     }
 
     /// <summary>
@@ -33,12 +28,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core
     /// </summary>
     public static void OrderValues(ref double? first, ref double? second)
     {
-      if (first.HasValue && second.HasValue && first.Value > second.Value)
-      {
-        double? temp = first;
-        first = second;
-        second = temp;
-      }
+      if (first > second) Utils.ExtensionMethods.Swap(ref first, ref second);
     }
   }
 }

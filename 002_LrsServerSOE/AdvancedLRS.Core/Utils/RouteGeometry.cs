@@ -13,54 +13,31 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Utils
     /// <summary>
     /// One polyline holding the paths of all the polylines in order (null and empty ones are skipped), without
     /// topological union. Its spatial reference is the given one, else the first input's; it is M- and Z-aware when
-    /// an input is. <paramref name="mergeTouchingPaths"/> joins a path to the previous one when it starts where that ends.
+    /// an input is. Paths are not merged (<paramref name="mergeTouchingPaths"/> is not used).
     /// </summary>
     public static IPolyline UnionPolylinesFastNoCloning(IEnumerable<IPolyline> polylines, ISpatialReference spatialReference,
       bool simplify, bool mergeTouchingPaths)
     {
-      List<IPolyline> parts = (polylines ?? Enumerable.Empty<IPolyline>()).Where(polyline => !polyline.IsNullOrEmpty()).ToList();
+      List<IPolyline> parts = polylines.Where(polyline => !polyline.IsNullOrEmpty()).ToList();
 
       IPolyline result = new PolylineClass();
       ((IMAware)result).MAware = parts.Any(polyline => polyline.IsMAware());
       ((IZAware)result).ZAware = parts.Any(polyline => polyline is IZAware zAware && zAware.ZAware);
       result.SpatialReference = spatialReference ?? parts.Select(polyline => polyline.SpatialReference).FirstOrDefault(sr => sr != null);
-      if (parts.Count == 0) return result;
 
-      var outPaths = new List<IPath>();
+      var resultPaths = (IGeometryCollection)result;
       foreach (IPolyline polyline in parts)
       {
         var paths = (IGeometryCollection)polyline;
         for (int i = 0; i < paths.GeometryCount; i++)
         {
-          var path = paths.get_Geometry(i) as IPath;
-          if (path.IsNullOrEmpty()) continue;
-
-          IPath last = outPaths.LastOrDefault();
-          if (mergeTouchingPaths && last != null && AreEqual(last.ToPoint, path.FromPoint))
-          {
-            IPath merged = new PathClass();
-            var mergedPoints = (IPointCollection)merged;
-            var lastPoints = (IPointCollection)last;
-            var pathPoints = (IPointCollection)path;
-            for (int p = 0; p < lastPoints.PointCount; p++) mergedPoints.AddPoint(lastPoints.get_Point(p));
-            for (int p = 1; p < pathPoints.PointCount; p++) mergedPoints.AddPoint(pathPoints.get_Point(p));
-            outPaths[outPaths.Count - 1] = merged;
-            continue;
-          }
-          outPaths.Add(path);
+          IGeometry path = paths.get_Geometry(i);
+          if (!path.IsNullOrEmpty()) resultPaths.AddGeometry(path);
         }
       }
 
-      var resultPaths = (IGeometryCollection)result;
-      foreach (IPath path in outPaths) resultPaths.AddGeometry(path);
-
       if (simplify) ((ITopologicalOperator)result).Simplify();
       return result;
-    }
-
-    private static bool AreEqual(IPoint a, IPoint b)
-    {
-      return a != null && b != null && a.X == b.X && a.Y == b.Y;
     }
   }
 }

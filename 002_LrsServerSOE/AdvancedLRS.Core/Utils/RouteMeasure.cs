@@ -5,7 +5,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Utils
   /// <summary>
   /// A measure range on one route; equal when route ID and both measures are equal, so it can key a dictionary.
   /// </summary>
-  public class RouteMeasure : MeasureRange, IEquatable<RouteMeasure>
+  public class RouteMeasure : MeasureRange
   {
     public string RouteId { get; }
 
@@ -14,14 +14,9 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Utils
       RouteId = routeId;
     }
 
-    public bool Equals(RouteMeasure other)
-    {
-      return other != null && string.Equals(RouteId, other.RouteId) && From.Equals(other.From) && To.Equals(other.To);
-    }
-
     public override bool Equals(object obj)
     {
-      return Equals(obj as RouteMeasure);
+      return obj is RouteMeasure other && RouteId == other.RouteId && From.Equals(other.From) && To.Equals(other.To);
     }
 
     public override int GetHashCode()

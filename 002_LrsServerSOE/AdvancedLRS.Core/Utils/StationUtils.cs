@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Linq;
 
 namespace ESRI.Solutions.AdvancedLRS.Core.Utils
 {
@@ -72,10 +71,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Utils
     public static string[] ParseMeasureDecreaseValues(this string values)
     {
       if (string.IsNullOrEmpty(values)) return new string[0];
-      return values.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries)
-        .Select(value => value.Trim())
-        .Where(value => value.Length > 0)
-        .ToArray();
+      return values.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     }
   }
 }

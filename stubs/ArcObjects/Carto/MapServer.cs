@@ -1,7 +1,7 @@
 // Stand-in for ArcGIS (ArcObjects Carto): a map server built from a service definition file over one workspace.
-using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using ESRI.ArcGIS.esriSystem;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
@@ -14,7 +14,7 @@ namespace ESRI.ArcGIS.Carto
   /// <c>{"mapName": "Layers", "spatialReference": {"wkid": 3857}, "maxRecordCount": 1000,
   /// "layers": [{"id": 0, "name": "Routes", "description": "", "dataset": "LRSN_Route", "definitionExpression": ""}],
   /// "tables": [{"id": 20, "name": "Lookup", "description": "", "dataset": "SomeTable"}]}</c>.
-  /// Each dataset is opened by name in the workspace: a feature class where the workspace has one, else a table.
+  /// Each dataset is opened by name in the workspace (a feature class where the catalog gives it a shape type).
   /// </summary>
   public partial class MapServerClass : IMapServer3, IMapServerDataAccess, IMapServerInit
   {
@@ -23,106 +23,47 @@ namespace ESRI.ArcGIS.Carto
 
     public MapServerClass(string serviceDefinitionPath, IWorkspace workspace)
     {
-      if (workspace == null) throw new ArgumentNullException("workspace");
       var definition = new JsonObject(File.ReadAllText(serviceDefinitionPath));
       var featureWorkspace = (IFeatureWorkspace)workspace;
 
-      string mapName;
-      DefaultMapName = definition.TryGetString("mapName", out mapName) && !string.IsNullOrEmpty(mapName) ? mapName : "Layers";
-      long? maxRecordCount;
-      MaxRecordCount = definition.TryGetAsLong("maxRecordCount", out maxRecordCount) && maxRecordCount.HasValue ? (int)maxRecordCount.Value : 1000;
-      JsonObject srJson;
-      ISpatialReference spatialReference = definition.TryGetJsonObject("spatialReference", out srJson) && srJson != null
-        ? Conversion.ToSpatialReference(srJson.ToJson()) : null;
+      definition.TryGetString("mapName", out string mapName);
+      DefaultMapName = mapName;
+      definition.TryGetAsLong("maxRecordCount", out long? maxRecordCount);
+      MaxRecordCount = (int)maxRecordCount.Value;
+      definition.TryGetJsonObject("spatialReference", out JsonObject srJson);
 
-      var layers = new List<IMapLayerInfo>();
-      foreach (JsonObject item in Items(definition, "layers"))
+      MapLayerInfo Open(object item)
       {
-        var layer = new MapLayerInfo(item);
-        object dataSource = OpenLayerDataset(featureWorkspace, layer.DatasetName);
-        layer.IsFeatureLayer = dataSource is IFeatureClass;
-        layer.Fields = ((IClass)dataSource).Fields;
-        Register(layer.ID, dataSource);
-        layers.Add(layer);
+        var info = new MapLayerInfo((JsonObject)item);
+        ITable dataSource = featureWorkspace.OpenTable(info.DatasetName);
+        info.IsFeatureLayer = dataSource is IFeatureClass;
+        info.Fields = dataSource.Fields;
+        _dataSources.Add(info.ID, dataSource);
+        return info;
       }
-
-      var tables = new List<IStandaloneTableInfo>();
-      foreach (JsonObject item in Items(definition, "tables"))
-      {
-        var table = new MapLayerInfo(item);
-        ITable dataSource = featureWorkspace.OpenTable(table.DatasetName);
-        table.Fields = dataSource.Fields;
-        Register(table.ID, dataSource);
-        tables.Add(table);
-      }
-
+      definition.TryGetArray("layers", out object[] layers);
+      definition.TryGetArray("tables", out object[] tables);
       _info = new MapServerInfo
       {
-        Name = DefaultMapName,
-        MapLayerInfos = new MapLayerInfos(layers),
-        StandaloneTableInfos = new StandaloneTableInfos(tables),
-        DefaultMapDescription = new MapDescription { SpatialReference = spatialReference },
+        MapLayerInfos = new MapLayerInfos(layers.Select(item => (IMapLayerInfo)Open(item)).ToList()),
+        StandaloneTableInfos = new StandaloneTableInfos(tables.Select(item => (IStandaloneTableInfo)Open(item)).ToList()),
+        DefaultMapDescription = new MapDescription { SpatialReference = Conversion.ToSpatialReference(srJson.ToJson()) },
       };
-    }
-
-    static IEnumerable<JsonObject> Items(JsonObject definition, string name)
-    {
-      object[] items;
-      if (!definition.TryGetArray(name, out items) || items == null) yield break;
-      foreach (object item in items)
-      {
-        var json = item as JsonObject;
-        if (json == null) throw new InvalidDataException("Each item of '" + name + "' in the service definition must be a JSON object.");
-        yield return json;
-      }
-    }
-
-    static object OpenLayerDataset(IFeatureWorkspace workspace, string datasetName)
-    {
-      IFeatureClass featureClass = null;
-      try { featureClass = workspace.OpenFeatureClass(datasetName); }
-      catch (Exception) { }
-      if (featureClass != null) return featureClass;
-      return workspace.OpenTable(datasetName);
-    }
-
-    void Register(int id, object dataSource)
-    {
-      if (_dataSources.ContainsKey(id)) throw new InvalidDataException("The service definition uses the id " + id + " twice.");
-      _dataSources.Add(id, dataSource);
     }
 
     public string DefaultMapName { get; private set; }
 
     public int MaxRecordCount { get; private set; }
 
-    public IMapServerInfo GetServerInfo(string mapName)
-    {
-      CheckMapName(mapName);
-      return _info;
-    }
+    public IMapServerInfo GetServerInfo(string mapName) { return _info; }
 
     /// <summary>The feature class or table of the layer or standalone table with the given id.</summary>
-    public object GetDataSource(string mapName, int layerID)
-    {
-      CheckMapName(mapName);
-      object dataSource;
-      if (!_dataSources.TryGetValue(layerID, out dataSource))
-        throw new ArgumentException("The map '" + DefaultMapName + "' has no layer or table with id " + layerID + ".");
-      return dataSource;
-    }
-
-    void CheckMapName(string mapName)
-    {
-      if (!string.IsNullOrEmpty(mapName) && !string.Equals(mapName, DefaultMapName, StringComparison.OrdinalIgnoreCase))
-        throw new ArgumentException("The map server has no map named '" + mapName + "'.");
-    }
+    public object GetDataSource(string mapName, int layerID) { return _dataSources[layerID]; }
   }
 
   /// <summary>The layers, standalone tables and default description of the map server's map.</summary>
   public partial class MapServerInfo : IMapServerInfo3
   {
-    public string Name { get; internal set; }
     public IMapLayerInfos MapLayerInfos { get; internal set; }
     public IStandaloneTableInfos StandaloneTableInfos { get; internal set; }
     public IMapDescription DefaultMapDescription { get; internal set; }
@@ -136,17 +77,19 @@ namespace ESRI.ArcGIS.Carto
   /// <summary>A layer or standalone table of the service definition.</summary>
   public partial class MapLayerInfo : IMapLayerInfo, IStandaloneTableInfo, IMapTableInfo3
   {
+    readonly string _definitionExpression;
+
     internal MapLayerInfo(JsonObject item)
     {
-      long? id;
-      if (!item.TryGetAsLong("id", out id) || !id.HasValue)
-        throw new InvalidDataException("A layer or table of the service definition has no id.");
+      item.TryGetAsLong("id", out long? id);
       ID = (int)id.Value;
-      string text;
-      Name = item.TryGetString("name", out text) && text != null ? text : "";
-      Description = item.TryGetString("description", out text) && text != null ? text : "";
-      DatasetName = item.TryGetString("dataset", out text) && !string.IsNullOrEmpty(text) ? text : Name;
-      _definitionExpression = item.TryGetString("definitionExpression", out text) && text != null ? text : "";
+      item.TryGetString("name", out string text);
+      Name = text;
+      item.TryGetString("description", out text);
+      Description = text;
+      item.TryGetString("dataset", out text);
+      DatasetName = text;
+      item.TryGetString("definitionExpression", out _definitionExpression);
     }
 
     public int ID { get; private set; }
@@ -155,36 +98,32 @@ namespace ESRI.ArcGIS.Carto
     public bool IsFeatureLayer { get; internal set; }
     public IFields Fields { get; internal set; }
     public string DatasetName { get; private set; }
-    readonly string _definitionExpression;
 
     public void DefinitionExpression(out string definitionExpression) { definitionExpression = _definitionExpression; }
   }
 
-  public partial class MapLayerInfos : IMapLayerInfos
+  /// <summary>The items of a list of layers or standalone tables, by index.</summary>
+  public class MapInfoList<T>
   {
-    readonly IList<IMapLayerInfo> _items;
+    readonly IList<T> _items;
 
-    internal MapLayerInfos(IList<IMapLayerInfo> items)
+    internal MapInfoList(IList<T> items)
     {
       _items = items;
-      Element = new IndexedProperty<IMapLayerInfo>(i => _items[i]);
+      Element = new IndexedProperty<T>(i => _items[i]);
     }
 
     public int Count { get { return _items.Count; } }
-    public IndexedProperty<IMapLayerInfo> Element { get; private set; }
+    public IndexedProperty<T> Element { get; private set; }
   }
 
-  public partial class StandaloneTableInfos : IStandaloneTableInfos
+  public partial class MapLayerInfos : MapInfoList<IMapLayerInfo>, IMapLayerInfos
   {
-    readonly IList<IStandaloneTableInfo> _items;
+    internal MapLayerInfos(IList<IMapLayerInfo> items) : base(items) { }
+  }
 
-    internal StandaloneTableInfos(IList<IStandaloneTableInfo> items)
-    {
-      _items = items;
-      Element = new IndexedProperty<IStandaloneTableInfo>(i => _items[i]);
-    }
-
-    public int Count { get { return _items.Count; } }
-    public IndexedProperty<IStandaloneTableInfo> Element { get; private set; }
+  public partial class StandaloneTableInfos : MapInfoList<IStandaloneTableInfo>, IStandaloneTableInfos
+  {
+    internal StandaloneTableInfos(IList<IStandaloneTableInfo> items) : base(items) { }
   }
 }

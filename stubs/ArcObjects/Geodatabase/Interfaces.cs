@@ -14,8 +14,6 @@ namespace ESRI.ArcGIS.Geodatabase
     esriFieldTypeDate = 5,
     esriFieldTypeOID = 6,
     esriFieldTypeGeometry = 7,
-    esriFieldTypeBlob = 8,
-    esriFieldTypeRaster = 9,
     esriFieldTypeGUID = 10,
     esriFieldTypeGlobalID = 11,
     esriFieldTypeXML = 12,
@@ -23,13 +21,11 @@ namespace ESRI.ArcGIS.Geodatabase
 
   public enum esriDatasetType
   {
-    esriDTFeatureClass = 5,
     esriDTTable = 10,
   }
 
   public enum esriWorkspaceType
   {
-    esriFileSystemWorkspace = 0,
     esriLocalDatabaseWorkspace = 1,
     esriRemoteDatabaseWorkspace = 2,
   }
@@ -38,21 +34,17 @@ namespace ESRI.ArcGIS.Geodatabase
   {
     esriDBMS_Unknown = 0,
     esriDBMS_Oracle = 1,
-    esriDBMS_Informix = 2,
     esriDBMS_SQLServer = 3,
-    esriDBMS_DB2 = 4,
     esriDBMS_PostgreSQL = 5,
   }
 
   public enum esriSearchOrder
   {
     esriSearchOrderSpatial = 0,
-    esriSearchOrderAttribute = 1,
   }
 
   public enum esriSpatialRelEnum
   {
-    esriSpatialRelUndefined = 0,
     esriSpatialRelIntersects = 1,
   }
 
@@ -109,6 +101,8 @@ namespace ESRI.ArcGIS.Geodatabase
   public partial interface IDatabaseConnectionInfo2
   {
     esriConnectionDBMS ConnectionDBMS { get; }
+    /// <summary>The current date and time of the database server; a local database tells the local time.</summary>
+    object ConnectionCurrentDateTime => System.DateTime.Now;
   }
 
   // Datasets
@@ -135,18 +129,13 @@ namespace ESRI.ArcGIS.Geodatabase
   public partial interface ITable : IClass
   {
     IRow CreateRow();
-    IRow GetRow(int oid);
     IRowBuffer CreateRowBuffer();
     ICursor Insert(bool useBuffering);
     ICursor Search(IQueryFilter queryFilter, bool recycling);
-    ICursor Update(IQueryFilter queryFilter, bool recycling);
-    int RowCount(IQueryFilter queryFilter);
     void DeleteSearchedRows(IQueryFilter queryFilter);
   }
 
-  public partial interface IObjectClass : IClass { }
-
-  public partial interface IFeatureClass : IObjectClass
+  public partial interface IFeatureClass : IClass
   {
     esriGeometryType ShapeType { get; }
     string ShapeFieldName { get; }
@@ -165,7 +154,6 @@ namespace ESRI.ArcGIS.Geodatabase
 
   public partial interface IEnumSubtype
   {
-    void Reset();
     string Next(out int subtypeCode);
   }
 
@@ -188,9 +176,7 @@ namespace ESRI.ArcGIS.Geodatabase
     void Delete();
   }
 
-  public partial interface IObject : IRow { }
-
-  public partial interface IFeature : IObject
+  public partial interface IFeature : IRow
   {
     IGeometry Shape { get; set; }
   }
@@ -207,18 +193,13 @@ namespace ESRI.ArcGIS.Geodatabase
 
   public partial interface ICursor
   {
-    IFields Fields { get; }
-    int FindField(string name);
     IRow NextRow();
     object InsertRow(IRowBuffer buffer);
-    void UpdateRow(IRow row);
-    void DeleteRow();
     void Flush();
   }
 
   public partial interface IFeatureCursor
   {
-    IFields Fields { get; }
     int FindField(string name);
     IFeature NextFeature();
   }
@@ -231,6 +212,12 @@ namespace ESRI.ArcGIS.Geodatabase
     string SubFields { get; set; }
     void AddField(string subField);
     void set_OutputSpatialReference(string fieldName, ISpatialReference outputSpatialReference);
+  }
+
+  /// <summary>Extra SQL of a query filter: the prefix clause (e.g. "DISTINCT") goes before the sub-fields.</summary>
+  public partial interface IQueryFilterDefinition
+  {
+    string PrefixClause { get; set; }
   }
 
   public partial interface ISpatialFilter : IQueryFilter
@@ -261,7 +248,14 @@ namespace ESRI.ArcGIS.Geodatabase
     bool Editable { get; }
     object DefaultValue { get; }
     IDomain Domain { get; }
+    /// <summary>The geometry definition of a geometry field; null for other fields.</summary>
+    IGeometryDef GeometryDef { get; }
     IField Clone();
+  }
+
+  public partial interface IGeometryDef
+  {
+    bool HasZ { get; }
   }
 
   public partial interface IFieldEdit : IField
@@ -309,8 +303,8 @@ namespace ESRI.ArcGIS.Geodatabase
   public partial interface IVersion
   {
     string VersionName { get; }
-    string Description { get; set; }
-    esriVersionAccess Access { get; set; }
+    string Description { set; }
+    esriVersionAccess Access { set; }
     IVersionInfo VersionInfo { get; }
     IEnumLockInfo VersionLocks { get; }
     IVersion CreateVersion(string newName);

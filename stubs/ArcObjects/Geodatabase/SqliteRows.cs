@@ -19,7 +19,7 @@ namespace ESRI.ArcGIS.Geodatabase
     {
       Owner = table;
       Values = Enumerable.Repeat((object)DBNull.Value, table.FieldSet.FieldCount).ToArray();
-      Value = new IndexedProperty<object>(get_Value, set_Value);
+      Value = new IndexedProperty<object>(get_Value);
     }
 
     public IFields Fields { get { return Owner.FieldSet; } }
@@ -32,16 +32,10 @@ namespace ESRI.ArcGIS.Geodatabase
       Changed.Add(index);
     }
 
-    public void InitDefaultValues()
-    {
-      for (int i = 0; i < Values.Length; i++)
-      {
-        object value = Owner.FieldSet.get_Field(i).DefaultValue;
-        if (value != null && !(value is DBNull)) set_Value(i, value);
-      }
-    }
+    /// <summary>The stand-in's fields have no default values.</summary>
+    public void InitDefaultValues() { }
 
-    protected IGeometry GetShape() { return Owner.ShapeIndex < 0 ? null : Values[Owner.ShapeIndex] as IGeometry; }
+    protected IGeometry GetShape() { return Values[Owner.ShapeIndex] as IGeometry; }
     protected void SetShape(IGeometry shape) { set_Value(Owner.ShapeIndex, shape); }
   }
 
@@ -52,7 +46,7 @@ namespace ESRI.ArcGIS.Geodatabase
   }
 
   /// <summary>A row of a table; a new row (from CreateRow) is inserted by its first Store.</summary>
-  internal class SqliteRow : SqliteRowBuffer, IRow, IObject
+  internal class SqliteRow : SqliteRowBuffer, IRow
   {
     long _oid = -1;
 
@@ -73,17 +67,13 @@ namespace ESRI.ArcGIS.Geodatabase
       if (_oid < 0)
       {
         _oid = Owner.InsertValues(get_Value);
-        if (Owner.OidIndex >= 0) Values[Owner.OidIndex] = (int)_oid;
+        Values[Owner.OidIndex] = (int)_oid;
       }
       else Owner.UpdateValues(_oid, Changed, get_Value);
       Changed.Clear();
     }
 
-    public void Delete()
-    {
-      if (_oid >= 0) Owner.DeleteOid(_oid);
-      _oid = -1;
-    }
+    public void Delete() { Owner.DeleteOid(_oid); }
   }
 
   internal sealed class SqliteFeature : SqliteRow, IFeature
@@ -101,14 +91,12 @@ namespace ESRI.ArcGIS.Geodatabase
     SqliteCommand _command;
     SqliteDataReader _reader;
     int[] _fieldOfColumn;
-    SqliteRow _current;
 
     internal SqliteCursor(SqliteTable table, IQueryFilter filter, bool insert)
     {
       _table = table;
       if (insert) return;
       _spatial = filter as ISpatialFilter;
-      if (_spatial != null && _spatial.Geometry == null) _spatial = null;
       _outputSR = (filter as QueryFilterClass)?.OutputSpatialReferences;
 
       string prefix = (filter as IQueryFilterDefinition)?.PrefixClause;
@@ -129,19 +117,10 @@ namespace ESRI.ArcGIS.Geodatabase
       }
       string sql = "SELECT " + (distinct ? prefix.Trim() + " " : "") + columns + " FROM " + SqliteTable.Quote(table.TableName) + SqliteTable.WhereSql(filter);
       _command = table.Ws.Command(sql);
-      try
-      {
-        _reader = _command.ExecuteReader();
-      }
-      catch
-      {
-        _command.Dispose();
-        throw;
-      }
+      _reader = _command.ExecuteReader();
       _fieldOfColumn = Enumerable.Range(0, _reader.FieldCount).Select(i => table.FindField(_reader.GetName(i))).ToArray();
     }
 
-    public IFields Fields { get { return _table.FieldSet; } }
     public int FindField(string name) { return _table.FindField(name); }
     public IFeature NextFeature() { return NextRow() as IFeature; }
 
@@ -149,58 +128,29 @@ namespace ESRI.ArcGIS.Geodatabase
     {
       while (_reader != null && _reader.Read())
       {
-        SqliteRow row = _table.NewRow(null);
+        SqliteRow row = _table.NewRow();
         long oid = -1;
         for (int column = 0; column < _fieldOfColumn.Length; column++)
         {
           int index = _fieldOfColumn[column];
-          if (index < 0) continue;
           object stored = _reader.GetValue(column);
           row.Values[index] = _table.ReadValue(index, stored);
-          if (index == _table.OidIndex && !(stored is DBNull)) oid = Convert.ToInt64(stored);
+          if (index == _table.OidIndex) oid = Convert.ToInt64(stored);
         }
         row.Loaded(oid);
         IGeometry shape = _table.ShapeIndex >= 0 ? row.Values[_table.ShapeIndex] as IGeometry : null;
-        if (_spatial != null && !Intersects(_spatial.Geometry, shape)) continue;
-        if (shape != null && _outputSR != null && _outputSR.Count > 0)
-        {
-          ISpatialReference sr;
-          if (_outputSR.TryGetValue(_table.FieldSet.get_Field(_table.ShapeIndex).Name, out sr) || _outputSR.TryGetValue("", out sr))
-            if (sr != null) shape.Project(sr);
-        }
-        _current = row;
+        if (_spatial != null && (shape == null || ((IRelationalOperator)_spatial.Geometry).Disjoint(shape))) continue;
+        if (shape != null && _outputSR != null && _outputSR.TryGetValue(_table.FieldSet.get_Field(_table.ShapeIndex).Name, out ISpatialReference sr))
+          shape.Project(sr);
         return row;
       }
       Dispose();
-      _current = null;
       return null;
-    }
-
-    static bool Intersects(IGeometry filter, IGeometry shape)
-    {
-      if (shape == null || shape.IsEmpty || filter.IsEmpty) return false;
-      if (filter is IRelationalOperator op) return !op.Disjoint(shape);
-      if (shape is IRelationalOperator op2) return !op2.Disjoint(filter);
-      return true;
     }
 
     public object InsertRow(IRowBuffer buffer)
     {
       return (int)_table.InsertValues(buffer.get_Value);
-    }
-
-    public void UpdateRow(IRow row)
-    {
-      var source = row as SqliteRowBuffer;
-      var indexes = source != null ? (IEnumerable<int>)source.Changed.ToList() : Enumerable.Range(0, _table.FieldSet.FieldCount);
-      _table.UpdateValues(row.OID, indexes, row.get_Value);
-      source?.Changed.Clear();
-    }
-
-    public void DeleteRow()
-    {
-      if (_current == null) throw new InvalidOperationException("The cursor has no current row.");
-      _table.DeleteOid(_current.OID);
     }
 
     public void Flush() { }

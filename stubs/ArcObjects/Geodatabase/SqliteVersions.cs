@@ -24,17 +24,17 @@ namespace ESRI.ArcGIS.Geodatabase
       public esriVersionAccess Access;
     }
 
-    void EnsureVersionCatalog()
+    /// <summary>Makes the catalog of versions, with DEFAULT, in the DEFAULT workspace.</summary>
+    void CreateVersionCatalog()
     {
-      Root.Execute("CREATE TABLE IF NOT EXISTS GDB_Versions (Name TEXT PRIMARY KEY COLLATE NOCASE, Parent TEXT, Owner TEXT, " +
-                   "Access INTEGER NOT NULL, Description TEXT, FileName TEXT, Created TEXT)");
-      Root.Execute("INSERT OR IGNORE INTO GDB_Versions (Name, Parent, Owner, Access, Description, FileName, Created) " +
-                   "VALUES (@p0, NULL, @p1, @p2, '', NULL, @p3)", DefaultVersionName, Environment.UserName, (int)esriVersionAccess.esriVersionAccessPublic, Now());
+      Execute("CREATE TABLE IF NOT EXISTS GDB_Versions (Name TEXT PRIMARY KEY COLLATE NOCASE, Parent TEXT, Owner TEXT, " +
+              "Access INTEGER NOT NULL, Description TEXT, FileName TEXT, Created TEXT)");
+      Execute("INSERT OR IGNORE INTO GDB_Versions (Name, Parent, Owner, Access, Description, FileName, Created) " +
+              "VALUES (@p0, NULL, @p1, @p2, '', NULL, @p3)", DefaultVersionName, Environment.UserName, (int)esriVersionAccess.esriVersionAccessPublic, Now());
     }
 
     internal List<VersionRow> ReadVersions(string name = null)
     {
-      EnsureVersionCatalog();
       var rows = new List<VersionRow>();
       string sql = "SELECT Name, Parent, Owner, Access, Description, FileName FROM GDB_Versions" + (name == null ? " ORDER BY Created, Name" : " WHERE Name = @p0");
       using (var cmd = name == null ? Root.Command(sql) : Root.Command(sql, name))
@@ -50,14 +50,13 @@ namespace ESRI.ArcGIS.Geodatabase
 
     internal VersionRow ReadVersion(string name)
     {
-      if (string.IsNullOrWhiteSpace(name)) return null;
-      VersionRow row = ReadVersions(name.Trim()).FirstOrDefault();
+      VersionRow row = ReadVersions(name).FirstOrDefault();
       // "OWNER.NAME" finds the version NAME.
       if (row == null && name.Contains('.')) row = ReadVersions(name.Substring(name.LastIndexOf('.') + 1)).FirstOrDefault();
       return row;
     }
 
-    VersionRow Row { get { return ReadVersion(_versionName) ?? throw new COMException("The version '" + _versionName + "' no longer exists.", unchecked((int)0x80040215)); } }
+    VersionRow Row { get { return ReadVersion(_versionName); } }
 
     // IVersionedWorkspace
 
@@ -83,8 +82,8 @@ namespace ESRI.ArcGIS.Geodatabase
     // IVersion, IVersion2
 
     public string VersionName { get { return _versionName; } }
-    public string Description { get { return Row.Description; } set { Root.Execute("UPDATE GDB_Versions SET Description = @p0 WHERE Name = @p1", value ?? "", _versionName); } }
-    public esriVersionAccess Access { get { return Row.Access; } set { Root.Execute("UPDATE GDB_Versions SET Access = @p0 WHERE Name = @p1", (int)value, _versionName); } }
+    public string Description { set { Root.Execute("UPDATE GDB_Versions SET Description = @p0 WHERE Name = @p1", value, _versionName); } }
+    public esriVersionAccess Access { set { Root.Execute("UPDATE GDB_Versions SET Access = @p0 WHERE Name = @p1", (int)value, _versionName); } }
     public IVersionInfo VersionInfo { get { return new VersionInfoClass(Root, Row); } }
 
     /// <summary>A version in an edit session is locked by the user running it.</summary>
@@ -95,12 +94,6 @@ namespace ESRI.ArcGIS.Geodatabase
 
     public IVersion CreateVersion(string newName)
     {
-      if (string.IsNullOrWhiteSpace(newName) || newName.Contains('.'))
-        throw new COMException("The version name '" + newName + "' is not valid.", unchecked((int)0x80040217));
-      newName = newName.Trim();
-      if (Root.ReadVersion(newName) != null)
-        throw new COMException("The version '" + newName + "' already exists.", unchecked((int)0x80040216));
-
       string fileName = Path.GetFileNameWithoutExtension(Root.FilePath) + ".version." + FileSafe(newName) + ".sqlite";
       string path = Path.Combine(Path.GetDirectoryName(Root.FilePath), fileName);
       File.Delete(path);
@@ -158,8 +151,7 @@ namespace ESRI.ArcGIS.Geodatabase
 
     long BaseSeq(string target)
     {
-      object value = Scalar("SELECT BaseSeq FROM GDB_VersionState WHERE Target = @p0", target);
-      return value == null || value is DBNull ? 0 : Convert.ToInt64(value);
+      return Convert.ToInt64(Scalar("SELECT BaseSeq FROM GDB_VersionState WHERE Target = @p0", target));
     }
 
     void SetBaseSeq(string target, long seq) { Execute("INSERT OR REPLACE INTO GDB_VersionState (Target, BaseSeq) VALUES (@p0, @p1)", target, seq); }
@@ -215,7 +207,6 @@ namespace ESRI.ArcGIS.Geodatabase
     public bool Reconcile4(string targetVersionName, bool acquireLock, bool abortIfConflicts, bool childWins, bool columnLevel)
     {
       var target = (SqliteWorkspace)FindVersion(targetVersionName);
-      if (target == this) throw new COMException("A version cannot be reconciled with itself.", unchecked((int)0x80040218));
       long targetSeq = target.MaxSeq();
       HashSet<(string, long)> changed = target.ReadEdits("SELECT DISTINCT TableName, OID FROM GDB_EditLog WHERE Seq > @p0", BaseSeq(target._versionName));
       HashSet<(string, long)> mine = ReadEdits("SELECT TableName, OID FROM GDB_VersionEdits");
@@ -237,7 +228,6 @@ namespace ESRI.ArcGIS.Geodatabase
 
     public bool CanPost()
     {
-      if (_reconciledWith == null) return false;
       var target = (SqliteWorkspace)FindVersion(_reconciledWith);
       return target.MaxSeq() == BaseSeq(target._versionName);
     }
@@ -246,22 +236,7 @@ namespace ESRI.ArcGIS.Geodatabase
     public void Post(string targetVersionName)
     {
       var target = (SqliteWorkspace)FindVersion(targetVersionName);
-      if (!string.Equals(_reconciledWith, target._versionName, StringComparison.OrdinalIgnoreCase) || !CanPost())
-        throw new COMException("The version '" + _versionName + "' must be reconciled with '" + target._versionName + "' before it is posted.", unchecked((int)0x80040220));
-
-      HashSet<(string, long)> mine = ReadEdits("SELECT TableName, OID FROM GDB_VersionEdits");
-      target.Execute("SAVEPOINT gdb_post");
-      try
-      {
-        foreach ((string table, long oid) in mine) CopyRow(this, target, table, oid, true);
-        target.Execute("RELEASE gdb_post");
-      }
-      catch
-      {
-        target.Execute("ROLLBACK TO gdb_post");
-        target.Execute("RELEASE gdb_post");
-        throw;
-      }
+      foreach ((string table, long oid) in ReadEdits("SELECT TableName, OID FROM GDB_VersionEdits")) CopyRow(this, target, table, oid, true);
       SetBaseSeq(target._versionName, target.MaxSeq());
       Execute("DELETE FROM GDB_VersionEdits");
       if (IsInEditOperation) StopEditOperation();

@@ -9,18 +9,11 @@ using Microsoft.Data.Sqlite;
 
 namespace ESRI.ArcGIS.Geodatabase
 {
-  public partial interface IWorkspaceFactory
-  {
-    IWorkspace OpenFromFile(string fileName, int hWnd);
-  }
-
   /// <summary>Opens a SQLite file as a workspace (its DEFAULT version).</summary>
-  public partial class SqliteWorkspaceFactoryClass : IWorkspaceFactory
+  public partial class SqliteWorkspaceFactoryClass
   {
     public IWorkspace OpenFromFile(string fileName, int hWnd)
     {
-      if (string.IsNullOrEmpty(fileName) || !File.Exists(fileName))
-        throw new COMException("The workspace '" + fileName + "' does not exist.", unchecked((int)0x80040228));
       return new SqliteWorkspace(Path.GetFullPath(fileName), null, SqliteWorkspace.DefaultVersionName);
     }
   }
@@ -30,7 +23,7 @@ namespace ESRI.ArcGIS.Geodatabase
   /// SQLite file beside it and is a workspace of its own, as in ArcGIS.
   /// </summary>
   internal sealed partial class SqliteWorkspace : IWorkspace, IWorkspace2, IFeatureWorkspace, IWorkspaceEdit2, ITransactions,
-    IDatabaseConnectionInfo2, IDisposable
+    IDatabaseConnectionInfo2
   {
     internal readonly string FilePath;
     internal readonly SqliteWorkspace Root;
@@ -54,6 +47,7 @@ namespace ESRI.ArcGIS.Geodatabase
       Execute("CREATE TABLE IF NOT EXISTS GDB_EditLog (Seq INTEGER PRIMARY KEY AUTOINCREMENT, TableName TEXT NOT NULL, OID INTEGER NOT NULL)");
       Execute("CREATE TABLE IF NOT EXISTS GDB_VersionEdits (TableName TEXT NOT NULL, OID INTEGER NOT NULL, PRIMARY KEY (TableName, OID))");
       Execute("CREATE TABLE IF NOT EXISTS GDB_VersionState (Target TEXT PRIMARY KEY COLLATE NOCASE, BaseSeq INTEGER NOT NULL)");
+      if (root == null) CreateVersionCatalog();
     }
 
     // SQL helpers
@@ -62,7 +56,7 @@ namespace ESRI.ArcGIS.Geodatabase
     {
       SqliteCommand cmd = _connection.CreateCommand();
       cmd.CommandText = sql;
-      for (int i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i] ?? DBNull.Value);
+      for (int i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
       return cmd;
     }
 
@@ -76,14 +70,10 @@ namespace ESRI.ArcGIS.Geodatabase
       using (var cmd = Command(sql, args)) return cmd.ExecuteScalar();
     }
 
-    /// <summary>The SQLite name of a table (case-insensitive; an owner prefix such as "OWNER.Table" is dropped when needed).</summary>
+    /// <summary>The SQLite name of a table (case-insensitive), or null.</summary>
     internal string ResolveTableName(string name)
     {
-      if (string.IsNullOrWhiteSpace(name)) return null;
-      name = name.Trim();
-      object found = Scalar("SELECT name FROM sqlite_master WHERE type IN ('table','view') AND name = @p0 COLLATE NOCASE", name);
-      if (found != null && !(found is DBNull)) return (string)found;
-      return name.Contains('.') ? ResolveTableName(name.Substring(name.LastIndexOf('.') + 1)) : null;
+      return (string)Scalar("SELECT name FROM sqlite_master WHERE type = 'table' AND name = @p0 COLLATE NOCASE", name);
     }
 
     // Catalog and domains
@@ -93,16 +83,13 @@ namespace ESRI.ArcGIS.Geodatabase
       if (_catalog == null)
       {
         _catalog = new Dictionary<string, CatalogEntry>(StringComparer.OrdinalIgnoreCase);
-        if (ResolveTableName("GDB_Catalog") != null)
-        {
-          using (var cmd = Command("SELECT * FROM GDB_Catalog"))
-          using (var reader = cmd.ExecuteReader())
-            while (reader.Read())
-            {
-              CatalogEntry entry = CatalogEntry.Read(reader);
-              if (entry.TableName != null) _catalog[entry.TableName] = entry;
-            }
-        }
+        using (var cmd = Command("SELECT * FROM GDB_Catalog"))
+        using (var reader = cmd.ExecuteReader())
+          while (reader.Read())
+          {
+            CatalogEntry entry = CatalogEntry.Read(reader);
+            _catalog[entry.TableName] = entry;
+          }
       }
       return _catalog.TryGetValue(tableName, out CatalogEntry result) ? result : null;
     }
@@ -112,36 +99,22 @@ namespace ESRI.ArcGIS.Geodatabase
       if (_domains == null)
       {
         _domains = new Dictionary<string, IDomain>(StringComparer.OrdinalIgnoreCase);
-        if (ResolveTableName("GDB_Domains") != null)
-        {
-          using (var cmd = Command("SELECT Name, FieldType, Definition FROM GDB_Domains"))
-          using (var reader = cmd.ExecuteReader())
-            while (reader.Read())
-            {
-              string domainName = reader.GetString(0);
-              _domains[domainName] = ReadDomain(domainName, reader.IsDBNull(1) ? "" : reader.GetString(1), reader.IsDBNull(2) ? "{}" : reader.GetString(2));
-            }
-        }
+        using (var cmd = Command("SELECT Name, FieldType, Definition FROM GDB_Domains"))
+        using (var reader = cmd.ExecuteReader())
+          while (reader.Read())
+            _domains[reader.GetString(0)] = ReadDomain(reader.GetString(0), reader.GetString(1), reader.GetString(2));
       }
-      return name != null && _domains.TryGetValue(name, out IDomain domain) ? domain : null;
+      return _domains.TryGetValue(name, out IDomain domain) ? domain : null;
     }
 
+    /// <summary>A coded value domain: its definition is <c>{"codedValues": [{"name", "code"}, ...]}</c>.</summary>
     static IDomain ReadDomain(string name, string fieldTypeName, string definition)
     {
-      esriFieldType fieldType = Enum.TryParse(fieldTypeName, out esriFieldType t) ? t : esriFieldType.esriFieldTypeInteger;
+      var fieldType = Enum.Parse<esriFieldType>(fieldTypeName);
       using JsonDocument doc = JsonDocument.Parse(definition);
-      JsonElement root = doc.RootElement;
-      object Code(JsonElement e)
-      {
-        object raw = e.ValueKind == JsonValueKind.String ? e.GetString() : (object)e.GetDouble();
-        return SqliteTable.FromStorage(fieldType, raw);
-      }
-      if (root.TryGetProperty("type", out JsonElement type) && type.GetString() == "range" && root.TryGetProperty("range", out JsonElement range))
-        return new RangeDomainClass(name, fieldType, Code(range[0]), Code(range[1]));
       var values = new List<(string, object)>();
-      if (root.TryGetProperty("codedValues", out JsonElement coded))
-        foreach (JsonElement item in coded.EnumerateArray())
-          values.Add((item.GetProperty("name").GetString(), Code(item.GetProperty("code"))));
+      foreach (JsonElement item in doc.RootElement.GetProperty("codedValues").EnumerateArray())
+        values.Add((item.GetProperty("name").GetString(), SqliteTable.FromStorage(fieldType, item.GetProperty("code").GetDouble())));
       return new CodedValueDomainClass(name, fieldType, values);
     }
 
@@ -152,12 +125,7 @@ namespace ESRI.ArcGIS.Geodatabase
     public void ExecuteSQL(string sqlStmt) { Execute(sqlStmt); }
     public esriConnectionDBMS ConnectionDBMS { get { return esriConnectionDBMS.esriDBMS_Unknown; } }
 
-    public bool get_NameExists(esriDatasetType type, string name)
-    {
-      string tableName = ResolveTableName(name);
-      if (tableName == null) return false;
-      return type != esriDatasetType.esriDTFeatureClass || FindCatalogEntry(tableName)?.ShapeType != null;
-    }
+    public bool get_NameExists(esriDatasetType type, string name) { return ResolveTableName(name) != null; }
 
     public ITable OpenTable(string name)
     {
@@ -165,22 +133,21 @@ namespace ESRI.ArcGIS.Geodatabase
       if (_datasets.TryGetValue(tableName, out SqliteTable table)) return table;
       CatalogEntry entry = FindCatalogEntry(tableName);
       // A table that is not versioned is the same in every version: it is edited in DEFAULT.
-      if (Root != this && (entry == null || !entry.IsVersioned)) return Root.OpenTable(tableName);
-      table = entry?.ShapeType != null ? new SqliteFeatureClass(this, tableName, entry) : new SqliteTable(this, tableName, entry);
+      if (Root != this && !entry.IsVersioned) return Root.OpenTable(tableName);
+      table = entry.ShapeType != null ? new SqliteFeatureClass(this, tableName, entry) : new SqliteTable(this, tableName, entry);
       _datasets[tableName] = table;
       return table;
     }
 
     public IFeatureClass OpenFeatureClass(string name)
     {
-      return OpenTable(name) as IFeatureClass ?? throw new COMException("'" + name + "' is not a feature class.", unchecked((int)0x80040351));
+      return (IFeatureClass)OpenTable(name);
     }
 
     // Edit sessions, edit operations and transactions
 
     public void StartEditing(bool withUndoRedo)
     {
-      if (_editing) throw new COMException("The workspace is already being edited.", unchecked((int)0x80040356));
       Execute("SAVEPOINT gdb_edit_session");
       _editing = true;
       _operations = 0;
@@ -191,21 +158,18 @@ namespace ESRI.ArcGIS.Geodatabase
 
     public void StartEditOperation()
     {
-      if (!_editing) throw new COMException("The workspace is not being edited.", unchecked((int)0x80040354));
       _operations++;
       Execute("SAVEPOINT gdb_edit_op" + _operations);
     }
 
     public void StopEditOperation()
     {
-      if (_operations == 0) throw new COMException("No edit operation is in progress.", unchecked((int)0x80040355));
       Execute("RELEASE gdb_edit_op" + _operations);
       _operations--;
     }
 
     public void AbortEditOperation()
     {
-      if (_operations == 0) throw new COMException("No edit operation is in progress.", unchecked((int)0x80040355));
       Execute("ROLLBACK TO gdb_edit_op" + _operations);
       Execute("RELEASE gdb_edit_op" + _operations);
       _operations--;
@@ -213,7 +177,6 @@ namespace ESRI.ArcGIS.Geodatabase
 
     public void StopEditing(bool saveEdits)
     {
-      if (!_editing) throw new COMException("The workspace is not being edited.", unchecked((int)0x80040354));
       if (!saveEdits) Execute("ROLLBACK TO gdb_edit_session");
       Execute("RELEASE gdb_edit_session");
       _editing = false;
@@ -224,29 +187,21 @@ namespace ESRI.ArcGIS.Geodatabase
 
     public void StartTransaction()
     {
-      if (_transaction) throw new COMException("A transaction is already in progress.");
       Execute("SAVEPOINT gdb_transaction");
       _transaction = true;
     }
 
     public void CommitTransaction()
     {
-      if (!_transaction) return;
       Execute("RELEASE gdb_transaction");
       _transaction = false;
     }
 
     public void AbortTransaction()
     {
-      if (!_transaction) return;
       Execute("ROLLBACK TO gdb_transaction");
       Execute("RELEASE gdb_transaction");
       _transaction = false;
-    }
-
-    public void Dispose()
-    {
-      _connection.Dispose();
     }
 
     internal static string Now() { return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture); }

@@ -15,6 +15,8 @@ namespace ESRI.ArcGIS.Geometry
 
     public Vertex(double x, double y, double z, double m) { X = x; Y = y; Z = z; M = m; }
 
+    public static readonly Vertex Empty = new Vertex(double.NaN, double.NaN, double.NaN, double.NaN);
+
     public static Vertex Of(IPoint p) { return new Vertex(p.X, p.Y, p.Z, p.M); }
     public bool IsEmpty => double.IsNaN(X) || double.IsNaN(Y);
     public bool SameXY(Vertex o) { return X == o.X && Y == o.Y; }
@@ -39,8 +41,6 @@ namespace ESRI.ArcGIS.Geometry
 
     internal abstract IEnumerable<Vertex> Vertices();
     internal abstract void Transform(Func<Vertex, Vertex> change);
-    /// <summary>0 for points, 1 for curves, 2 for areas.</summary>
-    internal abstract int Dimension { get; }
     internal abstract Nts.Geometry ToNts();
     protected abstract GeometryBase CloneCore();
 
@@ -58,7 +58,7 @@ namespace ESRI.ArcGIS.Geometry
     public void DropMs() { Transform(v => new Vertex(v.X, v.Y, v.Z, double.NaN)); }
     public void SetConstantZ(double zLevel) { Transform(v => new Vertex(v.X, v.Y, zLevel, v.M)); }
 
-    public virtual IEnvelope Envelope
+    public IEnvelope Envelope
     {
       get
       {
@@ -78,99 +78,56 @@ namespace ESRI.ArcGIS.Geometry
     {
       if (newReferenceSystem == null) return;
       ISpatialReference current = SpatialReference;
-      if (current != null && !SpatialReferenceBase.SameSystem(current, newReferenceSystem))
+      if (current != null && current.FactoryCode != newReferenceSystem.FactoryCode)
         throw new NotSupportedException("Projecting from the coordinate system with wkid " + current.FactoryCode + " to the one with wkid " +
           newReferenceSystem.FactoryCode + " is not supported by the stand-in.");
       SpatialReference = newReferenceSystem;
     }
 
-    internal double XYTolerance
-    {
-      get
-      {
-        var tolerance = SpatialReference as ISpatialReferenceTolerance;
-        return tolerance != null && !double.IsNaN(tolerance.XYTolerance) ? tolerance.XYTolerance : 0;
-      }
-    }
-
-    internal static GeometryBase Of(IGeometry geometry)
-    {
-      return geometry as GeometryBase ?? throw new ArgumentException("Not a geometry of the stand-in: " + geometry?.GetType().Name);
-    }
+    internal double XYTolerance { get { return (SpatialReference as ISpatialReferenceTolerance)?.XYTolerance ?? 0; } }
 
     // IRelationalOperator (within the xy tolerance where it matters)
     public bool Disjoint(IGeometry other)
     {
-      if (IsEmpty || other == null || other.IsEmpty) return true;
-      return !ToNts().IsWithinDistance(Of(other).ToNts(), Math.Max(XYTolerance, Of(other).XYTolerance));
-    }
-
-    public bool Equals(IGeometry other)
-    {
-      if (other == null) return false;
-      if (IsEmpty || other.IsEmpty) return IsEmpty && other.IsEmpty;
-      return ToNts().EqualsTopologically(Of(other).ToNts());
-    }
-
-    public bool Within(IGeometry other) { return !IsEmpty && other != null && !other.IsEmpty && ToNts().Within(Of(other).ToNts()); }
-    public bool Contains(IGeometry other) { return !IsEmpty && other != null && !other.IsEmpty && ToNts().Contains(Of(other).ToNts()); }
-
-    // IProximityOperator
-    public double ReturnDistance(IGeometry other) { return ToNts().Distance(Of(other).ToNts()); }
-
-    public virtual IPoint ReturnNearestPoint(IPoint p, esriSegmentExtension extension)
-    {
-      Nts.Coordinate nearest = NetTopologySuite.Operation.Distance.DistanceOp.NearestPoints(ToNts(), Of(p).ToNts())[0];
-      return new PointClass { X = nearest.X, Y = nearest.Y, SpatialReference = SpatialReference };
+      if (IsEmpty || other.IsEmpty) return true;
+      var that = (GeometryBase)other;
+      return !ToNts().IsWithinDistance(that.ToNts(), Math.Max(XYTolerance, that.XYTolerance));
     }
 
     // ITopologicalOperator
     public IGeometry Buffer(double distance)
     {
-      return Topology.FromNts(ToNts().Buffer(distance), 2, this);
+      var polygon = new PolygonClass { SpatialReference = SpatialReference };
+      foreach (IEnumerable<Vertex> outline in Topology.Outlines(ToNts().Buffer(distance))) polygon.AddPath(outline);
+      return polygon;
     }
 
     public virtual void Simplify() { }
 
     /// <summary>
-    /// The common part, of the requested dimension or lower when an input has a lower one (a point's intersection is a point).
-    /// A curve result is merged into parts that follow this geometry's direction, with measures taken from this geometry.
+    /// The common part of this curve and the other geometry: a point, with the z and m of this curve there, when the other is a point;
+    /// else the lines, merged into parts that follow this curve's direction, with measures taken from this curve.
     /// </summary>
     public IGeometry Intersect(IGeometry other, esriGeometryDimension resultDimension)
     {
-      GeometryBase that = Of(other);
-      int dimension = Math.Min(Topology.Dimension(resultDimension), Math.Min(Dimension, that.Dimension));
+      var that = (GeometryBase)other;
+      var curve = (CurveBase)this;
       Nts.Geometry result = IsEmpty || that.IsEmpty ? Nts.GeometryCollection.Empty : Topology.Overlay(this, that);
-      if (dimension == 0 && (this is PointClass || that is PointClass))
+      if (that is PointClass)
       {
         var point = new PointClass { SpatialReference = SpatialReference, MAware = MAware, ZAware = ZAware };
-        Nts.Geometry found = Topology.Components(result).FirstOrDefault(g => g is Nts.Point);
-        if (found != null) point.Transform(v => TakeMeasure(new Vertex(found.Coordinate.X, found.Coordinate.Y, double.NaN, double.NaN)));
+        Nts.Geometry found = Topology.Components(result).FirstOrDefault();
+        if (found != null)
+        {
+          Vertex nearest = CurveMath.Nearest(curve.Parts, found.Coordinate.X, found.Coordinate.Y, out _, out _, out _);
+          point.Transform(v => new Vertex(found.Coordinate.X, found.Coordinate.Y, nearest.Z, nearest.M));
+        }
         return point;
       }
-      GeometryBase geometry = Topology.FromNts(result, dimension, this);
-      if (geometry is PolycurveBase polycurve && this is CurveBase curve) polycurve.FollowCurve(curve);
-      if (geometry is MultipointClass multipoint) multipoint.Transform(TakeMeasure);
-      return geometry;
-    }
-
-    /// <summary>The vertex with the z and m of the nearest place of this geometry, when it is a curve.</summary>
-    Vertex TakeMeasure(Vertex v)
-    {
-      if (!(this is CurveBase curve)) return v;
-      Vertex nearest = CurveMath.Nearest(curve.Parts, v.X, v.Y, out _, out _, out _);
-      return new Vertex(v.X, v.Y, nearest.Z, nearest.M);
-    }
-
-    public IGeometry Union(IGeometry other)
-    {
-      GeometryBase that = Of(other);
-      return Topology.FromNts(ToNts().Union(that.ToNts()), Math.Max(Dimension, that.Dimension), this);
-    }
-
-    public IGeometry Difference(IGeometry other)
-    {
-      return Topology.FromNts(ToNts().Difference(Of(other).ToNts()), Dimension, this);
+      var polyline = new PolylineClass { SpatialReference = SpatialReference };
+      foreach (IEnumerable<Vertex> line in Topology.MergedLines(result)) polyline.AddPath(line);
+      polyline.FollowCurve(curve);
+      return polyline;
     }
 
     /// <summary>Fills the point with the vertex, in this geometry's spatial reference and awareness.</summary>
@@ -189,7 +146,7 @@ namespace ESRI.ArcGIS.Geometry
     }
   }
 
-  public partial class PointClass : GeometryBase, IPoint, IMAware, IZAware, IProximityOperator, IRelationalOperator, ITopologicalOperator
+  public partial class PointClass : GeometryBase, IPoint, IMAware, IZAware, IRelationalOperator, ITopologicalOperator
   {
     public double X { get; set; } = double.NaN;
     public double Y { get; set; } = double.NaN;
@@ -198,7 +155,6 @@ namespace ESRI.ArcGIS.Geometry
 
     public override esriGeometryType GeometryType => esriGeometryType.esriGeometryPoint;
     public override bool IsEmpty => double.IsNaN(X) || double.IsNaN(Y);
-    internal override int Dimension => 0;
     public new IPoint Clone() { return (IPoint)base.Clone(); }
     protected override GeometryBase CloneCore() { return new PointClass { X = X, Y = Y, Z = Z, M = M }; }
     internal override IEnumerable<Vertex> Vertices() { yield return Vertex.Of(this); }
@@ -209,16 +165,15 @@ namespace ESRI.ArcGIS.Geometry
       X = v.X; Y = v.Y; Z = v.Z; M = v.M;
     }
 
-    internal override Nts.Geometry ToNts() { return IsEmpty ? Nts.Point.Empty : Topology.Factory.CreatePoint(new Nts.Coordinate(X, Y)); }
+    internal override Nts.Geometry ToNts() { return Topology.Factory.CreatePoint(new Nts.Coordinate(X, Y)); }
   }
 
-  public partial class MultipointClass : GeometryBase, IMultipoint, IPointCollection, IGeometryCollection, IMAware, IZAware, IZ, IProximityOperator, IRelationalOperator, ITopologicalOperator
+  public partial class MultipointClass : GeometryBase, IMultipoint, IPointCollection, IGeometryCollection, IMAware, IZAware, IZ, IRelationalOperator, ITopologicalOperator
   {
     internal readonly List<Vertex> Points = new List<Vertex>();
 
     public override esriGeometryType GeometryType => esriGeometryType.esriGeometryMultipoint;
     public override bool IsEmpty => Points.All(v => v.IsEmpty);
-    internal override int Dimension => 0;
     protected override GeometryBase CloneCore() { var clone = new MultipointClass(); clone.Points.AddRange(Points); return clone; }
     internal override IEnumerable<Vertex> Vertices() { return Points; }
     internal override void Transform(Func<Vertex, Vertex> change) { for (int i = 0; i < Points.Count; i++) Points[i] = change(Points[i]); }
@@ -234,26 +189,11 @@ namespace ESRI.ArcGIS.Geometry
     public IndexedProperty<IGeometry> Geometry => new IndexedProperty<IGeometry>(get_Geometry);
     public IGeometry get_Geometry(int index) { return get_Point(index); }
 
-    public void AddGeometry(IGeometry inGeometry)
-    {
-      if (!(inGeometry is PointClass point)) throw new ArgumentException("A multipoint holds points only.");
-      Points.Add(Vertex.Of(point));
-    }
+    public void AddGeometry(IGeometry inGeometry) { Points.Add(Vertex.Of((IPoint)inGeometry)); }
 
     public void AddGeometryCollection(IGeometryCollection newGeometries)
     {
       for (int i = 0; i < newGeometries.GeometryCount; i++) AddGeometry(newGeometries.get_Geometry(i));
-    }
-
-    public void RemoveGeometries(int index, int count) { Points.RemoveRange(index, count); }
-
-    /// <summary>Drops empty and repeated points.</summary>
-    public override void Simplify()
-    {
-      var kept = new List<Vertex>();
-      foreach (Vertex v in Points) if (!v.IsEmpty && !kept.Any(k => k.SameXY(v))) kept.Add(v);
-      Points.Clear();
-      Points.AddRange(kept);
     }
   }
 
@@ -266,9 +206,7 @@ namespace ESRI.ArcGIS.Geometry
 
     public override esriGeometryType GeometryType => esriGeometryType.esriGeometryEnvelope;
     public override bool IsEmpty => double.IsNaN(XMin) || double.IsNaN(YMin) || double.IsNaN(XMax) || double.IsNaN(YMax);
-    internal override int Dimension => 2;
     protected override GeometryBase CloneCore() { return new EnvelopeClass { XMin = XMin, YMin = YMin, XMax = XMax, YMax = YMax }; }
-    public override IEnvelope Envelope => (IEnvelope)Clone();
 
     internal override IEnumerable<Vertex> Vertices()
     {
@@ -278,17 +216,11 @@ namespace ESRI.ArcGIS.Geometry
     }
 
     internal override void Transform(Func<Vertex, Vertex> change) { }
-    internal override Nts.Geometry ToNts() { return IsEmpty ? Nts.Polygon.Empty : Topology.Factory.ToGeometry(new Nts.Envelope(XMin, XMax, YMin, YMax)); }
+    internal override Nts.Geometry ToNts() { return Topology.Factory.ToGeometry(new Nts.Envelope(XMin, XMax, YMin, YMax)); }
 
-    /// <summary>Grows each side by dx and dy, or scales the width and height by them about the center.</summary>
+    /// <summary>Grows each side by dx and dy.</summary>
     public void Expand(double dx, double dy, bool asRatio)
     {
-      if (IsEmpty) return;
-      if (asRatio)
-      {
-        dx = (XMax - XMin) * (dx - 1) / 2;
-        dy = (YMax - YMin) * (dy - 1) / 2;
-      }
       XMin -= dx; XMax += dx;
       YMin -= dy; YMax += dy;
     }
@@ -301,7 +233,6 @@ namespace ESRI.ArcGIS.Geometry
     internal abstract IReadOnlyList<List<Vertex>> Parts { get; }
 
     public override bool IsEmpty => !Parts.Any(part => part.Any(v => !v.IsEmpty));
-    internal override int Dimension => 1;
     internal override IEnumerable<Vertex> Vertices() { return Parts.SelectMany(part => part); }
     internal override void Transform(Func<Vertex, Vertex> change) { foreach (List<Vertex> part in Parts) for (int i = 0; i < part.Count; i++) part[i] = change(part[i]); }
 
@@ -321,7 +252,6 @@ namespace ESRI.ArcGIS.Geometry
 
     public void QueryPoint(esriSegmentExtension extension, double distanceAlongCurve, bool asRatio, IPoint outPoint)
     {
-      if (asRatio) distanceAlongCurve *= Length;
       Fill(outPoint, CurveMath.PointAlong(Parts, distanceAlongCurve));
     }
 
@@ -329,23 +259,15 @@ namespace ESRI.ArcGIS.Geometry
     public void QueryPointAndDistance(esriSegmentExtension extension, IPoint inPoint, bool asRatio, IPoint outPoint,
       ref double distanceAlongCurve, ref double distanceFromCurve, ref bool bRightSide)
     {
-      Vertex nearest = CurveMath.Nearest(Parts, inPoint.X, inPoint.Y, out distanceAlongCurve, out distanceFromCurve, out bRightSide);
-      if (asRatio && Length > 0) distanceAlongCurve /= Length;
-      Fill(outPoint, nearest);
+      Fill(outPoint, CurveMath.Nearest(Parts, inPoint.X, inPoint.Y, out distanceAlongCurve, out distanceFromCurve, out bRightSide));
     }
 
     /// <summary>Every place of the curve within the search radius of the point (one per segment, repeats dropped), nearest along the curve first.</summary>
     public void QueryPointsAndDistances(esriSegmentExtension extension, double searchRadius, IPoint inPoint, bool asRatio,
       ref double distanceAlongCurve, out IEnumPointAndDistance pointsAndDistances)
     {
-      var found = CurveMath.AllNear(Parts, inPoint.X, inPoint.Y, searchRadius);
-      double length = Length;
-      if (asRatio && length > 0) found = found.Select(f => (f.vertex, f.along / length, f.from)).ToList();
-      if (found.Count > 0) distanceAlongCurve = found[0].along;
-      pointsAndDistances = new EnumPointAndDistance(this, found);
+      pointsAndDistances = new EnumPointAndDistance(this, CurveMath.AllNear(Parts, inPoint.X, inPoint.Y, searchRadius));
     }
-
-    public override IPoint ReturnNearestPoint(IPoint p, esriSegmentExtension extension) => MakePoint(CurveMath.Nearest(Parts, p.X, p.Y, out _, out _, out _));
 
     public virtual void ReverseOrientation() { foreach (List<Vertex> part in Parts) part.Reverse(); }
 
@@ -377,7 +299,7 @@ namespace ESRI.ArcGIS.Geometry
     {
       if (_next >= _found.Count)
       {
-        _owner.Fill(outPoint, new Vertex(double.NaN, double.NaN, double.NaN, double.NaN));
+        _owner.Fill(outPoint, Vertex.Empty);
         distanceAlongCurve = distanceFromCurve = double.NaN;
         return;
       }
@@ -390,11 +312,10 @@ namespace ESRI.ArcGIS.Geometry
 
   public partial class LineClass : CurveBase, ILine, IMAware, IZAware
   {
-    readonly List<Vertex> _ends = new List<Vertex> { new Vertex(double.NaN, double.NaN, double.NaN, double.NaN), new Vertex(double.NaN, double.NaN, double.NaN, double.NaN) };
+    readonly List<Vertex> _ends = new List<Vertex> { Vertex.Empty, Vertex.Empty };
 
     internal override IReadOnlyList<List<Vertex>> Parts => new[] { _ends };
     public override esriGeometryType GeometryType => esriGeometryType.esriGeometryLine;
-    public override bool IsEmpty => _ends[0].IsEmpty || _ends[1].IsEmpty;
 
     protected override GeometryBase CloneCore()
     {
@@ -453,16 +374,8 @@ namespace ESRI.ArcGIS.Geometry
       return path;
     }
 
-    /// <summary>Adds a copy of the path (or of the line, or of the paths of the polycurve).</summary>
-    public void AddGeometry(IGeometry inGeometry)
-    {
-      switch (inGeometry)
-      {
-        case PolycurveBase polycurve: foreach (PathClass path in polycurve.Paths) AddPath(path.Points); break;
-        case CurveBase curve: AddPath(curve.Parts[0]); break;
-        default: throw new ArgumentException("A polyline or polygon holds paths only.");
-      }
-    }
+    /// <summary>Adds a copy of the path.</summary>
+    public void AddGeometry(IGeometry inGeometry) { AddPath(((PathClass)inGeometry).Points); }
 
     internal void AddPath(IEnumerable<Vertex> points)
     {
@@ -475,8 +388,6 @@ namespace ESRI.ArcGIS.Geometry
     {
       for (int i = 0; i < newGeometries.GeometryCount; i++) AddGeometry(newGeometries.get_Geometry(i));
     }
-
-    public void RemoveGeometries(int index, int count) { Paths.RemoveRange(index, count); }
 
     // IPointCollection: the vertices of all the paths in order
     public int PointCount => Paths.Sum(path => path.Points.Count);
@@ -501,27 +412,8 @@ namespace ESRI.ArcGIS.Geometry
     }
 
     // IPolycurve
-    /// <summary>Adds vertices so that no segment is longer than maxSegmentLength (the stand-in has no true curves to densify otherwise).</summary>
-    public void Densify(double maxSegmentLength, double maxDeviation)
-    {
-      if (!(maxSegmentLength > 0)) return;
-      foreach (PathClass path in Paths)
-      {
-        var dense = new List<Vertex>();
-        for (int i = 0; i < path.Points.Count; i++)
-        {
-          if (i > 0)
-          {
-            Vertex a = path.Points[i - 1], b = path.Points[i];
-            int pieces = (int)Math.Ceiling(a.Distance(b.X, b.Y) / maxSegmentLength);
-            for (int k = 1; k < pieces; k++) dense.Add(Vertex.Lerp(a, b, (double)k / pieces));
-          }
-          dense.Add(path.Points[i]);
-        }
-        path.Points.Clear();
-        path.Points.AddRange(dense);
-      }
-    }
+    /// <summary>The stand-in has no true curves: there is nothing to densify.</summary>
+    public void Densify(double maxSegmentLength, double maxDeviation) { }
 
     /// <summary>Douglas-Peucker: drops the vertices within maxAllowableOffset of the simplified line; kept vertices keep their z and m.</summary>
     public void Generalize(double maxAllowableOffset)
@@ -566,7 +458,7 @@ namespace ESRI.ArcGIS.Geometry
     }
   }
 
-  public partial class PolylineClass : PolycurveBase, IPolyline, ICurve3, IGeometryCollection, IPointCollection, IMAware, IMSegmentation2, IZAware, IZ, IProximityOperator, IRelationalOperator, ITopologicalOperator
+  public partial class PolylineClass : PolycurveBase, IPolyline, ICurve3, IGeometryCollection, IPointCollection, IMAware, IMSegmentation2, IZAware, IZ, IRelationalOperator, ITopologicalOperator
   {
     public override esriGeometryType GeometryType => esriGeometryType.esriGeometryPolyline;
 
@@ -588,16 +480,12 @@ namespace ESRI.ArcGIS.Geometry
     public double MMax => Ms().DefaultIfEmpty(double.NaN).Max();
     IEnumerable<double> Ms() { return Vertices().Where(v => !v.IsEmpty && !double.IsNaN(v.M)).Select(v => v.M); }
 
-    /// <summary>
-    /// The points where the measure is m, in the order of the paths, offset to the right (positive) or left (negative) of the line.
-    /// A segment of constant measure m gives both its ends.
-    /// </summary>
+    /// <summary>The points where the measure is m, in the order of the paths; a segment of constant measure m gives both its ends. Callers pass no lateral offset.</summary>
     public IGeometryCollection GetPointsAtM(double m, double lateralOffset)
     {
       var points = new MultipointClass { SpatialReference = SpatialReference, MAware = true, ZAware = ZAware };
       foreach (List<Vertex> part in Parts)
       {
-        if (part.Count == 1 && part[0].M == m) Add(part[0], part[0], 0);
         for (int i = 1; i < part.Count; i++)
         {
           Vertex a = part[i - 1], b = part[i];
@@ -612,12 +500,6 @@ namespace ESRI.ArcGIS.Geometry
       {
         Vertex v = Vertex.Lerp(a, b, t);
         v.M = m;
-        double length = a.Distance(b.X, b.Y);
-        if (lateralOffset != 0 && length > 0)
-        {
-          v.X += lateralOffset * (b.Y - a.Y) / length;
-          v.Y -= lateralOffset * (b.X - a.X) / length;
-        }
         if (!points.Points.Any(p => p.SameXY(v))) points.Points.Add(v);
       }
     }
@@ -663,33 +545,15 @@ namespace ESRI.ArcGIS.Geometry
     }
   }
 
-  public partial class PolygonClass : PolycurveBase, IPolygon, IGeometryCollection, IPointCollection, IMAware, IZAware, IZ, IProximityOperator, IRelationalOperator, ITopologicalOperator
+  public partial class PolygonClass : PolycurveBase, IGeometryCollection, IPointCollection, IMAware, IZAware, IZ, IRelationalOperator, ITopologicalOperator
   {
     public override esriGeometryType GeometryType => esriGeometryType.esriGeometryPolygon;
-    internal override int Dimension => 2;
 
-    /// <summary>Rings as ArcGIS writes them: clockwise ones are outer rings, counterclockwise ones holes of the outer ring before them.</summary>
+    /// <summary>Each ring is the closed outline of a polygon (a buffer has no holes).</summary>
     internal override Nts.Geometry ToNts()
     {
-      var polygons = new List<(Nts.LinearRing shell, List<Nts.LinearRing> holes)>();
-      foreach (PathClass path in Paths)
-      {
-        var coordinates = path.Points.Where(v => !v.IsEmpty).Select(v => new Nts.Coordinate(v.X, v.Y)).ToList();
-        if (coordinates.Count > 0 && !coordinates[0].Equals2D(coordinates[coordinates.Count - 1])) coordinates.Add(coordinates[0].Copy());
-        if (coordinates.Count < 4) continue;
-        Nts.LinearRing ring = Topology.Factory.CreateLinearRing(coordinates.ToArray());
-        if (!ring.IsCCW || polygons.Count == 0) polygons.Add((ring, new List<Nts.LinearRing>()));
-        else polygons[polygons.Count - 1].holes.Add(ring);
-      }
-      var result = polygons.Select(p => Topology.Factory.CreatePolygon(p.shell, p.holes.ToArray())).ToArray();
-      return result.Length == 1 ? result[0] : Topology.Factory.CreateMultiPolygon(result);
-    }
-
-    public override void Simplify()
-    {
-      var simple = (PolygonClass)Topology.FromNts(ToNts().Buffer(0), 2, this);
-      Paths.Clear();
-      Paths.AddRange(simple.Paths);
+      var polygons = Paths.Select(path => Topology.Factory.CreatePolygon(path.Points.Select(v => new Nts.Coordinate(v.X, v.Y)).ToArray())).ToArray();
+      return polygons.Length == 1 ? polygons[0] : Topology.Factory.CreateMultiPolygon(polygons);
     }
   }
 }

@@ -5,21 +5,17 @@ namespace ESRI.ArcGIS.Geometry
 {
   public enum esriGeometryType
   {
-    esriGeometryNull = 0,
     esriGeometryPoint = 1,
     esriGeometryMultipoint = 2,
     esriGeometryPolyline = 3,
     esriGeometryPolygon = 4,
     esriGeometryEnvelope = 5,
     esriGeometryPath = 6,
-    esriGeometryAny = 7,
     esriGeometryLine = 13,
   }
 
   public enum esriGeometryDimension
   {
-    esriGeometryNoDimension = -1,
-    esriGeometry0Dimension = 1,
     esriGeometry1Dimension = 2,
     esriGeometry2Dimension = 4,
   }
@@ -48,7 +44,6 @@ namespace ESRI.ArcGIS.Geometry
   public partial interface ISpatialReferenceResolution
   {
     double get_XYResolution(bool standardUnits);
-    void set_XYResolution(bool standardUnits, double xyResolution);
     double MResolution { get; set; }
   }
 
@@ -86,10 +81,6 @@ namespace ESRI.ArcGIS.Geometry
 
   public partial interface IEnvelope : IGeometry
   {
-    double XMin { get; set; }
-    double YMin { get; set; }
-    double XMax { get; set; }
-    double YMax { get; set; }
     void Expand(double dx, double dy, bool asRatio);
   }
 
@@ -128,7 +119,6 @@ namespace ESRI.ArcGIS.Geometry
   }
 
   public partial interface IPolyline : IPolycurve { }
-  public partial interface IPolygon : IPolycurve { }
 
   public partial interface IPointCollection
   {
@@ -146,7 +136,6 @@ namespace ESRI.ArcGIS.Geometry
     IGeometry get_Geometry(int index);
     void AddGeometry(IGeometry inGeometry);
     void AddGeometryCollection(IGeometryCollection newGeometries);
-    void RemoveGeometries(int index, int count);
   }
 
   public partial interface IMAware
@@ -181,21 +170,10 @@ namespace ESRI.ArcGIS.Geometry
     IGeometry Buffer(double distance);
     void Simplify();
     IGeometry Intersect(IGeometry other, esriGeometryDimension resultDimension);
-    IGeometry Union(IGeometry other);
-    IGeometry Difference(IGeometry other);
-  }
-
-  public partial interface IProximityOperator
-  {
-    double ReturnDistance(IGeometry other);
-    IPoint ReturnNearestPoint(IPoint p, esriSegmentExtension extension);
   }
 
   public partial interface IRelationalOperator
   {
     bool Disjoint(IGeometry other);
-    bool Equals(IGeometry other);
-    bool Within(IGeometry other);
-    bool Contains(IGeometry other);
   }
 }

@@ -4,25 +4,23 @@ namespace ESRI.ArcGIS.Geometry
   /// <summary>What the stand-in's spatial references hold: a well-known id, a name, tolerances and resolutions.</summary>
   public abstract class SpatialReferenceBase : ISpatialReference, ISpatialReferenceResolution, ISpatialReferenceTolerance, IESRISpatialReferenceGEN
   {
-    double _xyResolution;
-
     protected SpatialReferenceBase(int factoryCode, string name, double xyResolution, double xyTolerance)
     {
       FactoryCode = factoryCode;
       Name = name;
-      _xyResolution = xyResolution;
+      XYResolution = xyResolution;
       XYTolerance = xyTolerance;
       MResolution = 0.0001;
       MTolerance = 0.001;
     }
 
     public int FactoryCode { get; }
-    public string Name { get; set; }
+    public string Name { get; }
     public double XYTolerance { get; set; }
     public double MTolerance { get; set; }
     public double MResolution { get; set; }
-    public double get_XYResolution(bool standardUnits) { return _xyResolution; }
-    public void set_XYResolution(bool standardUnits, double xyResolution) { _xyResolution = xyResolution; }
+    internal double XYResolution { get; set; }
+    public double get_XYResolution(bool standardUnits) { return XYResolution; }
     public esriSRToleranceEnum XYToleranceValid => double.IsNaN(XYTolerance) ? esriSRToleranceEnum.esriSRToleranceIsNaN : esriSRToleranceEnum.esriSRToleranceOK;
     public esriSRToleranceEnum MToleranceValid => double.IsNaN(MTolerance) ? esriSRToleranceEnum.esriSRToleranceIsNaN : esriSRToleranceEnum.esriSRToleranceOK;
 
@@ -32,22 +30,16 @@ namespace ESRI.ArcGIS.Geometry
       buffer = (this is IGeographicCoordinateSystem ? "GEOGCS" : this is IProjectedCoordinateSystem ? "PROJCS" : "UNKNOWN") + "[\"" + Name + "\"]";
       bytes = buffer.Length;
     }
-
-    /// <summary>True when both are the same coordinate system (same well-known id; for custom ones, same name).</summary>
-    internal static bool SameSystem(ISpatialReference a, ISpatialReference b)
-    {
-      return ReferenceEquals(a, b) || (a.FactoryCode == b.FactoryCode && (a.FactoryCode > 0 || a.Name == b.Name));
-    }
   }
 
   public class ProjectedCoordinateSystemClass : SpatialReferenceBase, IProjectedCoordinateSystem
   {
-    public ProjectedCoordinateSystemClass(int wkid, string name = null) : base(wkid, name ?? "WKID " + wkid, 0.0001, 0.001) { }
+    public ProjectedCoordinateSystemClass(int wkid) : base(wkid, "WKID " + wkid, 0.0001, 0.001) { }
   }
 
   public class GeographicCoordinateSystemClass : SpatialReferenceBase, IGeographicCoordinateSystem
   {
-    public GeographicCoordinateSystemClass(int wkid, string name = null) : base(wkid, name ?? "WKID " + wkid, 1e-9, 8.983152841195215e-9) { }
+    public GeographicCoordinateSystemClass(int wkid) : base(wkid, "WKID " + wkid, 1e-9, 8.983152841195215e-9) { }
   }
 
   public class UnknownCoordinateSystemClass : SpatialReferenceBase, IUnknownCoordinateSystem

@@ -25,7 +25,7 @@ namespace ESRI.ArcGIS.Geometry
     public static Vertex PointAlong(IReadOnlyList<List<Vertex>> parts, double distance)
     {
       double covered = 0;
-      Vertex last = new Vertex(double.NaN, double.NaN, double.NaN, double.NaN);
+      Vertex last = Vertex.Empty;
       foreach (List<Vertex> part in parts)
       {
         for (int i = 0; i < part.Count; i++)
@@ -44,7 +44,7 @@ namespace ESRI.ArcGIS.Geometry
     /// <summary>The nearest place of the curve to (x, y) (the first one along the curve on a tie), with z and m interpolated.</summary>
     public static Vertex Nearest(IReadOnlyList<List<Vertex>> parts, double x, double y, out double along, out double from, out bool rightSide)
     {
-      Vertex best = new Vertex(double.NaN, double.NaN, double.NaN, double.NaN);
+      Vertex best = Vertex.Empty;
       along = from = double.NaN;
       rightSide = false;
       double bestDistance = double.PositiveInfinity;
@@ -75,14 +75,13 @@ namespace ESRI.ArcGIS.Geometry
       return found;
     }
 
-    /// <summary>Each segment (a lone vertex counts as one), the distance along the curve where it starts, and its nearest place to (x, y).</summary>
+    /// <summary>Each segment, the distance along the curve where it starts, and its nearest place to (x, y).</summary>
     static IEnumerable<(Vertex a, Vertex b, double start, double t, Vertex p, double distance)> Segments(IReadOnlyList<List<Vertex>> parts, double x, double y)
     {
       double covered = 0;
       foreach (List<Vertex> part in parts)
       {
         var vertices = part.Where(v => !v.IsEmpty).ToList();
-        if (vertices.Count == 1) yield return (vertices[0], vertices[0], covered, 0, vertices[0], vertices[0].Distance(x, y));
         for (int i = 1; i < vertices.Count; i++)
         {
           Vertex a = vertices[i - 1], b = vertices[i];
@@ -119,34 +118,15 @@ namespace ESRI.ArcGIS.Geometry
   {
     public static readonly Nts.GeometryFactory Factory = new Nts.GeometryFactory();
 
-    public static int Dimension(esriGeometryDimension dimension)
-    {
-      switch (dimension)
-      {
-        case esriGeometryDimension.esriGeometry0Dimension: return 0;
-        case esriGeometryDimension.esriGeometry1Dimension: return 1;
-        default: return 2;
-      }
-    }
-
     /// <summary>
-    /// The intersection of the two: a point meets the other geometry within the xy tolerance; others are overlaid
-    /// on the grid of the xy resolution (so that vertices within it meet).
+    /// The intersection of the two: a point meets the other geometry within the xy tolerance; lines are overlaid
+    /// on the grid of the xy resolution of the first (so that vertices within it meet).
     /// </summary>
     public static Nts.Geometry Overlay(GeometryBase a, GeometryBase b)
     {
-      if (a is PointClass || b is PointClass)
-        return a.Disjoint(b) ? Nts.Point.Empty : (a is PointClass ? a : b).ToNts();
-
-      var resolution = a.SpatialReference as ISpatialReferenceResolution;
-      double gridSize = resolution != null ? resolution.get_XYResolution(true) : 0;
-      try
-      {
-        if (gridSize > 0 && !double.IsNaN(gridSize))
-          return OverlayNG.Overlay(a.ToNts(), b.ToNts(), SpatialFunction.Intersection, new Nts.PrecisionModel(1 / gridSize));
-      }
-      catch (Exception) { }
-      return OverlayNGRobust.Overlay(a.ToNts(), b.ToNts(), SpatialFunction.Intersection);
+      if (b is PointClass) return a.Disjoint(b) ? Nts.Point.Empty : b.ToNts();
+      double gridSize = ((ISpatialReferenceResolution)a.SpatialReference).get_XYResolution(true);
+      return OverlayNG.Overlay(a.ToNts(), b.ToNts(), SpatialFunction.Intersection, new Nts.PrecisionModel(1 / gridSize));
     }
 
     public static IEnumerable<Nts.Geometry> Components(Nts.Geometry geometry)
@@ -156,48 +136,23 @@ namespace ESRI.ArcGIS.Geometry
       return geometry.IsEmpty ? Enumerable.Empty<Nts.Geometry>() : new[] { geometry };
     }
 
-    /// <summary>The parts of the result of the given dimension as a multipoint, polyline (lines merged where they join) or polygon.</summary>
-    public static GeometryBase FromNts(Nts.Geometry geometry, int dimension, GeometryBase template)
+    /// <summary>The lines of the geometry, merged where they join.</summary>
+    public static IEnumerable<IEnumerable<Vertex>> MergedLines(Nts.Geometry geometry)
     {
-      var parts = Components(geometry).ToList();
-      GeometryBase result;
-      if (dimension == 0)
-      {
-        var multipoint = new MultipointClass();
-        foreach (Nts.Point point in parts.OfType<Nts.Point>()) multipoint.Points.Add(new Vertex(point.X, point.Y, double.NaN, double.NaN));
-        result = multipoint;
-      }
-      else if (dimension == 1)
-      {
-        var polyline = new PolylineClass();
-        var merger = new LineMerger();
-        foreach (Nts.LineString line in parts.OfType<Nts.LineString>()) merger.Add(line);
-        foreach (Nts.LineString line in merger.GetMergedLineStrings().Cast<Nts.LineString>())
-          polyline.AddPath(line.Coordinates.Select(c => new Vertex(c.X, c.Y, double.NaN, double.NaN)));
-        result = polyline;
-      }
-      else
-      {
-        var polygon = new PolygonClass();
-        foreach (Nts.Polygon part in parts.OfType<Nts.Polygon>())
-        {
-          AddRing(polygon, part.Shell, false);
-          foreach (Nts.LineString hole in part.Holes) AddRing(polygon, hole, true);
-        }
-        result = polygon;
-      }
-      result.SpatialReference = template.SpatialReference;
-      result.MAware = template.MAware && dimension < 2;
-      result.ZAware = template.ZAware && dimension < 2;
-      return result;
+      var merger = new LineMerger();
+      foreach (Nts.LineString line in Components(geometry).OfType<Nts.LineString>()) merger.Add(line);
+      return merger.GetMergedLineStrings().Select(line => Vertices(line.Coordinates));
     }
 
-    /// <summary>Outer rings clockwise, holes counterclockwise, as ArcGIS writes them.</summary>
-    static void AddRing(PolygonClass polygon, Nts.LineString ring, bool hole)
+    /// <summary>The outlines of the polygons of the geometry.</summary>
+    public static IEnumerable<IEnumerable<Vertex>> Outlines(Nts.Geometry geometry)
     {
-      var coordinates = ring.Coordinates.ToList();
-      if (NetTopologySuite.Algorithm.Orientation.IsCCW(ring.CoordinateSequence) != hole) coordinates.Reverse();
-      polygon.AddPath(coordinates.Select(c => new Vertex(c.X, c.Y, double.NaN, double.NaN)));
+      return Components(geometry).OfType<Nts.Polygon>().Select(polygon => Vertices(polygon.Shell.Coordinates));
+    }
+
+    static IEnumerable<Vertex> Vertices(Nts.Coordinate[] coordinates)
+    {
+      return coordinates.Select(c => new Vertex(c.X, c.Y, double.NaN, double.NaN));
     }
   }
 }

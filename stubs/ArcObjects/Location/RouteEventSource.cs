@@ -29,7 +29,7 @@ namespace ESRI.ArcGIS.Location
   {
     readonly RouteLocatorClass _locator;
     readonly RouteEventPropertiesClass _properties;
-    readonly IFields _fields;
+    readonly FieldsClass _fields;
 
     public RouteEventSourceClass(ITable eventTable, RouteLocatorClass routeLocator, RouteEventPropertiesClass eventProperties)
     {
@@ -39,7 +39,7 @@ namespace ESRI.ArcGIS.Location
       var fields = new List<IField>();
       for (int i = 0; i < eventTable.Fields.FieldCount; i++) fields.Add(eventTable.Fields.get_Field(i));
       fields.Add(new FieldClass { Name = "Shape", AliasName = "Shape", Type = esriFieldType.esriFieldTypeGeometry });
-      _fields = new EventFields(fields);
+      _fields = new FieldsClass(fields);
     }
 
     public IRouteLocator RouteLocator { get { return _locator; } }
@@ -53,9 +53,9 @@ namespace ESRI.ArcGIS.Location
     public int FindField(string name) { return _fields.FindField(name); }
     public bool HasOID { get { return EventTable.HasOID; } }
     public string OIDFieldName { get { return EventTable.OIDFieldName; } }
-    public string Name { get { return (EventTable as IDataset)?.Name; } }
-    public IWorkspace Workspace { get { return (EventTable as IDataset)?.Workspace; } }
-    public ISpatialReference SpatialReference { get { return (_locator.RouteFeatureClass as IGeoDataset)?.SpatialReference; } }
+    public string Name { get { return ((IDataset)EventTable).Name; } }
+    public IWorkspace Workspace { get { return ((IDataset)EventTable).Workspace; } }
+    public ISpatialReference SpatialReference { get { return ((IGeoDataset)_locator.RouteFeatureClass).SpatialReference; } }
 
     public IFeatureCursor Search(IQueryFilter filter, bool recycling)
     {
@@ -70,7 +70,7 @@ namespace ESRI.ArcGIS.Location
       object routeId = eventRow.get_Value(EventTable.FindField(_properties.EventRouteIDFieldName));
       double? from = ToDouble(eventRow.get_Value(EventTable.FindField(_properties.FromMeasureFieldName)));
       double? to = IsLine ? ToDouble(eventRow.get_Value(EventTable.FindField(_properties.ToMeasureFieldName))) : from;
-      if (routeId == null || routeId is DBNull || !from.HasValue || !to.HasValue) return null;
+      if (routeId is DBNull || !from.HasValue || !to.HasValue) return null;
 
       string where = _locator.RouteIDFieldName + " = '" + Convert.ToString(routeId, CultureInfo.InvariantCulture).Replace("'", "''") + "'";
       IFeatureCursor routes = _locator.RouteFeatureClass.Search(new QueryFilterClass { WhereClause = where }, false);
@@ -79,16 +79,16 @@ namespace ESRI.ArcGIS.Location
         IFeature route;
         while ((route = routes.NextFeature()) != null)
         {
-          if (!(route.Shape is IMSegmentation segmentation) || route.Shape.IsEmpty) continue;
+          var segmentation = (IMSegmentation)route.Shape;
           if (IsLine)
           {
-            var part = segmentation.GetSubcurveBetweenMs(Math.Min(from.Value, to.Value), Math.Max(from.Value, to.Value)) as IGeometry;
-            if (part != null && !part.IsEmpty) return part;
+            var part = (IGeometry)segmentation.GetSubcurveBetweenMs(from.Value, to.Value);
+            if (!part.IsEmpty) return part;
           }
           else
           {
             IGeometryCollection points = segmentation.GetPointsAtM(from.Value, 0);
-            if (points != null && points.GeometryCount > 0) return points.get_Geometry(0);
+            if (points.GeometryCount > 0) return points.get_Geometry(0);
           }
         }
         return null;
@@ -101,21 +101,7 @@ namespace ESRI.ArcGIS.Location
 
     static double? ToDouble(object value)
     {
-      return value == null || value is DBNull ? (double?)null : Convert.ToDouble(value, CultureInfo.InvariantCulture);
-    }
-
-    sealed class EventFields : IFields
-    {
-      readonly List<IField> _list;
-      public EventFields(List<IField> list) { _list = list; Field = new IndexedProperty<IField>(get_Field); }
-      public int FieldCount { get { return _list.Count; } }
-      public IndexedProperty<IField> Field { get; }
-      public IField get_Field(int index) { return _list[index]; }
-      public int FindField(string name)
-      {
-        if (name != null && name.Contains('.')) name = name.Substring(name.LastIndexOf('.') + 1);
-        return _list.FindIndex(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
-      }
+      return value is DBNull ? (double?)null : Convert.ToDouble(value, CultureInfo.InvariantCulture);
     }
 
     sealed class EventCursor : IFeatureCursor, IDisposable
@@ -131,7 +117,6 @@ namespace ESRI.ArcGIS.Location
         _filterGeometry = filterGeometry;
       }
 
-      public IFields Fields { get { return _source._fields; } }
       public int FindField(string name) { return _source._fields.FindField(name); }
 
       public IFeature NextFeature()
@@ -140,7 +125,7 @@ namespace ESRI.ArcGIS.Location
         while ((row = _rows.NextRow()) != null)
         {
           IGeometry shape = _source.Locate(row);
-          if (_filterGeometry != null && (shape == null || !(_filterGeometry is IRelationalOperator op) || op.Disjoint(shape))) continue;
+          if (_filterGeometry != null && (shape == null || ((IRelationalOperator)_filterGeometry).Disjoint(shape))) continue;
           var values = new object[_source._fields.FieldCount];
           for (int i = 0; i < values.Length - 1; i++) values[i] = row.get_Value(i);
           values[values.Length - 1] = (object)shape ?? DBNull.Value;
@@ -164,7 +149,7 @@ namespace ESRI.ArcGIS.Location
         _source = source;
         _row = row;
         _values = values;
-        Value = new IndexedProperty<object>(get_Value, set_Value);
+        Value = new IndexedProperty<object>(get_Value);
       }
 
       public IFields Fields { get { return _source._fields; } }

@@ -4,7 +4,6 @@ using System;
 namespace ESRI.ArcGIS.SOESupport
 {
   /// <summary>Describes a server object extension to the host.</summary>
-  [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
   public sealed partial class ServerObjectExtensionAttribute : Attribute
   {
     public ServerObjectExtensionAttribute(string serverObjectType) { ServerObjectType = serverObjectType; }
@@ -26,14 +25,12 @@ namespace ESRI.ArcGIS.SOESupport
   /// <summary>Writes the extension's log messages.</summary>
   public partial class ServerLogger
   {
-    public enum msgType { error, warning, infoSimple, infoStandard, infoDetailed, debug }
-
-    public ServerLogger() { }
+    public enum msgType { error, warning, debug }
 
     /// <summary>Writes one line to standard error: time, type, code, method and message.</summary>
     public void LogMessage(msgType type, string methodName, int code, string message)
     {
-      Console.Error.WriteLine("{0:yyyy-MM-dd HH:mm:ss.fff} {1} {2} {3}: {4}", DateTime.Now, type, code, methodName ?? "", message);
+      Console.Error.WriteLine("{0:yyyy-MM-dd HH:mm:ss.fff} {1} {2} {3}: {4}", DateTime.Now, type, code, methodName, message);
     }
   }
 }

@@ -22,22 +22,14 @@ namespace ESRI.ArcGIS.SOESupport
 
     public JsonObject(string json)
     {
-      if (string.IsNullOrWhiteSpace(json)) return;
       using (JsonDocument doc = JsonDocument.Parse(json))
-      {
-        if (doc.RootElement.ValueKind != JsonValueKind.Object)
-          throw new ArgumentException("The JSON text is not an object.");
         Fill(this, doc.RootElement);
-      }
     }
 
     static void Fill(JsonObject target, JsonElement element)
     {
       foreach (JsonProperty property in element.EnumerateObject())
-      {
-        if (target._values.ContainsKey(property.Name)) target.Delete(property.Name);
         target.Set(property.Name, FromElement(property.Value));
-      }
     }
 
     static object FromElement(JsonElement element)
@@ -67,10 +59,8 @@ namespace ESRI.ArcGIS.SOESupport
 
     void Set(string name, object value)
     {
-      if (name == null) throw new ArgumentNullException("name");
-      if (_values.ContainsKey(name)) throw new ArgumentException("The JSON object already has a member named '" + name + "'.");
+      _values.Add(name, value);
       _names.Add(name);
-      _values[name] = value;
     }
 
     public void AddString(string name, string value) { Set(name, value); }
@@ -82,151 +72,62 @@ namespace ESRI.ArcGIS.SOESupport
     public void AddJsonObject(string name, JsonObject value) { Set(name, value); }
     public void AddObject(string name, object value) { Set(name, value is DBNull ? null : value); }
 
-    public bool Exists(string name) { return name != null && _values.ContainsKey(name); }
+    public bool Exists(string name) { return _values.ContainsKey(name); }
 
     /// <summary>True when the member is missing or its value is null.</summary>
     public bool IsNull(string name)
     {
       object value;
-      return name == null || !_values.TryGetValue(name, out value) || value == null;
+      return !_values.TryGetValue(name, out value) || value == null;
     }
 
     public bool Delete(string name)
     {
-      if (!Exists(name)) return false;
-      _values.Remove(name);
       _names.Remove(name);
-      return true;
+      return _values.Remove(name);
     }
 
     public bool TryGetObject(string name, out object value)
     {
-      value = null;
-      return name != null && _values.TryGetValue(name, out value);
+      return _values.TryGetValue(name, out value);
     }
 
-    public bool TryGetString(string name, out string value)
+    /// <summary>The member converted: false when it is missing or convert gives null; true with null when its value is null.</summary>
+    bool TryGet<T>(string name, Func<object, T> convert, out T value)
     {
-      value = null;
+      value = default;
       object raw;
       if (!TryGetObject(name, out raw)) return false;
       if (raw == null) return true;
-      value = raw as string;
+      value = convert(raw);
       return value != null;
     }
 
-    public bool TryGetAsLong(string name, out long? value)
-    {
-      value = null;
-      object raw;
-      if (!TryGetObject(name, out raw)) return false;
-      if (raw == null) return true;
-      if (raw is string)
-      {
-        long parsed;
-        if (!long.TryParse((string)raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsed)) return false;
-        value = parsed;
-        return true;
-      }
-      if (raw is double || raw is float || raw is decimal)
-      {
-        double d = Convert.ToDouble(raw, CultureInfo.InvariantCulture);
-        if (double.IsNaN(d) || double.IsInfinity(d) || d != Math.Floor(d) || d < long.MinValue || d > long.MaxValue) return false;
-        value = (long)d;
-        return true;
-      }
-      if (IsInteger(raw))
-      {
-        value = Convert.ToInt64(raw, CultureInfo.InvariantCulture);
-        return true;
-      }
-      return false;
-    }
+    public bool TryGetString(string name, out string value) { return TryGet(name, raw => raw as string, out value); }
+    public bool TryGetAsLong(string name, out long? value) { return TryGet(name, raw => IsInteger(raw) ? Convert.ToInt64(raw, CultureInfo.InvariantCulture) : (long?)null, out value); }
+    public bool TryGetAsBoolean(string name, out bool? value) { return TryGet(name, raw => raw as bool?, out value); }
+    public bool TryGetArray(string name, out object[] value) { return TryGet(name, raw => raw as object[], out value); }
+    public bool TryGetJsonObject(string name, out JsonObject value) { return TryGet(name, raw => raw as JsonObject, out value); }
 
     public bool TryGetAsDouble(string name, out double? value)
     {
-      value = null;
-      object raw;
-      if (!TryGetObject(name, out raw)) return false;
-      if (raw == null) return true;
-      if (raw is string)
+      return TryGet(name, raw =>
       {
-        double parsed;
-        if (!double.TryParse((string)raw, NumberStyles.Float, CultureInfo.InvariantCulture, out parsed)) return false;
-        value = parsed;
-        return true;
-      }
-      if (IsInteger(raw) || raw is double || raw is float || raw is decimal)
-      {
-        value = Convert.ToDouble(raw, CultureInfo.InvariantCulture);
-        return true;
-      }
-      return false;
-    }
-
-    public bool TryGetAsBoolean(string name, out bool? value)
-    {
-      value = null;
-      object raw;
-      if (!TryGetObject(name, out raw)) return false;
-      if (raw == null) return true;
-      if (raw is bool) { value = (bool)raw; return true; }
-      if (raw is string)
-      {
-        bool parsed;
-        if (!bool.TryParse((string)raw, out parsed)) return false;
-        value = parsed;
-        return true;
-      }
-      return false;
+        if (raw is string text) return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsed) ? parsed : (double?)null;
+        return IsInteger(raw) || raw is double || raw is float ? Convert.ToDouble(raw, CultureInfo.InvariantCulture) : (double?)null;
+      }, out value);
     }
 
     /// <summary>A date given as epoch milliseconds (UTC), or a date that was added as such.</summary>
     public bool TryGetAsDate(string name, out DateTime? value)
     {
-      value = null;
-      object raw;
-      if (!TryGetObject(name, out raw)) return false;
-      if (raw == null) return true;
-      if (raw is DateTime) { value = (DateTime)raw; return true; }
-      long? ms;
-      if (raw is string || !TryGetAsLong(name, out ms) || !ms.HasValue)
-        return false;
-      try { value = DateTimeOffset.FromUnixTimeMilliseconds(ms.Value).UtcDateTime; }
-      catch (ArgumentOutOfRangeException) { return false; }
-      return true;
-    }
-
-    public bool TryGetArray(string name, out object[] value)
-    {
-      value = null;
-      object raw;
-      if (!TryGetObject(name, out raw)) return false;
-      if (raw == null) return true;
-      value = raw as object[];
-      if (value == null && raw is IEnumerable && !(raw is string) && !(raw is JsonObject))
-      {
-        var items = new List<object>();
-        foreach (object item in (IEnumerable)raw) items.Add(item);
-        value = items.ToArray();
-      }
-      return value != null;
-    }
-
-    public bool TryGetJsonObject(string name, out JsonObject value)
-    {
-      value = null;
-      object raw;
-      if (!TryGetObject(name, out raw)) return false;
-      if (raw == null) return true;
-      value = raw as JsonObject;
-      return value != null;
+      return TryGet(name, raw => raw is DateTime date ? date
+        : IsInteger(raw) ? DateTimeOffset.FromUnixTimeMilliseconds(Convert.ToInt64(raw, CultureInfo.InvariantCulture)).UtcDateTime : (DateTime?)null, out value);
     }
 
     static bool IsInteger(object value)
     {
-      return value is long || value is int || value is short || value is byte || value is sbyte
-        || value is ulong || value is uint || value is ushort;
+      return value is long || value is int || value is short;
     }
 
     /// <summary>The epoch milliseconds of a date; a date of unspecified kind is taken as UTC.</summary>
@@ -266,27 +167,12 @@ namespace ESRI.ArcGIS.SOESupport
       if (value is string) { writer.WriteStringValue((string)value); return; }
       if (value is bool) { writer.WriteBooleanValue((bool)value); return; }
       if (value is DateTime) { writer.WriteNumberValue(ToEpochMilliseconds((DateTime)value)); return; }
-      if (value is ulong) { writer.WriteNumberValue((ulong)value); return; }
       if (IsInteger(value)) { writer.WriteNumberValue(Convert.ToInt64(value, CultureInfo.InvariantCulture)); return; }
-      if (value is decimal) { writer.WriteNumberValue((decimal)value); return; }
       if (value is double || value is float)
       {
         double d = Convert.ToDouble(value, CultureInfo.InvariantCulture);
         if (double.IsNaN(d) || double.IsInfinity(d)) writer.WriteNullValue();
         else writer.WriteNumberValue(d);
-        return;
-      }
-      if (value is Enum) { writer.WriteNumberValue(Convert.ToInt64(value, CultureInfo.InvariantCulture)); return; }
-      var dictionary = value as IDictionary;
-      if (dictionary != null)
-      {
-        writer.WriteStartObject();
-        foreach (DictionaryEntry entry in dictionary)
-        {
-          writer.WritePropertyName(Convert.ToString(entry.Key, CultureInfo.InvariantCulture));
-          Write(writer, entry.Value);
-        }
-        writer.WriteEndObject();
         return;
       }
       var enumerable = value as IEnumerable;

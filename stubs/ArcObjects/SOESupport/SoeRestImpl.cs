@@ -20,7 +20,6 @@ namespace ESRI.ArcGIS.SOESupport
 
     public RestResource(string name, bool isCollection, ResourceHandler handler)
     {
-      if (string.IsNullOrEmpty(name)) throw new ArgumentNullException("name");
       Name = name;
       IsCollection = isCollection;
       Handler = handler;
@@ -48,10 +47,9 @@ namespace ESRI.ArcGIS.SOESupport
   {
     public RestOperation(string name, string[] parameters, string[] supportedFormats, OperationHandler handler, bool postOnly = false)
     {
-      if (string.IsNullOrEmpty(name)) throw new ArgumentNullException("name");
       Name = name;
-      Parameters = parameters ?? new string[0];
-      SupportedFormats = supportedFormats ?? new string[0];
+      Parameters = parameters;
+      SupportedFormats = supportedFormats;
       Handler = handler;
       PostOnly = postOnly;
     }
@@ -85,7 +83,6 @@ namespace ESRI.ArcGIS.SOESupport
 
     public SoeRestImpl(string soeName, RestResource resource)
     {
-      if (resource == null) throw new ArgumentNullException("resource");
       _soeName = soeName;
       _root = resource;
     }
@@ -102,43 +99,30 @@ namespace ESRI.ArcGIS.SOESupport
       var boundVariables = new NameValueCollection();
       RestResource resource = _root;
 
-      string[] segments = (resourceName ?? "").Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+      string[] segments = resourceName.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
       for (int i = 0; i < segments.Length; i++)
       {
         RestResource child = resource.resources.FirstOrDefault(r => string.Equals(r.Name, segments[i], StringComparison.OrdinalIgnoreCase));
         if (child == null)
-          return Error(400, "Resource '" + resourceName + "' not found in " + _soeName + ".");
+          return Error("Resource '" + resourceName + "' not found in " + _soeName + ".");
         resource = child;
         if (resource.IsCollection && i + 1 < segments.Length)
           boundVariables[resource.Name + "ID"] = segments[++i];
       }
 
       if (string.IsNullOrEmpty(operationName))
-      {
-        if (resource.Handler == null)
-          return Error(400, "Resource '" + resourceName + "' has no handler.");
         return resource.Handler(boundVariables, outputFormat, requestProperties, out responseProperties);
-      }
 
       RestOperation operation = resource.operations.FirstOrDefault(o => string.Equals(o.Name, operationName, StringComparison.OrdinalIgnoreCase));
-      if (operation == null || operation.Handler == null)
-        return Error(400, "Operation '" + operationName + "' not found on resource '" + (resourceName ?? "") + "' of " + _soeName + ".");
-      if (!string.IsNullOrEmpty(outputFormat) && !operation.SupportedFormats.Contains(outputFormat, StringComparer.OrdinalIgnoreCase))
-        return Error(400, "Format '" + outputFormat + "' is not supported by operation '" + operationName + "'.");
-
-      JsonObject input;
-      try { input = new JsonObject(operationInput); }
-      catch (Exception ex)
-      {
-        return Error(400, "Unable to parse the operation input: " + ex.Message);
-      }
-      return operation.Handler(boundVariables, input, outputFormat, requestProperties, out responseProperties);
+      if (operation == null)
+        return Error("Operation '" + operationName + "' not found on resource '" + resourceName + "' of " + _soeName + ".");
+      return operation.Handler(boundVariables, new JsonObject(operationInput), outputFormat, requestProperties, out responseProperties);
     }
 
-    static byte[] Error(int code, string message)
+    static byte[] Error(string message)
     {
       var error = new JsonObject();
-      error.AddLong("code", code);
+      error.AddLong("code", 400);
       error.AddString("message", message);
       error.AddArray("details", new object[0]);
       var response = new JsonObject();

@@ -20,26 +20,13 @@ namespace ESRI.ArcGIS.esriSystem
     public object Value { get; set; }
   }
 
-  /// <summary>A COM indexed property (<c>x.Value[i]</c>, <c>x.Field[i]</c>, ...) over the owner's get_/set_ accessors.</summary>
+  /// <summary>A COM indexed property (<c>x.Value[i]</c>, <c>x.Field[i]</c>, ...) over the owner's get_ accessor.</summary>
   public sealed class IndexedProperty<T>
   {
     readonly Func<int, T> _get;
-    readonly Action<int, T> _set;
 
-    public IndexedProperty(Func<int, T> get, Action<int, T> set = null)
-    {
-      _get = get;
-      _set = set;
-    }
+    public IndexedProperty(Func<int, T> get) { _get = get; }
 
-    public T this[int index]
-    {
-      get { return _get(index); }
-      set
-      {
-        if (_set == null) throw new NotSupportedException("The property is read-only.");
-        _set(index, value);
-      }
-    }
+    public T this[int index] { get { return _get(index); } }
   }
 }

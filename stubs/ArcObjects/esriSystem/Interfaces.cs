@@ -16,12 +16,8 @@ namespace ESRI.ArcGIS.esriSystem
   {
     esriLicenseAvailable = 10,
     esriLicenseNotLicensed = 20,
-    esriLicenseUnavailable = 30,
-    esriLicenseFailure = 40,
     esriLicenseAlreadyInitialized = 50,
-    esriLicenseNotInitialized = 60,
     esriLicenseCheckedOut = 70,
-    esriLicenseCheckedIn = 80,
   }
 
   public enum esriUnits

@@ -4,6 +4,7 @@ using System.Linq;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
 using ESRI.ArcGIS.SOESupport;
+using ESRI.Solutions.AdvancedLRS.Core.ExtensionMethods;
 using ESRI.Solutions.LRSServer.Model;
 using ESRI.Solutions.LRSServer.Properties;
 
@@ -24,20 +25,29 @@ namespace ESRI.Solutions.LRSServer.Utils
             return json == null || !json.Exists(paramName) || json.IsNull(paramName);
         }
 
+        private delegate bool TryGet<T>(string paramName, out T value);
+
+        /// <summary>
+        /// The parameter as tryGet reads it; <paramref name="missingValue"/> when it is missing. A value that tryGet
+        /// cannot read (or reads as null) is invalid.
+        /// </summary>
+        private static T Get<T>(JsonObject json, string paramName, TryGet<T> tryGet, T missingValue)
+        {
+            if (IsMissing(json, paramName))
+                return missingValue;
+
+            T value;
+            if (!tryGet(paramName, out value) || value == null)
+                throw InvalidParameter(paramName);
+            return value;
+        }
+
         /// <summary>
         /// The network layer of the request's networkLayers/{id} resource.
         /// </summary>
         public static NetworkLayerInfo GetCurrentNetworkLayer(this LrsRestContext context)
         {
-            int? layerId = context.CurrentNetworkLayerIndex;
-            NetworkLayerInfo layer = layerId.HasValue ? context.MapInfo.FindNetworkLayer(layerId.Value) : null;
-            if (layer == null)
-            {
-                if (layerId.HasValue)
-                    throw new RestException(400, string.Format(Resources.LayerIdNotNetworkLayer, layerId.Value));
-                throw new RestException(400, Resources.LayerNotFound);
-            }
-            return layer;
+            return GetCurrentLayer(context.CurrentNetworkLayerIndex, context.MapInfo.FindNetworkLayer, Resources.LayerIdNotNetworkLayer);
         }
 
         /// <summary>
@@ -45,30 +55,22 @@ namespace ESRI.Solutions.LRSServer.Utils
         /// </summary>
         public static EventLayerInfo GetCurrentEventLayer(this LrsRestContext context)
         {
-            int? layerId = context.CurrentEventLayerIndex;
-            EventLayerInfo layer = layerId.HasValue ? context.MapInfo.FindEventLayer(layerId.Value) : null;
-            if (layer == null)
-            {
-                if (layerId.HasValue)
-                    throw new RestException(400, string.Format(Resources.EventLayerIdNotFound, layerId.Value));
+            return GetCurrentLayer(context.CurrentEventLayerIndex, context.MapInfo.FindEventLayer, Resources.EventLayerIdNotFound);
+        }
+
+        private static T GetCurrentLayer<T>(int? layerId, Func<int, T> findLayer, string notFoundFormat) where T : class
+        {
+            if (!layerId.HasValue)
                 throw new RestException(400, Resources.LayerNotFound);
-            }
-            return layer;
+            return findLayer(layerId.Value) ?? throw new RestException(400, string.Format(notFoundFormat, layerId.Value));
         }
 
         /// <summary>
-        /// The LRS named by the lrsId parameter; when it is missing and the service holds a single LRS, that one.
+        /// The LRS named by the lrsId parameter.
         /// </summary>
         public static LrsInfo GetLrsId(MapInfo mapInfo, JsonObject json, string paramName)
         {
             string lrsId = GetString(json, paramName);
-            if (string.IsNullOrEmpty(lrsId))
-            {
-                if (mapInfo.LrsInfos.Count == 1)
-                    return mapInfo.LrsInfos[0];
-                throw InvalidParameter(paramName);
-            }
-
             LrsInfo lrsInfo = mapInfo.LrsInfos.FirstOrDefault(info => info.Id == lrsId);
             if (lrsInfo == null)
                 throw InvalidParameter(paramName);
@@ -80,34 +82,12 @@ namespace ESRI.Solutions.LRSServer.Utils
         /// </summary>
         public static string GetString(this JsonObject json, string paramName)
         {
-            if (IsMissing(json, paramName))
-                return null;
-
-            string value;
-            if (!json.TryGetStringEx(paramName, out value))
-                throw InvalidParameter(paramName);
-            return value;
+            return Get(json, paramName, (string name, out string value) => json.TryGetStringEx(name, out value), null);
         }
 
         public static bool GetBoolean(this JsonObject json, string paramName, bool defaultValue)
         {
-            if (IsMissing(json, paramName))
-                return defaultValue;
-
-            bool? value;
-            if (json.TryGetAsBoolean(paramName, out value) && value.HasValue)
-                return value.Value;
-
-            string text;
-            if (json.TryGetString(paramName, out text))
-            {
-                bool parsed;
-                if (string.IsNullOrEmpty(text))
-                    return defaultValue;
-                if (bool.TryParse(text, out parsed))
-                    return parsed;
-            }
-            throw InvalidParameter(paramName);
+            return Get<bool?>(json, paramName, json.TryGetAsBoolean, defaultValue).Value;
         }
 
         /// <summary>
@@ -115,20 +95,7 @@ namespace ESRI.Solutions.LRSServer.Utils
         /// </summary>
         public static double? GetDouble(this JsonObject json, string paramName)
         {
-            if (IsMissing(json, paramName))
-                return null;
-
-            double? value;
-            if (json.TryGetAsDouble(paramName, out value) && value.HasValue)
-                return value;
-
-            string text;
-            double parsed;
-            if (json.TryGetString(paramName, out text) &&
-                double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out parsed))
-                return parsed;
-
-            throw InvalidParameter(paramName);
+            return Get<double?>(json, paramName, json.TryGetAsDouble, null);
         }
 
         /// <summary>
@@ -137,17 +104,11 @@ namespace ESRI.Solutions.LRSServer.Utils
         public static double GetXYTolerance(ISpatialReference spatialReference, JsonObject json, string paramName)
         {
             double? tolerance = GetDouble(json, paramName);
-            if (tolerance.HasValue)
-            {
-                if (double.IsNaN(tolerance.Value) || double.IsInfinity(tolerance.Value) || tolerance.Value < 0)
-                    throw new RestException(400, string.Format(Resources.ParameterMustBeNonNegative, paramName));
-                return tolerance.Value;
-            }
+            if (tolerance < 0)
+                throw new RestException(400, string.Format(Resources.ParameterMustBeNonNegative, paramName));
 
-            var srTolerance = spatialReference as ISpatialReferenceTolerance;
-            if (srTolerance != null && !double.IsNaN(srTolerance.XYTolerance))
-                return srTolerance.XYTolerance;
-            return 0;
+            double xyTolerance = tolerance ?? spatialReference.GetXYTolerance();
+            return double.IsNaN(xyTolerance) ? 0 : xyTolerance;
         }
 
         /// <summary>
@@ -155,18 +116,15 @@ namespace ESRI.Solutions.LRSServer.Utils
         /// </summary>
         public static DateTime GetTemporalViewDate(this JsonObject json, string paramName)
         {
-            if (IsMissing(json, paramName))
-                return DateTime.Now;
+            return GetDate(json, paramName) ?? DateTime.Now;
+        }
 
-            DateTime? date;
-            if (json.TryGetAsDate(paramName, out date) && date.HasValue)
-                return date.Value;
-
-            string text;
-            if (json.TryGetString(paramName, out text) && string.Equals(text, "now", StringComparison.OrdinalIgnoreCase))
-                return DateTime.Now;
-
-            throw InvalidParameter(paramName);
+        /// <summary>
+        /// A date parameter (epoch milliseconds), or null when missing.
+        /// </summary>
+        public static DateTime? GetDate(this JsonObject json, string paramName)
+        {
+            return Get<DateTime?>(json, paramName, json.TryGetAsDate, null);
         }
 
         /// <summary>
@@ -174,19 +132,13 @@ namespace ESRI.Solutions.LRSServer.Utils
         /// </summary>
         public static ISpatialReference GetSpatialReference(this JsonObject json, string paramName)
         {
-            if (IsMissing(json, paramName))
-                return null;
-
-            ISpatialReference spatialReference;
-            if (!json.TryGetSpatialReference(paramName, out spatialReference))
-                throw InvalidParameter(paramName);
-            return spatialReference;
+            return Get<ISpatialReference>(json, paramName, json.TryGetSpatialReference, null);
         }
 
         /// <summary>
         /// The items of a JSON array parameter, each a JSON object; an empty list when missing and not required.
         /// </summary>
-        public static IList<JsonObject> GetJsonObjectArray(this JsonObject json, string paramName, bool required = false)
+        public static IList<JsonObject> GetJsonObjectArray(this JsonObject json, string paramName, bool required)
         {
             var result = new List<JsonObject>();
             object[] items = GetArray(json, paramName, required);
@@ -215,12 +167,11 @@ namespace ESRI.Solutions.LRSServer.Utils
 
             foreach (object item in items)
             {
-                long value;
-                if (item == null || !long.TryParse(Convert.ToString(item, System.Globalization.CultureInfo.InvariantCulture), out value) ||
-                    value < int.MinValue || value > int.MaxValue)
+                int value;
+                if (item == null || !int.TryParse(Convert.ToString(item, System.Globalization.CultureInfo.InvariantCulture), out value))
                     throw InvalidParameter(paramName);
-                if (!distinct || !result.Contains((int)value))
-                    result.Add((int)value);
+                if (!distinct || !result.Contains(value))
+                    result.Add(value);
             }
             if (required && result.Count == 0)
                 throw InvalidParameter(paramName);
@@ -253,17 +204,9 @@ namespace ESRI.Solutions.LRSServer.Utils
 
         private static object[] GetArray(JsonObject json, string paramName, bool required)
         {
-            if (IsMissing(json, paramName))
-            {
-                if (required)
-                    throw InvalidParameter(paramName);
-                return null;
-            }
-
-            object[] items;
-            if (!json.TryGetArray(paramName, out items) || items == null)
+            if (required && IsMissing(json, paramName))
                 throw InvalidParameter(paramName);
-            return items;
+            return Get<object[]>(json, paramName, json.TryGetArray, null);
         }
 
         /// <summary>

@@ -76,7 +76,7 @@ namespace ESRI.Solutions.LRSServer.Handlers
 
 			LrsLayerUtil.RefreshVersion(_networkFC.GetWorkspace() as IVersion);
 			_mTolerance = _networkFC.GetMTolerance();
-			if (_mTolerance.IsNaNOrInfinity() || _mTolerance < 0)
+			if (double.IsNaN(_mTolerance))
 				_mTolerance = 0;
 
 			var resultLocations = _inputLocations.Select(FindConcurrencies).ToList();
@@ -102,8 +102,8 @@ namespace ESRI.Solutions.LRSServer.Handlers
 			}
 
 			// A date range (fromDate and/or toDate) takes the routes of that time, else the routes at the temporal view date
-			_fromDate = GetDate(_fromDateParameter);
-			_toDate = GetDate(_toDateParameter);
+			_fromDate = _context.OperationInput.GetDate(_fromDateParameter);
+			_toDate = _context.OperationInput.GetDate(_toDateParameter);
 			if (_fromDate.HasValue && _toDate.HasValue && _fromDate.Value >= _toDate.Value)
 			{
 				throw new RestException(400, Resources.FromDateEarlierThanToDate);
@@ -112,18 +112,6 @@ namespace ESRI.Solutions.LRSServer.Handlers
 			{
 				_viewDate = _context.OperationInput.GetTemporalViewDate("temporalViewDate");
 			}
-		}
-
-		private DateTime? GetDate(string paramName)
-		{
-			JsonObject input = _context.OperationInput;
-			if (!input.Exists(paramName) || input.IsNull(paramName))
-				return null;
-
-			DateTime? date;
-			if (!input.TryGetAsDate(paramName, out date) || !date.HasValue)
-				throw new RestException(400, string.Format(Resources.InvalidParameter, paramName));
-			return date;
 		}
 
 		/// <summary>
@@ -178,7 +166,7 @@ namespace ESRI.Solutions.LRSServer.Handlers
 			var routeIdField = new FieldInfo(_network.PersistedFeatureClassRouteIdFieldName, fields);
 			var fromDateField = new FieldInfo(_network.FromDateFieldName, fields);
 			var toDateField = new FieldInfo(_network.ToDateFieldName, fields);
-			var ruleFields = _network.RoutePriorityRules.Safe().Select(rule => new FieldInfo(rule.FieldName, fields)).ToList();
+			var ruleFields = _network.RoutePriorityRules.Select(rule => new FieldInfo(rule.FieldName, fields)).ToList();
 
 			filter.SubFields = FieldInfo.GetPresentFields(new[] { routeIdField, fromDateField, toDateField }.Concat(ruleFields).ToArray());
 			filter.AddFields(_networkFC.OIDFieldName, _networkFC.ShapeFieldName);
@@ -219,8 +207,7 @@ namespace ESRI.Solutions.LRSServer.Handlers
 		{
 			if (_viewDate.HasValue)
 			{
-				return (!slice.FromDate.HasValue || slice.FromDate.Value <= _viewDate.Value) &&
-				       (!slice.ToDate.HasValue || slice.ToDate.Value > _viewDate.Value);
+				return slice.FromDate.ContainsViewDate(slice.ToDate, _viewDate.Value);
 			}
 			return (!slice.FromDate.HasValue || !_toDate.HasValue || slice.FromDate.Value < _toDate.Value) &&
 			       (!slice.ToDate.HasValue || !_fromDate.HasValue || slice.ToDate.Value > _fromDate.Value);
@@ -403,7 +390,7 @@ namespace ESRI.Solutions.LRSServer.Handlers
 		/// </summary>
 		private RouteSlice FindDominantRoute(IList<RouteSlice> slices, out DominanceError dominanceError)
 		{
-			var rules = _network.RoutePriorityRules.Safe().OrderBy(rule => rule.Priority).ToList();
+			var rules = _network.RoutePriorityRules.OrderBy(rule => rule.Priority).ToList();
 			if (rules.Count == 0)
 			{
 				dominanceError = DominanceError.NoAttributes;
@@ -433,7 +420,7 @@ namespace ESRI.Solutions.LRSServer.Handlers
 			if (string.IsNullOrEmpty(rule.FieldName) || !slice.RuleValues.TryGetValue(rule.FieldName, out value) || value == null)
 				return int.MaxValue;
 
-			var values = rule.Values.Safe().ToList();
+			var values = rule.Values.ToList();
 			int index = values.FindIndex(item => string.Equals(item, value, StringComparison.OrdinalIgnoreCase));
 			return index == -1 ? int.MaxValue : index;
 		}

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.SOESupport;
@@ -32,7 +31,6 @@ namespace ESRI.Solutions.LRSServer.Handlers
             RouteLockRepository lockRepo = new RouteLockRepository(lrs.FeatureWorkspace, lrs.UserSchemaPrefix, username);
 
             IList<RouteLock> locks;
-            Stopwatch watch = Stopwatch.StartNew();
             try
             {
                 IQueryFilter filter = new QueryFilterClass { WhereClause = whereClause };
@@ -43,7 +41,6 @@ namespace ESRI.Solutions.LRSServer.Handlers
                 context.LogError(GetType().Name, "Unable to query the locks with where clause '" + whereClause + "'. " + ex.ToString());
                 throw new RestException(400, string.Format(Resources.InvalidParameter, _whereParameter), ex.Message);
             }
-            context.LogDebug(GetType().Name, "Lock query completed in " + watch.ElapsedMilliseconds + " msec. Locks found: " + locks.Count + ".");
 
             var lockInfos = locks.Select(rlock => new DetailedLockInfo(rlock,
                                                                        LockUtil.FindNetworkName(lrs, rlock.NetworkId),

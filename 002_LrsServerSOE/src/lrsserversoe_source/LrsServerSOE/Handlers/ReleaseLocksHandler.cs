@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.Solutions.AdvancedLRS.Core;
 using ESRI.Solutions.AdvancedLRS.Core.DAL;
-using ESRI.Solutions.AdvancedLRS.Core.ExtensionMethods;
 using ESRI.Solutions.AdvancedLRS.Core.Utils;
 using ESRI.Solutions.LRSServer.Editing;
 using ESRI.Solutions.LRSServer.Model;
@@ -38,60 +36,44 @@ namespace ESRI.Solutions.LRSServer.Handlers
             // Validate parameters
             IWorkspace workspace = (IWorkspace) _lrsInfo.Lrs.FeatureWorkspace;
 
-            // The locks of a version that no longer exists are released by its name
-            IVersion editVersion = null;
-            string editVersionName;
-            try
-            {
-                editVersion = ValidationUtil.GetVersion(workspace, context.OperationInput, _editVersionParameter, true);
-                editVersionName = editVersion.VersionName;
-            }
-            catch
-            {
-                editVersionName = ValidationUtil.GetString(_context.OperationInput, _editVersionParameter);
-                if (string.IsNullOrEmpty(editVersionName))
-                    throw;
-            }
+            IVersion editVersion = ValidationUtil.GetVersion(workspace, context.OperationInput, _editVersionParameter, true);
 
             _releaseLocks = LockUtil.ValidateLockInfoArray(context.OperationInput,
                                                            _releaseLocksParameter,
                                                            context.MapInfo,
                                                            _lrsInfo.Id,
                                                            false);
-            ReleaseLocks(workspace, editVersion, editVersionName);
+            ReleaseLocks(workspace, editVersion);
 
             return _lockResults.ToJson();
         }
 
-        private void ReleaseLocks(IWorkspace workspace, IVersion editVersion, string editVersionName)
+        private void ReleaseLocks(IWorkspace workspace, IVersion editVersion)
         {
             if (_releaseLocks.IsEmpty())
                 return;
 
             // The locks protect the edits of the version until they are posted
-            if (editVersion is IVersionEdit4 versionEdit && versionEdit.HasUnpostedEdits())
+            if (((IVersionEdit4)editVersion).HasUnpostedEdits())
             {
                 _lockResults.ReleaseStatus = esriLockReleaseStatus.esriPostRequired;
                 return;
             }
 
             string username = LockUtil.GetLockUsername(_context);
-            _context.LogDebug(GetType().Name, "Conflict prevention username: " + username);
 
             RouteLockRepository lockRepo = new RouteLockRepository(_lrsInfo.Lrs.FeatureWorkspace, _lrsInfo.Lrs.UserSchemaPrefix, username);
 
-            IList<RouteLock> existingLocks = QueryExistingLocks(lockRepo, username, editVersionName);
+            IList<RouteLock> existingLocks = QueryExistingLocks(lockRepo, username, editVersion.VersionName);
 
-            IList<RouteLock> releaseLocks = GetReleaseLocks(existingLocks, username, editVersionName);
+            IList<RouteLock> releaseLocks = GetReleaseLocks(existingLocks);
             if (releaseLocks.IsEmpty())
                 return;
 
             using (SimpleTransaction trans = new SimpleTransaction(workspace))
             {
-                Stopwatch watch = Stopwatch.StartNew();
                 lockRepo.Delete(releaseLocks);
                 trans.Commit();
-                _context.LogDebug(GetType().Name, "Lock release completed in " + watch.ElapsedMilliseconds + " msec. Locks deleted: " + releaseLocks.Count + ".");
             }
         }
 
@@ -109,21 +91,15 @@ namespace ESRI.Solutions.LRSServer.Handlers
             }
 
             string whereClause = LockUtil.BuildWhereClause(networkIds.ToList(), versionName, username);
-
-            Stopwatch watch = Stopwatch.StartNew();
-            IList<RouteLock> locks = LockUtil.QueryLocksByRouteId(lockRepo, routeIds.ToList(), whereClause);
-            _context.LogDebug(GetType().Name, "Lock query completed in " + watch.ElapsedMilliseconds + " msec. Locks found: " + locks.Count + ".");
-            return locks;
+            return LockUtil.QueryLocksByRouteId(lockRepo, routeIds.ToList(), whereClause);
         }
 
-        private IList<RouteLock> GetReleaseLocks(IList<RouteLock> existingLocks, string currentUser, string editVersion)
+        private IList<RouteLock> GetReleaseLocks(IList<RouteLock> existingLocks)
         {
             List<RouteLock> releaseLocks = new List<RouteLock>();
 
-            // Only the event locks that the user holds in the version can be released
-            List<RouteLock> validExistingLocks = existingLocks.Where(rlock =>
-                editVersion == rlock.LockVersion && currentUser.Equals(rlock.LockUser, StringComparison.OrdinalIgnoreCase)
-                && !String.IsNullOrEmpty(rlock.EventFeatureClass)).ToList();
+            // Only the event locks (of the user in the version, as queried) can be released
+            List<RouteLock> validExistingLocks = existingLocks.Where(rlock => !String.IsNullOrEmpty(rlock.EventFeatureClass)).ToList();
 
             foreach (var releaseLock in _releaseLocks)
             {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using ESRI.Solutions.AdvancedLRS.Core;
-using ESRI.Solutions.AdvancedLRS.Core.Utils;
 using ESRI.Solutions.LRSServer.Model;
 
 namespace ESRI.Solutions.LRSServer.Handlers
@@ -16,9 +15,9 @@ namespace ESRI.Solutions.LRSServer.Handlers
         public List<QryRouteInfo> Routes = new List<QryRouteInfo>();
         public readonly IDictionary<int, List<EventSegment>> Events = new Dictionary<int, List<EventSegment>>();
 
-        public QryBatchInfo(IEnumerable<EventLayerInfo> layers = null)
+        public QryBatchInfo(IEnumerable<EventLayerInfo> layers)
         {
-            EventLayers = layers.Safe().ToList();
+            EventLayers = layers.ToList();
         }
 
         public Network Network
@@ -105,13 +104,11 @@ namespace ESRI.Solutions.LRSServer.Handlers
     /// </summary>
     internal class QryFieldInfo
     {
-        public int LayerId;
         public string OldFieldName;
         public string NewFieldName;
 
         public QryFieldInfo(int layerId, string fieldName)
         {
-            LayerId = layerId;
             OldFieldName = fieldName;
         }
     }
