@@ -1,17 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.Geodatabase;
-using ESRI.ArcGIS.SOESupport;
 using ESRI.Solutions.LRSServer;
 using ESRI.Solutions.LRSServer.Handlers;
-using ESRI.Solutions.LRSServer.Model;
 using ESRI.Solutions.LRSServer.Properties;
 using Xunit;
 
@@ -58,9 +53,9 @@ namespace LrsServer.Tests
     public void RootGivesRedlineInfosWhenTheMapHasNoRedlineLayer()
     {
       using var sample = new SampleService();
-      var (server, map) = Rebuild(sample, definition => definition["layers"].AsArray().RemoveAt(5));
+      sample.Reopen(definition => definition["layers"].AsArray().RemoveAt(5));
 
-      var root = Get(new RootResourceHandler(), server, map);
+      var root = sample.Get(new RootResourceHandler());
 
       Assert.Empty(root.GetProperty("redlineLayers").EnumerateArray());
       var info = Assert.Single(root.GetProperty("redlineInfos").EnumerateArray());
@@ -95,7 +90,7 @@ namespace LrsServer.Tests
     public void BareCollectionDescribesEachOfItsLayers(string collection, params int[] ids)
     {
       using var sample = new SampleService();
-      var result = Get(Handlers[collection](), sample.MapServer, sample.MapInfo, collection);
+      var result = sample.Get(Handlers[collection](), collection);
       Assert.Equal(ids, Ids(result, collection));
       Assert.All(result.GetProperty(collection).EnumerateArray(), layer => Assert.NotEmpty(layer.GetProperty("fields").EnumerateArray()));
     }
@@ -157,7 +152,7 @@ namespace LrsServer.Tests
     public void LayerOfEachKindDescribesItsFields(string collection, int id, params string[] expected)
     {
       using var sample = new SampleService();
-      var layer = Get(Handlers[collection](), sample.MapServer, sample.MapInfo, collection, id);
+      var layer = sample.Get(Handlers[collection](), collection, id);
       AssertValues(layer, "id=" + id);
       AssertValues(layer, expected);
     }
@@ -175,7 +170,7 @@ namespace LrsServer.Tests
     public void IdThatIsNoLayerOfTheCollectionAnswersLayerNotFound(string collection, int id)
     {
       using var sample = new SampleService();
-      AssertLayerNotFound(Get(Handlers[collection](), sample.MapServer, sample.MapInfo, collection, id));
+      AssertLayerNotFound(sample.Get(Handlers[collection](), collection, id));
     }
 
     [Theory]
@@ -187,9 +182,9 @@ namespace LrsServer.Tests
     public void DefinitionExpressionSetsTheTemporalViewDate(string collection, int id, string expression, string expected)
     {
       using var sample = new SampleService();
-      var (server, map) = Rebuild(sample, definition => definition["layers"][id]["definitionExpression"] = expression);
+      sample.Reopen(definition => definition["layers"][id]["definitionExpression"] = expression);
 
-      var viewDate = Get(Handlers[collection](), server, map, collection, id).GetProperty("temporalViewDate");
+      var viewDate = sample.Get(Handlers[collection](), collection, id).GetProperty("temporalViewDate");
 
       if (expected == null) Assert.Equal(JsonValueKind.Null, viewDate.ValueKind);
       else if (expected == "now") Assert.Equal("now", viewDate.GetString());
@@ -206,10 +201,10 @@ namespace LrsServer.Tests
     {
       using var sample = new SampleService();
       sample.Sql("UPDATE GDB_Catalog SET ShapeType = '" + shapeType + "' WHERE TableName = '" + featureClass + "'");
-      var (server, map) = Rebuild(sample);
+      sample.Reopen();
 
-      AssertLayerNotFound(Get(Handlers[collection](), server, map, collection, id));
-      Assert.Equal(new[] { id, 9 }, Ids(Get(new NonLrsLayersHandler(), server, map, "nonLRSLayers"), "nonLRSLayers").OrderBy(i => i));
+      AssertLayerNotFound(sample.Get(Handlers[collection](), collection, id));
+      Assert.Equal(new[] { id, 9 }, Ids(sample.Get(new NonLrsLayersHandler(), "nonLRSLayers"), "nonLRSLayers").OrderBy(i => i));
     }
 
     [Fact]
@@ -267,33 +262,6 @@ namespace LrsServer.Tests
         };
         Assert.True(item.Substring(equals + 1) == text, item + " but was " + text);
       }
-    }
-
-    /// <summary>The map service over the sample copy as it is now, its service definition changed by <paramref name="edit"/>.</summary>
-    static (IMapServer3, MapInfo) Rebuild(SampleService sample, Action<JsonNode> edit = null)
-    {
-      JsonNode definition = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data", "service.json")));
-      edit?.Invoke(definition);
-      string path = Path.Combine(Path.GetDirectoryName(sample.DatabasePath), "service.json");
-      File.WriteAllText(path, definition.ToJsonString());
-      IWorkspace workspace = new SqliteWorkspaceFactoryClass().OpenFromFile(sample.DatabasePath, 0);
-      IMapServer3 server = new MapServerClass(path, workspace);
-      return (server, MapInfo.Build(server, new ServerLogger()));
-    }
-
-    /// <summary>Calls a handler with a context filled as the fixture fills it, for a map built here.</summary>
-    static JsonElement Get(ILrsRestHandler handler, IMapServer3 server, MapInfo map, string collection = null, int? id = null)
-    {
-      var boundVariables = new NameValueCollection();
-      if (collection != null && id != null)
-        boundVariables[collection + "ID"] = id.Value.ToString();
-      var context = new LrsRestContext
-      {
-        BoundVariables = boundVariables, OutputFormat = "json", RequestProperties = "", Capabilities = "",
-        MapServer = server, MapInfo = map,
-      };
-      using var document = JsonDocument.Parse(JsonUtil.EncodeResponse(handler.HandleRequest(context)));
-      return document.RootElement.Clone();
     }
   }
 }

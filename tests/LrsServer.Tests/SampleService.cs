@@ -2,6 +2,7 @@ using System;
 using System.Collections.Specialized;
 using System.IO;
 using System.Text.Json;
+using JsonNode = System.Text.Json.Nodes.JsonNode;
 using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.SOESupport;
@@ -20,8 +21,8 @@ namespace LrsServer.Tests
     static readonly string DataFolder = Path.Combine(AppContext.BaseDirectory, "data");
     readonly string _folder = Path.Combine(Path.GetTempPath(), "lrs-test-" + Guid.NewGuid().ToString("N"));
 
-    public IMapServer3 MapServer { get; }
-    public MapInfo MapInfo { get; }
+    public IMapServer3 MapServer { get; private set; }
+    public MapInfo MapInfo { get; private set; }
     public string DatabasePath { get; }
 
     public SampleService()
@@ -29,8 +30,18 @@ namespace LrsServer.Tests
       Directory.CreateDirectory(_folder);
       DatabasePath = Path.Combine(_folder, "sample.sqlite");
       Sql(File.ReadAllText(Path.Combine(DataFolder, "sample.sql")));
+      Reopen();
+    }
+
+    /// <summary>Builds the map service and its MapInfo again over the copy as it is now, the service definition changed by <paramref name="editDefinition"/>.</summary>
+    public void Reopen(Action<JsonNode> editDefinition = null)
+    {
+      JsonNode definition = JsonNode.Parse(File.ReadAllText(Path.Combine(DataFolder, "service.json")));
+      editDefinition?.Invoke(definition);
+      string path = Path.Combine(_folder, "service.json");
+      File.WriteAllText(path, definition.ToJsonString());
       IWorkspace workspace = new SqliteWorkspaceFactoryClass().OpenFromFile(DatabasePath, 0);
-      MapServer = new MapServerClass(Path.Combine(DataFolder, "service.json"), workspace);
+      MapServer = new MapServerClass(path, workspace);
       MapInfo = MapInfo.Build(MapServer, new ServerLogger());
     }
 
@@ -47,16 +58,21 @@ namespace LrsServer.Tests
     /// <summary>A resource request: "collection/{id}" binds the variable collection + "ID".</summary>
     public JsonElement Get<T>(string collection = null, int? id = null) where T : ILrsRestHandler, new()
     {
-      return Call<T>(collection, id, null);
+      return Get(new T(), collection, id);
+    }
+
+    public JsonElement Get(ILrsRestHandler handler, string collection = null, int? id = null)
+    {
+      return Call(handler, collection, id, null);
     }
 
     /// <summary>An operation request with its JSON input.</summary>
     public JsonElement Post<T>(string input, string collection = null, int? id = null) where T : ILrsRestHandler, new()
     {
-      return Call<T>(collection, id, input);
+      return Call(new T(), collection, id, input);
     }
 
-    JsonElement Call<T>(string collection, int? id, string input) where T : ILrsRestHandler, new()
+    JsonElement Call(ILrsRestHandler handler, string collection, int? id, string input)
     {
       var boundVariables = new NameValueCollection();
       if (collection != null && id != null)
@@ -75,7 +91,7 @@ namespace LrsServer.Tests
       object response;
       try
       {
-        response = new T().HandleRequest(context);
+        response = handler.HandleRequest(context);
       }
       catch (RestException ex)
       {
