@@ -52,6 +52,7 @@ namespace LrsServer.Tests
       Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
       // A point from a route keeps no M in the crash feature class, which has none.
       Assert.Equal("CR-9|700.0|2000-01-01||NO ERROR|{\"x\":700,\"y\":0}", Row(sample, Crashes, "CR-9"));
+      Assert.Equal(3L, sample.Sql("SELECT Severity FROM LRSE_Crash WHERE EventId = 'CR-9'")); // the default subtype
       Assert.Equal("SL-9|100.0-900.0|2000-01-01||30|{\"hasM\":true,\"paths\":[[[1000,-400,100],[1000,0,500],[1400,0,900]]]}",
         Row(sample, SpeedLimits, "SL-9"));
       Assert.Equal("SL-2|1000.0-1500.0|2000-01-01||65|{\"hasM\":true,\"paths\":[[[1000,0,1000],[1500,0,1500]]]}", Row(sample, SpeedLimits, "SL-2"));

@@ -32,8 +32,12 @@ namespace ESRI.ArcGIS.Geodatabase
       Changed.Add(index);
     }
 
-    /// <summary>The stand-in's fields have no default values.</summary>
-    public void InitDefaultValues() { }
+    /// <summary>Sets the subtype field to the default subtype code; the stand-in's fields have no other default values.</summary>
+    public void InitDefaultValues()
+    {
+      if (Owner.HasSubtype)
+        set_Value(Owner.FieldSet.FindField(Owner.SubtypeFieldName), Owner.DefaultSubtypeCode);
+    }
 
     protected IGeometry GetShape() { return Values[Owner.ShapeIndex] as IGeometry; }
     protected void SetShape(IGeometry shape) { set_Value(Owner.ShapeIndex, shape); }
