@@ -94,6 +94,7 @@ namespace ESRI.ArcGIS.Geodatabase
 
     public IVersion CreateVersion(string newName)
     {
+      if (Root.ReadVersions(newName).Count > 0) throw new COMException("The version '" + newName + "' already exists.", unchecked((int)0x80040216));
       string fileName = Path.GetFileNameWithoutExtension(Root.FilePath) + ".version." + FileSafe(newName) + ".sqlite";
       string path = Path.Combine(Path.GetDirectoryName(Root.FilePath), fileName);
       File.Delete(path);
