@@ -1,5 +1,6 @@
 // The host's part: opens the sample workspace (made from data/sample.sql when absent), builds the map service
-// over it, starts the LRS server extension, then prints its schema or its answer to one REST request.
+// over it, starts the LRS server extension, then prints its schema or its answer to one REST request; it exits with 1
+// when the extension failed to start.
 using System;
 using System.IO;
 using System.Text;
@@ -34,6 +35,7 @@ if (!File.Exists(path))
 IWorkspace workspace = new SqliteWorkspaceFactoryClass().OpenFromFile(path, 0);
 var mapServer = new MapServerClass(Path.Combine(data, "service.json"), workspace);
 var server = new LRSServer();
+int exitCode = 0;
 try
 {
   server.Init(new ServerObjectHelperClass(mapServer));
@@ -41,6 +43,7 @@ try
 catch (Exception e)
 {
   Console.Error.WriteLine(e.Message);
+  exitCode = 1;
 }
 
 if (args[0] == "schema")
@@ -54,4 +57,4 @@ else
   byte[] response = server.HandleRESTRequest("", args[0], operation, input ?? "{}", "json", "", out _);
   Console.WriteLine(Encoding.UTF8.GetString(response));
 }
-return 0;
+return exitCode;
