@@ -59,6 +59,18 @@ namespace LrsServer.Tests
       Assert.Equal(new[] { "R1@500 55 (500,0)", "R2@1000 45 (1500,0)" }, points);
     }
 
+    [Fact]
+    public void QueryAttributeSetOnAnotherNetworkTakesTheEventsAtTheTranslatedLocations()
+    {
+      using var sample = new SampleService();
+      var response = sample.Post<QueryAttributeSetHandler>(
+        "{\"locations\":[{\"routeId\":\"C1\",\"measure\":6500},{\"routeId\":\"C2\",\"measure\":200}]," + SpeedLimits + "}", "networkLayers", 1);
+
+      var speedLimits = response.GetProperty("features").EnumerateArray().Select(f =>
+        f.GetProperty("attributes").GetProperty("route_id").GetString() + " " + f.GetProperty("attributes").GetProperty("SpeedLimit"));
+      Assert.Equal(new[] { "C1 65", "C2 70" }, speedLimits);
+    }
+
     [Theory]
     [InlineData("", 55)]                                   // today: the 45 slice of SL-1 retired on 2015-01-01
     [InlineData(",\"temporalViewDate\":1275350400000", 45)] // 2010-06-01: the 55 slice does not exist yet

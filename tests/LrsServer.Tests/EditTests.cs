@@ -208,12 +208,16 @@ namespace LrsServer.Tests
       Lock(sample, "DEFAULT", "R3");
       string redlineEvent = "{\"isRedline\":true,\"attributes\":{\"EventId\":\"{0}\",\"RouteId\":\"R3\",{1},\"FromDate\":" + Y2024 + "}}";
       var result = sample.Post<ApplyEditsHandler>(Edits(
-        "{\"id\":2,\"adds\":[" + redlineEvent.Replace("{0}", "CR-9").Replace("{1}", "\"Measure\":4500") + "]}," +
-        "{\"id\":3,\"adds\":[" + redlineEvent.Replace("{0}", "SL-9").Replace("{1}", "\"FromMeasure\":4200,\"ToMeasure\":4800") + "]}"));
+        "{\"id\":2,\"adds\":[" + redlineEvent.Replace("{0}", "CR-9").Replace("{1}", "\"Measure\":4500") + "," +
+        redlineEvent.Replace("{0}", "CR-10").Replace("{1}", "\"Measure\":3999.9995") + "]}," +   // within the M tolerance of the redline's start
+        "{\"id\":3,\"adds\":[" + redlineEvent.Replace("{0}", "SL-9").Replace("{1}", "\"FromMeasure\":4200,\"ToMeasure\":4800") + "," +
+        redlineEvent.Replace("{0}", "SL-10").Replace("{1}", "\"FromMeasure\":3999.9995,\"ToMeasure\":4100") + "]}"));
 
       Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
       Assert.Equal("CR-9|4500.0|2024-01-01||NO ERROR|{\"x\":4500,\"y\":0}", Row(sample, Crashes, "CR-9"));
       Assert.Equal("SL-9|4200.0-4800.0|2024-01-01|||{\"paths\":[[[4200,0],[4800,0]]]}", Row(sample, SpeedLimits, "SL-9"));
+      Assert.Equal("CR-10|3999.9995|2024-01-01||NO ERROR|{\"x\":4000,\"y\":0}", Row(sample, Crashes, "CR-10"));
+      Assert.Equal("SL-10|3999.9995-4100.0|2024-01-01|||{\"paths\":[[[4000,0],[4100,0]]]}", Row(sample, SpeedLimits, "SL-10"));
     }
   }
 }

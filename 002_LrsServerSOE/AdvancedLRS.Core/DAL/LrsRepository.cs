@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ESRI.ArcGIS.Geodatabase;
+using ESRI.Solutions.AdvancedLRS.Core.Utils;
 
 namespace ESRI.Solutions.AdvancedLRS.Core.DAL
 {
@@ -48,7 +49,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.DAL
       }
       finally
       {
-        (cursor as IDisposable)?.Dispose();
+        ComReleaser.ReleaseCOMObject(cursor);
       }
       return result;
     }

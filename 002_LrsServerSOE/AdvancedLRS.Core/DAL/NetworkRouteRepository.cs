@@ -59,7 +59,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.DAL
       }
       finally
       {
-        (cursor as IDisposable)?.Dispose();
+        ComReleaser.ReleaseCOMObject(cursor);
       }
       return result;
     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using ESRI.ArcGIS.Geodatabase;
+using ESRI.Solutions.AdvancedLRS.Core.Utils;
 
 namespace ESRI.Solutions.AdvancedLRS.Core.DAL
 {
@@ -52,7 +53,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.DAL
       }
       finally
       {
-        (cursor as IDisposable)?.Dispose();
+        ComReleaser.ReleaseCOMObject(cursor);
       }
       return result;
     }
@@ -98,7 +99,7 @@ namespace ESRI.Solutions.AdvancedLRS.Core.DAL
         }
         finally
         {
-          (cursor as IDisposable)?.Dispose();
+          ComReleaser.ReleaseCOMObject(cursor);
         }
       }
       foreach (RouteLock rlock in locks)

@@ -82,17 +82,19 @@ namespace ESRI.Solutions.AdvancedLRS.Core.ExtensionMethods
     }
 
     /// <summary>
-    /// True when users hold locks on the version of the workspace; they are listed in <paramref name="editingUsers"/>.
+    /// True when users other than the one connected to the workspace hold locks on its version; they are listed in
+    /// <paramref name="editingUsers"/>.
     /// </summary>
     public static bool IsVersionBeingEditedByAnotherUser(this IWorkspace workspace, out List<string> editingUsers)
     {
       editingUsers = new List<string>();
+      string connectedUser = (workspace as IDatabaseConnectionInfo2)?.ConnectedUser;
       IEnumLockInfo locks = ((IVersion)workspace).VersionLocks;
       locks.Reset();
       ILockInfo lockInfo;
       while ((lockInfo = locks.Next()) != null)
       {
-        if (!editingUsers.Contains(lockInfo.UserName)) editingUsers.Add(lockInfo.UserName);
+        if (lockInfo.UserName != connectedUser && !editingUsers.Contains(lockInfo.UserName)) editingUsers.Add(lockInfo.UserName);
       }
       return editingUsers.Count > 0;
     }
@@ -106,20 +108,33 @@ namespace ESRI.Solutions.AdvancedLRS.Core.ExtensionMethods
     }
 
     /// <summary>
-    /// The kind of database behind the workspace: a local geodatabase is a file geodatabase.
+    /// The kind of database behind the workspace: a local geodatabase is a file geodatabase; an Oracle connection is Oracle.
     /// </summary>
     public static DBMSType GetDBMSType(this IWorkspace workspace)
     {
-      return workspace.Type == esriWorkspaceType.esriLocalDatabaseWorkspace ? DBMSType.FileGDB : DBMSType.Unknown;
+      if (workspace.Type == esriWorkspaceType.esriLocalDatabaseWorkspace) return DBMSType.FileGDB;
+      return (workspace as IDatabaseConnectionInfo2)?.ConnectionDBMS == esriConnectionDBMS.esriDBMS_Oracle ? DBMSType.Oracle : DBMSType.Unknown;
     }
 
     /// <summary>
-    /// The SQL literal of the date: quoted 'yyyy-MM-dd HH:mm:ss' text (the geodatabase stores dates as that text,
-    /// so the literal compares as the dates do).
+    /// The SQL literal of the date for the DBMS: date '...' for a file geodatabase, TO_DATE('...', ...) for Oracle,
+    /// else quoted 'yyyy-MM-dd HH:mm:ss' text (which compares as the dates do where dates are stored as that text).
     /// </summary>
     public static string FormatDateTime(this DateTime date, DBMSType dbmsType)
     {
-      return "'" + date.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
+      string text = "'" + date.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "'";
+      switch (dbmsType)
+      {
+        case DBMSType.FileGDB:
+          return "date " + text;
+        case DBMSType.Oracle:
+        case DBMSType.Oracle10Plus:
+        case DBMSType.Oracle11Plus:
+        case DBMSType.Oracle12Plus:
+          return "TO_DATE(" + text + ", 'YYYY-MM-DD HH24:MI:SS')";
+        default:
+          return text;
+      }
     }
   }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 namespace ESRI.Solutions.AdvancedLRS.Core.Utils
 {
@@ -25,11 +26,12 @@ namespace ESRI.Solutions.AdvancedLRS.Core.Utils
     }
 
     /// <summary>
-    /// Releases the object now: disposes it when it holds resources.
+    /// Releases the object now: disposes it when it holds resources, or releases it when it is a COM object.
     /// </summary>
     public static void ReleaseCOMObject(object obj)
     {
-      (obj as IDisposable)?.Dispose();
+      if (obj is IDisposable disposable) disposable.Dispose();
+      else if (obj != null && Marshal.IsComObject(obj)) Marshal.ReleaseComObject(obj);
     }
   }
 }

@@ -101,6 +101,7 @@ namespace ESRI.ArcGIS.Geodatabase
   public partial interface IDatabaseConnectionInfo2
   {
     esriConnectionDBMS ConnectionDBMS { get; }
+    string ConnectedUser { get; }
     /// <summary>The current date and time of the database server; a local database tells the local time.</summary>
     object ConnectionCurrentDateTime => System.DateTime.Now;
   }

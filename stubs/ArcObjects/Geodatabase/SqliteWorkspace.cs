@@ -124,6 +124,8 @@ namespace ESRI.ArcGIS.Geodatabase
     public string PathName { get { return Root.FilePath; } }
     public void ExecuteSQL(string sqlStmt) { Execute(sqlStmt); }
     public esriConnectionDBMS ConnectionDBMS { get { return esriConnectionDBMS.esriDBMS_Unknown; } }
+    /// <summary>The user that the database knows: the one running the process, as in the version locks.</summary>
+    public string ConnectedUser { get { return Environment.UserName; } }
 
     public bool get_NameExists(esriDatasetType type, string name) { return ResolveTableName(name) != null; }
 

@@ -107,12 +107,14 @@ namespace ESRI.ArcGIS.Geometry
     /// <summary>
     /// The common part of this curve and the other geometry: a point, with the z and m of this curve there, when the other is a point;
     /// else the lines, merged into parts that follow this curve's direction, with measures taken from this curve.
+    /// It is empty unless the result dimension is that of those parts (0 for a point, 1 for lines).
     /// </summary>
     public IGeometry Intersect(IGeometry other, esriGeometryDimension resultDimension)
     {
       var that = (GeometryBase)other;
       var curve = (CurveBase)this;
-      Nts.Geometry result = IsEmpty || that.IsEmpty ? Nts.GeometryCollection.Empty : Topology.Overlay(this, that);
+      bool dimensionFits = resultDimension == (that is PointClass ? esriGeometryDimension.esriGeometry0Dimension : esriGeometryDimension.esriGeometry1Dimension);
+      Nts.Geometry result = IsEmpty || that.IsEmpty || !dimensionFits ? Nts.GeometryCollection.Empty : Topology.Overlay(this, that);
       if (that is PointClass)
       {
         var point = new PointClass { SpatialReference = SpatialReference, MAware = MAware, ZAware = ZAware };

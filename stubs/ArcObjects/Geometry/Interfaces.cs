@@ -16,6 +16,7 @@ namespace ESRI.ArcGIS.Geometry
 
   public enum esriGeometryDimension
   {
+    esriGeometry0Dimension = 1,
     esriGeometry1Dimension = 2,
     esriGeometry2Dimension = 4,
   }

@@ -73,6 +73,7 @@ namespace ESRI.Solutions.LRSServer
       "utilityNetworkLayers",
       "nonLRSLayers",
       "tables",
+      "query",
       "geometryToMeasure",
       "measureToGeometry",
       "queryLookupTable", 
@@ -294,7 +295,7 @@ namespace ESRI.Solutions.LRSServer
       if (!DoesConnectedUserHaveLRSEditingPrivileges())
       {
         // Check user privileges for the requested Resource/Operation
-        string action = String.IsNullOrEmpty(resourceName) ? operationName : resourceName;
+        string action = String.IsNullOrEmpty(operationName) ? resourceName : operationName;
         if (!String.IsNullOrEmpty(action))
         {
           if (viewerResourcesAndOperations.IndexOf(action) == -1)

@@ -44,8 +44,8 @@ namespace ESRI.Solutions.LRSServer.Editing
 
           for (int i = 1; i <= _retries; i++)
           {
-            Thread.Sleep(Math.Min(_maxWaitTime, waitTime));
-            waitTime *= 2;
+            Thread.Sleep(waitTime);
+            waitTime = Math.Min(_maxWaitTime, waitTime * 2);
 
             Reconcile(versionName);
 

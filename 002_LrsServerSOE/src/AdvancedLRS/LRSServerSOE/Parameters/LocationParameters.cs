@@ -219,7 +219,7 @@ namespace ESRI.Solutions.LRSServer.Parameters
             }
 
             // list is already not empty if measure exists and firstItem measure doesn't - there is already a from to, invalid
-            if (measuresList[0].Measure != null && newMeasures.Measure == null)
+            if ((measuresList[0].Measure != null) != (newMeasures.Measure != null))
                 throw new RestException((int)HttpStatusCode.BadRequest,
                     String.Format(Properties.Resources.InvalidParameter, _locationsParam));
 

@@ -41,6 +41,7 @@ namespace ESRI.Solutions.LRSServer.Model
             catch (System.Exception ex)
             {
                 logger.LogMessage(ArcGIS.SOESupport.ServerLogger.msgType.error, "LRSServer.Init", 9000, "Unable to read LRS metadata: " + ex.ToString());
+                return new List<AdvancedLRS.Core.Lrs>();
             }
             lrsList = lrsList ?? new List<AdvancedLRS.Core.Lrs>();
             _cache.Add(new WorkspaceLrs(workspace, lrsList));

@@ -27,6 +27,7 @@ namespace ESRI.Solutions.LRSServer.Utils
             {
                 return null;
             }
+            measure = Math.Min(Math.Max(measure, redline.FromMeasure.Value), redline.ToMeasure.Value);
             IPoint pt = ConvertRedlineMeasureToPoint(measure, redline);
             if (_isEventZEnabled)
             {
@@ -48,6 +49,7 @@ namespace ESRI.Solutions.LRSServer.Utils
             {
                 return null;
             }
+            fromMeasure = Math.Max(fromMeasure, redline.FromMeasure.Value);
 
             IPoint fromPt = ConvertRedlineMeasureToPoint(fromMeasure, redline);
             if (fromPt != null)

@@ -47,6 +47,7 @@ namespace ESRI.Solutions.LRSServer.Handlers.Support
             }
 
             // Project to network SR using best transformation.
+            ISpatialReference inSR = shape.SpatialReference;
             shape.ProjectWithBestTransformation(_networkSR);
             if (String.IsNullOrEmpty(routeGeometryLocation.RouteId))
             {
@@ -60,8 +61,10 @@ namespace ESRI.Solutions.LRSServer.Handlers.Support
                 ((ISpatialFilter)queryFilter).SubFields = _network.PersistedFeatureClassRouteIdFieldName + "," + _networkFeatureClass.ShapeFieldName;
                 if (_tolerance > 0)
                 {
-                    IGeometry geom = shape;
-                    geom = ((ITopologicalOperator)shape).Buffer(_tolerance);
+                    IGeometry geom = shape.Clone();
+                    geom.ProjectWithBestTransformation(inSR);
+                    geom = ((ITopologicalOperator)geom).Buffer(_tolerance);
+                    geom.ProjectWithBestTransformation(_networkSR);
                     ((ISpatialFilter)queryFilter).Geometry = geom;
                 }
                 else

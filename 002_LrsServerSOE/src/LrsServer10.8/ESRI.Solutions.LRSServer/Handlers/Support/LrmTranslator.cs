@@ -78,7 +78,7 @@ namespace ESRI.Solutions.LRSServer.Handlers.Support
                                 IPolyline targetLocationShape = found.Shape as IPolyline;
                                 if (!targetLocationShape.IsNullOrEmpty())
                                 {
-                                    esriGeometryDimension dim = cleanedGeometry.GeometryType == esriGeometryType.esriGeometryPoint ? esriGeometryDimension.esriGeometry1Dimension : esriGeometryDimension.esriGeometry2Dimension;
+                                    esriGeometryDimension dim = cleanedGeometry.GeometryType == esriGeometryType.esriGeometryPoint ? esriGeometryDimension.esriGeometry0Dimension : esriGeometryDimension.esriGeometry1Dimension;
                                     IGeometry intersection = ((ITopologicalOperator)targetLocationShape).Intersect(cleanedGeometry, dim);
                                     if (!intersection.IsNullOrEmpty())
                                     {

@@ -236,7 +236,9 @@ namespace ESRI.Solutions.LRSServer.Handlers
             if (_tolerance > 0)
             {
                 IEnvelope envelope = queryPoint.Envelope;
+                envelope.ProjectWithBestTransformation(_inSR);
                 envelope.Expand(_tolerance, _tolerance, false);
+                envelope.ProjectWithBestTransformation(_networkFC.GetSpatialReference());
                 spatialFilter.Geometry = envelope;
             }
             else
