@@ -63,12 +63,11 @@ namespace ESRI.Solutions.LRSServer.Handlers
 
             bool missingVersion = (editVersion == null);
 
-            bool transferringLocks = transferExistingLocks;
             _acquireLocks = LockUtil.ValidateLockInfoArray(context.OperationInput,
                                                            _acquireLocksParameter,
                                                            context.MapInfo,
                                                            _lrsInfo.Id,
-                                                           transferringLocks);
+                                                           transferExistingLocks);
             if (!transferExistingLocks)
             {
                 string lockRootVersion = LockUtil.GetLockRootVersionName(_lrsInfo.Lrs);

@@ -17,7 +17,7 @@ namespace ESRI.Solutions.LRSServer.Handlers {
                 throw new RestException(400, string.Format(Properties.Resources.InvalidParameter, _nameParameter));
             }
 
-            var parentVersion = (IVersion)ValidationUtil.GetVersion(lrsInfo.Lrs.FeatureWorkspace as IWorkspace,
+            var parentVersion = ValidationUtil.GetVersion(lrsInfo.Lrs.FeatureWorkspace as IWorkspace,
                 context.OperationInput,
                 _parentVersionParameter,
                 required: true);

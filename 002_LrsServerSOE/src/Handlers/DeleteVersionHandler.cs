@@ -17,7 +17,7 @@ namespace ESRI.Solutions.LRSServer.Handlers {
 
             var lrsInfo = ValidationUtil.GetLrsId(context.MapInfo, context.OperationInput, "lrsId");
 
-            IVersion version = (IVersion)ValidationUtil.GetVersion(lrsInfo.Lrs.FeatureWorkspace as IWorkspace,
+            IVersion version = ValidationUtil.GetVersion(lrsInfo.Lrs.FeatureWorkspace as IWorkspace,
                 context.OperationInput,
                 _nameParameter,
                 required: true);
@@ -70,9 +70,9 @@ namespace ESRI.Solutions.LRSServer.Handlers {
 
         private String GetSdeSchemaOwner(IVersion version) {
             IVersionedWorkspace versionedWs = (IVersionedWorkspace)version;
-            string qualifiedName = SplitVersionName(versionedWs.DefaultVersion.VersionName)[0];
-            if (!String.IsNullOrEmpty(qualifiedName)) {
-                return qualifiedName;
+            string schemaOwner = SplitVersionName(versionedWs.DefaultVersion.VersionName)[0];
+            if (!String.IsNullOrEmpty(schemaOwner)) {
+                return schemaOwner;
             }
             // Every SDE installation starts out with a standard 'sde' login.
             return "sde";
@@ -90,21 +90,21 @@ namespace ESRI.Solutions.LRSServer.Handlers {
                 return false;
             }
 
-            String qualifiedName = GetSdeSchemaOwner(version);
-            String[] versionName = SplitVersionName(version.VersionName);
-            string enqueuedIdent = versionName[0].EscapeSingleQuotes().Enquote(true), enqueuedVer = versionName[1].EscapeSingleQuotes().Enquote(true),
-                enqueuedFullName = version.VersionName.EscapeSingleQuotes().Enquote(true);
+            String schemaOwner = GetSdeSchemaOwner(version);
+            String[] versionNameParts = SplitVersionName(version.VersionName);
+            string quotedIdent = versionNameParts[0].EscapeSingleQuotes().Enquote(true), quotedVer = versionNameParts[1].EscapeSingleQuotes().Enquote(true),
+                quotedFullName = version.VersionName.EscapeSingleQuotes().Enquote(true);
             string query;
             // All we need is a user name and a version name
             switch (dbms) {
                 case esriConnectionDBMS.esriDBMS_SQLServer:
-                    query = string.Format("EXEC {0}.SDE_versions_def_delete {1},{2}", qualifiedName, enqueuedIdent, enqueuedVer);
+                    query = string.Format("EXEC {0}.SDE_versions_def_delete {1},{2}", schemaOwner, quotedIdent, quotedVer);
                     break;
                 case esriConnectionDBMS.esriDBMS_Oracle:
-                    query = string.Format("BEGIN {0}.version_user_ddl.delete_version({1}); END;", qualifiedName, enqueuedFullName);
+                    query = string.Format("BEGIN {0}.version_user_ddl.delete_version({1}); END;", schemaOwner, quotedFullName);
                     break;
                 case esriConnectionDBMS.esriDBMS_PostgreSQL:
-                    query = string.Format("SELECT {0}.sde_delete_version({1})", qualifiedName, enqueuedFullName);
+                    query = string.Format("SELECT {0}.sde_delete_version({1})", schemaOwner, quotedFullName);
                     break;
                 default:
                     return false;

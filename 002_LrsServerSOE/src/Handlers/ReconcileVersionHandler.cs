@@ -631,9 +631,7 @@ namespace ESRI.Solutions.LRSServer.Handlers
                         {
                             if (item.RouteId == addedLock.RouteId)
                             {
-                                int layerId2 = item.LayerId;
-                                int? lockLayerId2 = addedLockLayerId;
-                                return layerId2 == lockLayerId2.GetValueOrDefault() && lockLayerId2.HasValue;
+                                return item.LayerId == addedLockLayerId;
                             }
                             return false;
                         });

@@ -39,7 +39,7 @@ namespace ESRI.Solutions.LRSServer.Utils
         }
 
         /// <summary>
-        ///   Returns the name of the LRS with the specified network ID, or the empty string if not defined.
+        ///   Returns the name of the network with the specified network ID, or the empty string if not defined.
         /// </summary>
         /// <param name="lrs">The LRS.</param>
         /// <param name="networkId">The network ID.</param>
