@@ -143,10 +143,10 @@ namespace ESRI.Solutions.LRSServer.Handlers
             List<string> routeIds = _qcParams.Locations.Select(loc => loc.RouteId).Concat(_qcParams.Locations.Where(loc => !loc.IsSingleRouteLocation()).Select(loc => loc.ToRouteId)).Distinct().ToList();
             for (int i = 0; i < routeIds.Count; i += MAX_OUTPUT_RECORDS)
             {
-                int batchSize = Math.Min(i + MAX_OUTPUT_RECORDS, routeIds.Count);
+                int endIndex = Math.Min(i + MAX_OUTPUT_RECORDS, routeIds.Count);
                 using (ComReleaser comReleaser = new ComReleaser())
                 {
-                    IFeatureCursor cursor = QueryRoutesByRouteId(networkFC, networkLayer.Network, routeIds, i, batchSize);
+                    IFeatureCursor cursor = QueryRoutesByRouteId(networkFC, networkLayer.Network, routeIds, i, endIndex);
                     comReleaser.ManageLifetime(cursor);
 
                     IFeature feature;
@@ -176,10 +176,10 @@ namespace ESRI.Solutions.LRSServer.Handlers
             List<string> lineIds = lineIdSet.ToList();
             for (int i = 0; i < lineIds.Count; i += MAX_OUTPUT_RECORDS)
             {
-                int batchSize = Math.Min(i + MAX_OUTPUT_RECORDS, lineIds.Count);
+                int endIndex = Math.Min(i + MAX_OUTPUT_RECORDS, lineIds.Count);
                 using (ComReleaser comReleaser = new ComReleaser())
                 {
-                    IFeatureCursor cursor = QueryRoutesByLineId(networkFC, networkLayer.Network, lineIds, i, batchSize);
+                    IFeatureCursor cursor = QueryRoutesByLineId(networkFC, networkLayer.Network, lineIds, i, endIndex);
                     comReleaser.ManageLifetime(cursor);
 
                     IFeature feature;
@@ -226,10 +226,10 @@ namespace ESRI.Solutions.LRSServer.Handlers
             List<string> routeIds = batchRoutes.Select(loc => loc.RouteId).Distinct().ToList();
             for (int i = 0; i < routeIds.Count; i += MAX_OUTPUT_RECORDS)
             {
-                int batchSize = Math.Min(i + MAX_OUTPUT_RECORDS, routeIds.Count);
+                int endIndex = Math.Min(i + MAX_OUTPUT_RECORDS, routeIds.Count);
                 using (ComReleaser comReleaser = new ComReleaser())
                 {
-                    IFeatureCursor cursor = QueryRoutesByRouteId(networkFC, batch.Network, routeIds, i, batchSize);
+                    IFeatureCursor cursor = QueryRoutesByRouteId(networkFC, batch.Network, routeIds, i, endIndex);
                     comReleaser.ManageLifetime(cursor);
 
                     IFeature feature;
@@ -259,10 +259,10 @@ namespace ESRI.Solutions.LRSServer.Handlers
             List<string> lineIds = lineIdSet.ToList();
             for (int i = 0; i < lineIds.Count; i += MAX_OUTPUT_RECORDS)
             {
-                int batchSize = Math.Min(i + MAX_OUTPUT_RECORDS, lineIds.Count);
+                int endIndex = Math.Min(i + MAX_OUTPUT_RECORDS, lineIds.Count);
                 using (ComReleaser comReleaser = new ComReleaser())
                 {
-                    IFeatureCursor cursor = QueryRoutesByLineId(networkFC, batch.Network, lineIds, i, batchSize);
+                    IFeatureCursor cursor = QueryRoutesByLineId(networkFC, batch.Network, lineIds, i, endIndex);
                     comReleaser.ManageLifetime(cursor);
 
                     IFeature feature;
@@ -311,22 +311,22 @@ namespace ESRI.Solutions.LRSServer.Handlers
                     QcLineRouteInfo toInfo = _lineInfoManager.GetByRouteId(networkLayer.LrsInfo, networkLayer.Network, loc.ToRouteId);
 
                     // Make sure related routes can be found by Id
-                    const string Cat = "locations";
+                    const string paramName = "locations";
                     if (fromInfo == null)
-                        throw new RestException((int)HttpStatusCode.BadRequest, string.Format(Resources.InvalidParameter, Cat), string.Format(Resources.InvalidItemProperty, i + 1, "routeId"));
+                        throw new RestException((int)HttpStatusCode.BadRequest, string.Format(Resources.InvalidParameter, paramName), string.Format(Resources.InvalidItemProperty, i + 1, "routeId"));
                     if (toInfo == null)
-                        throw new RestException((int)HttpStatusCode.BadRequest, string.Format(Resources.InvalidParameter, Cat), string.Format(Resources.InvalidItemProperty, i + 1, "toRouteId"));
+                        throw new RestException((int)HttpStatusCode.BadRequest, string.Format(Resources.InvalidParameter, paramName), string.Format(Resources.InvalidItemProperty, i + 1, "toRouteId"));
 
                     // Make sure routes all have valid line info
                     if (string.IsNullOrEmpty(fromInfo.LineId) || string.IsNullOrEmpty(toInfo.LineId))
-                        throw new RestException((int)HttpStatusCode.BadRequest, string.Format(Resources.InvalidParameter, Cat), string.Format(Resources.ItemRouteHasInvalidLineId, i + 1));
+                        throw new RestException((int)HttpStatusCode.BadRequest, string.Format(Resources.InvalidParameter, paramName), string.Format(Resources.ItemRouteHasInvalidLineId, i + 1));
 
                     // Make sure from/to routes are on the same primary network line
                     if (fromInfo.LineId != toInfo.LineId)
-                        throw new RestException((int)HttpStatusCode.BadRequest, string.Format(Resources.InvalidParameter, Cat), string.Format(Resources.ItemRoutesHaveDifferentLineIds, i + 1));
+                        throw new RestException((int)HttpStatusCode.BadRequest, string.Format(Resources.InvalidParameter, paramName), string.Format(Resources.ItemRoutesHaveDifferentLineIds, i + 1));
 
                     if (!fromInfo.LineOrder.HasValue || !toInfo.LineOrder.HasValue)
-                        throw new RestException((int)HttpStatusCode.BadRequest, string.Format(Resources.InvalidParameter, Cat), string.Format(Resources.ItemRouteHasInvalidLineOrder, i + 1));
+                        throw new RestException((int)HttpStatusCode.BadRequest, string.Format(Resources.InvalidParameter, paramName), string.Format(Resources.ItemRouteHasInvalidLineOrder, i + 1));
 
                     // Reverse routes/measures if needed
                     if (fromInfo.LineOrder > toInfo.LineOrder)
@@ -686,14 +686,14 @@ namespace ESRI.Solutions.LRSServer.Handlers
 
             for (int i = 0; i < routeIdsForQuery.Count; i += MAX_OUTPUT_RECORDS)
             {
-                int batchSize = Math.Min(i + MAX_OUTPUT_RECORDS, routeIdsForQuery.Count);
+                int endIndex = Math.Min(i + MAX_OUTPUT_RECORDS, routeIdsForQuery.Count);
 
                 foreach (string routeIdFieldName in new[] {eventLayer.RouteIdFieldName, eventLayer.ToRouteIdFieldName})
                 {
                     IQueryFilter filter = new QueryFilterClass();
 
                     bool isStringField = eventFields.IsStringFieldType(routeIdFieldName);
-                    filter.WhereClause = routeIdsForQuery.BuildSqlInClause(i, batchSize, routeIdFieldName, isStringField);
+                    filter.WhereClause = routeIdsForQuery.BuildSqlInClause(i, endIndex, routeIdFieldName, isStringField);
                     filter.AppendTemporalFilter(eventLayer.FromDateFieldName, eventLayer.ToDateFieldName, _qcParams.TemporalViewDate, eventTable.GetWorkspace());
                     filter.SubFields = string.Join(",", eventTable.OIDFieldName, eventLayer.RouteIdFieldName, eventLayer.ToRouteIdFieldName, eventLayer.EventIdFieldName, eventLayer.FromMeasureFieldName, eventLayer.ToMeasureFieldName);
 
@@ -835,10 +835,10 @@ namespace ESRI.Solutions.LRSServer.Handlers
             List<string> routeIds = _qcParams.Locations.Select(loc => loc.RouteId).ToList();
             for (int i = 0; i < routeIds.Count; i += MAX_OUTPUT_RECORDS)
             {
-                int batchSize = Math.Min(i + MAX_OUTPUT_RECORDS, routeIds.Count);
+                int endIndex = Math.Min(i + MAX_OUTPUT_RECORDS, routeIds.Count);
                 using (ComReleaser comReleaser = new ComReleaser())
                 {
-                    IFeatureCursor sourceCursor = QueryRoutesByRouteId(sourceFC, sourceNetwork, routeIds, i, batchSize, targetSR);
+                    IFeatureCursor sourceCursor = QueryRoutesByRouteId(sourceFC, sourceNetwork, routeIds, i, endIndex, targetSR);
                     comReleaser.ManageLifetime(sourceCursor);
 
                     IFeature sourceFeature;

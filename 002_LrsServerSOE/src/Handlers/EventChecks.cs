@@ -70,7 +70,7 @@ namespace ESRI.Solutions.LRSServer.Handlers
             //If the output event geometry uses truncated measures, MMin and MMax are the first and last measurable vertex in the route shape.
             //Otherwise, MMin and MMax are the first and last vertex in the measured route shape (that may not be measurable).  
             IMSegmentation2 routeMoS = routeShape as IMSegmentation2;
-            double routeMoSMin = (routeShape as IMSegmentation2).Select(mseg => mseg.MMin, double.NaN);
+            double routeMoSMin = routeMoS.Select(mseg => mseg.MMin, double.NaN);
             double routeMoSMax = routeMoS.Select(mseg => mseg.MMax, double.NaN);
 
             // Add out-of-bounds measure segments as "gaps" for detection
@@ -282,7 +282,7 @@ namespace ESRI.Solutions.LRSServer.Handlers
             // If the output event geometry uses truncated measures, MMin and MMax are the first and last measurable vertex in the route shape.
             // Otherwise, MMin and MMax are the first and last vertex in the measured route shape (that may not be measurable).  
             IMSegmentation2 routeMoS = routeShape as IMSegmentation2;
-            double routeMin = (routeShape as IMSegmentation2).Select(mseg => mseg.MMin, double.NaN);
+            double routeMin = routeMoS.Select(mseg => mseg.MMin, double.NaN);
             double routeMax = routeMoS.Select(mseg => mseg.MMax, double.NaN);
             if (routeMin.IsNaNOrInfinity() || routeMax.IsNaNOrInfinity()) return null; //route heavily degraded; skip this check
             // Check for gaps in attribution region

@@ -41,7 +41,7 @@ namespace ESRI.Solutions.LRSServer.Handlers
 
         #endregion
 
-        #region ILrsSoeHandler
+        #region ILrsRestHandler
 
         /// <summary>
         /// Loads the attribute set and generates the response.
@@ -174,7 +174,7 @@ namespace ESRI.Solutions.LRSServer.Handlers
                 _context.LogDebug(GetType().Name, $"Processing batch of {batchRouteIds.Count} routes for network {batch.Network.Name}");
                 var isSameNetwork = (LrsLayerUtil.LrsNetworkKey(batch.LrsInfo, batch.Network) == locationNetworkKey);
 
-                var eventWorkspace = LrsLayerUtil.GetVersionedWorkspace(batch.LrsInfo.Lrs.FeatureWorkspace, qryParams.GdbVersion) as IFeatureWorkspace;
+                var eventWorkspace = LrsLayerUtil.GetVersionedWorkspace(batch.LrsInfo.Lrs.FeatureWorkspace, qryParams.GdbVersion);
                 var eventFeatureClass = eventWorkspace.OpenFeatureClass(batch.LrsInfo.Lrs.GetFullyQualifiedName(batch.Network.PersistedFeatureClassName));
 
                 RouteFeatureCache eventRouteCache;
@@ -457,19 +457,19 @@ namespace ESRI.Solutions.LRSServer.Handlers
 
             double eventFrom = eventShape.FromPoint.M;
             double eventTo = eventShape.ToPoint.M;
-            bool isFromWithinTolerance = fromMeasure.IsWithinTolerance(eventFrom, mTolerance);
+            bool isFromNearFrom = fromMeasure.IsWithinTolerance(eventFrom, mTolerance);
             bool isFromNearTo = fromMeasure.IsWithinTolerance(eventTo, mTolerance);
-            bool isToWithinTolerance = toMeasure.IsWithinTolerance(eventFrom, mTolerance);
+            bool isToNearFrom = toMeasure.IsWithinTolerance(eventFrom, mTolerance);
             bool isToNearTo = toMeasure.IsWithinTolerance(eventTo, mTolerance);
 
             // don't clip if both measures already match the ends of the event feature
-            if (isFromWithinTolerance && isToNearTo) return;
-            if (isFromNearTo && isToWithinTolerance) return;
+            if (isFromNearFrom && isToNearTo) return;
+            if (isFromNearTo && isToNearFrom) return;
 
             // clip the measures to the measure bounds of the event feature
-            if (isFromWithinTolerance) { toMeasure = eventTo; return; }
+            if (isFromNearFrom) { toMeasure = eventTo; return; }
             if (isFromNearTo) { toMeasure = eventFrom; return; }
-            if (isToWithinTolerance) { fromMeasure = eventTo; return; }
+            if (isToNearFrom) { fromMeasure = eventTo; return; }
             if (isToNearTo) { fromMeasure = eventFrom; return; }
             fromMeasure = eventFrom;
             toMeasure = eventTo;
@@ -640,8 +640,8 @@ namespace ESRI.Solutions.LRSServer.Handlers
                 // load the from_measure and to_measure values for the location feature
 
                 var measures = new List<double>();
-                var isLocationRoute = LoadMeasures(measures, routeId, qryParams, locationRouteIdToEvents, mTolerance);
-                var routeMeasureToLayerIdToEvent = CreateRouteMeasureToLayerIdToEvent(measures, isLocationRoute, routeId, qryParams, locationRouteIdToEvents, mTolerance);
+                var hasMeasure = LoadMeasures(measures, routeId, qryParams, locationRouteIdToEvents, mTolerance);
+                var routeMeasureToLayerIdToEvent = CreateRouteMeasureToLayerIdToEvent(measures, hasMeasure, routeId, qryParams, locationRouteIdToEvents, mTolerance);
 
                 // load measures from intersect and create output
 
@@ -1147,23 +1147,23 @@ namespace ESRI.Solutions.LRSServer.Handlers
 
             if (networkLayer.SupportsLines)
             {
-                var routeLineId = GetFieldAlias(layerFields, networkLayer.LineIdFieldName, FieldNameLocationLineId);
-                var routeLineName = GetFieldAlias(layerFields, networkLayer.LineNameFieldName, FieldNameLocationLineName);
-                var routeLineOrder = GetFieldAlias(layerFields, networkLayer.LineOrderFieldName, FieldNameLocationLineOrder);
+                var lineIdAlias = GetFieldAlias(layerFields, networkLayer.LineIdFieldName, FieldNameLocationLineId);
+                var lineNameAlias = GetFieldAlias(layerFields, networkLayer.LineNameFieldName, FieldNameLocationLineName);
+                var lineOrderAlias = GetFieldAlias(layerFields, networkLayer.LineOrderFieldName, FieldNameLocationLineOrder);
 
-                AddLocationField(fields, FieldNameLocationLineId, routeLineId, esriFieldType.esriFieldTypeString);
-                AddLocationField(fields, FieldNameLocationLineName, routeLineName, esriFieldType.esriFieldTypeString);
-                AddLocationField(fields, FieldNameLocationLineOrder, routeLineOrder, esriFieldType.esriFieldTypeInteger);
+                AddLocationField(fields, FieldNameLocationLineId, lineIdAlias, esriFieldType.esriFieldTypeString);
+                AddLocationField(fields, FieldNameLocationLineName, lineNameAlias, esriFieldType.esriFieldTypeString);
+                AddLocationField(fields, FieldNameLocationLineOrder, lineOrderAlias, esriFieldType.esriFieldTypeInteger);
             }
 
 
-            var routeId = GetFieldAlias(layerFields, networkLayer.CompositeRouteIdFieldName, FieldNameLocationRouteId);
-            AddLocationField(fields, FieldNameLocationRouteId, routeId, esriFieldType.esriFieldTypeString);
+            var routeIdAlias = GetFieldAlias(layerFields, networkLayer.CompositeRouteIdFieldName, FieldNameLocationRouteId);
+            AddLocationField(fields, FieldNameLocationRouteId, routeIdAlias, esriFieldType.esriFieldTypeString);
 
             if (networkLayer.Network.SupportsRouteName)
             {
-                var routeName = GetFieldAlias(layerFields, networkLayer.RouteNameFieldName, FieldNameLocationRouteName);
-                AddLocationField(fields, FieldNameLocationRouteName, routeName, esriFieldType.esriFieldTypeString);
+                var routeNameAlias = GetFieldAlias(layerFields, networkLayer.RouteNameFieldName, FieldNameLocationRouteName);
+                AddLocationField(fields, FieldNameLocationRouteName, routeNameAlias, esriFieldType.esriFieldTypeString);
             }
 
             if (geometryType == esriGeometryType.esriGeometryPolyline)

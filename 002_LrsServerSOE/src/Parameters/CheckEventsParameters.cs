@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.Solutions.LRSServer.Utils;
 using ESRI.Solutions.AdvancedLRS.Core.Utils;
-using App = ESRI.Solutions.AdvancedLRS.Core.GenericUtils;
+using GenericUtils = ESRI.Solutions.AdvancedLRS.Core.GenericUtils;
 
 namespace ESRI.Solutions.LRSServer.Parameters
 {
@@ -70,7 +70,7 @@ namespace ESRI.Solutions.LRSServer.Parameters
             double? toMeas = ValidationUtil.GetDouble(operationInput, _toMeasureParam);
             if (fromMeas != null && toMeas != null)
             {
-                if (fromMeas.Value >= toMeas.Value || App.IsWithinTolerance(toMeas.Value, fromMeas.Value, 1e-06))
+                if (fromMeas.Value >= toMeas.Value || GenericUtils.IsWithinTolerance(toMeas.Value, fromMeas.Value, 1e-06))
                     throw new RestException(400, string.Format(Resources.ParameterMustBeLessThan, _fromMeasureParam, _toMeasureParam));
             }
 
