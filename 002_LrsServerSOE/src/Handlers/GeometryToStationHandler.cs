@@ -270,13 +270,13 @@ namespace ESRI.Solutions.LRSServer.Handlers
             if (closestStation != null)
             {
                 double measureTolerance = _networkFC.GetMTolerance();
-                double units = measureTolerance.ConvertUnits((esriUnits)_layerInfo.ParentNetwork.UnitsOfMeasure, _layerInfo.StationUnits);
+                double stationTolerance = measureTolerance.ConvertUnits((esriUnits)_layerInfo.ParentNetwork.UnitsOfMeasure, _layerInfo.StationUnits);
 
                 double dif = Math.Abs(closestStation.Measure - measure);
                 bool isAfterTheStation = (closestStation.IsFromRouteEnd && (measure > closestStation.Measure + measureTolerance)) ||
                                          (!closestStation.IsFromRouteEnd && (measure < closestStation.Measure - measureTolerance));
                 double stationDif = (dif).ConvertUnits((esriUnits)_layerInfo.ParentNetwork.UnitsOfMeasure, _layerInfo.StationUnits);
-                return (isAfterTheStation ? (closestStation.BackStation - stationDif) : (closestStation.AheadStation + stationDif)).FormatStation(units);
+                return (isAfterTheStation ? (closestStation.BackStation - stationDif) : (closestStation.AheadStation + stationDif)).FormatStation(stationTolerance);
             }
             return null;
         }

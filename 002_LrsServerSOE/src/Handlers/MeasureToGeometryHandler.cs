@@ -321,17 +321,17 @@ namespace ESRI.Solutions.LRSServer.Handlers
                 GeometryType = esriGeometryType.esriGeometryPolyline
             };
             // Determine if we need to flip the input routes since we can only expect increasing M-values after constructing the line
-            bool isIncreasing;
+            bool isReverseLineDirection;
             IList<IPolyline> outRouteShapes = StationSeriesUtil.GetIntermediateRouteShapes(lineRoutes,
                 fromRoute.LineOrder.Value,
                 toRoute.LineOrder.Value,
-                out isIncreasing);
+                out isReverseLineDirection);
 
             var fromRouteShape = (IPolyline)fromRoute.Shape;
             var toRouteShape = (IPolyline)toRoute.Shape;
             var fromStart = fromMeasure;
-            var fromEnd = isIncreasing ? fromRouteShape.FromPoint.M : fromRouteShape.ToPoint.M;
-            var toStart = isIncreasing ? toRouteShape.ToPoint.M : toRouteShape.FromPoint.M;
+            var fromEnd = isReverseLineDirection ? fromRouteShape.FromPoint.M : fromRouteShape.ToPoint.M;
+            var toStart = isReverseLineDirection ? toRouteShape.ToPoint.M : toRouteShape.FromPoint.M;
             var toEnd = toMeasure;
 
             var outFromRouteMeasure = LocatePolyline(fromRouteShape, fromRoute.RouteId, fromStart, fromEnd, false);

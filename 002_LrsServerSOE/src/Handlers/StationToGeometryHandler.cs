@@ -242,7 +242,7 @@ namespace ESRI.Solutions.LRSServer.Handlers
             double resultFromMeasure = fromStations[0].Measure;
             double resultToMeasure = toStations[0].Measure;
             LocatingError error;
-            var geom = (IPolyline)routeShape.GetSubcurveBetweenMsWithLocError(resultFromMeasure, resultToMeasure, _mTolerance, out error);
+            var geom = routeShape.GetSubcurveBetweenMsWithLocError(resultFromMeasure, resultToMeasure, _mTolerance, out error);
             result.LocatingError = error;
             if (!geom.IsNullOrEmpty())
             {
@@ -268,20 +268,20 @@ namespace ESRI.Solutions.LRSServer.Handlers
             IList<StationEventAndMeasure> resultMeasures = new List<StationEventAndMeasure>();
             for (var i = 0; i < stations.Count; i++)
             {
-                var stationCum = stations[i];
+                var stationCur = stations[i];
                 double fromM = min, toM = max;
                 if (i > 0)
                 {
                     var stationPrev = stations[i - 1];
-                    fromM = (stationCum.Measure + stationPrev.Measure) / 2;
+                    fromM = (stationCur.Measure + stationPrev.Measure) / 2;
                 }
                 if (i < stations.Count - 1)
                 {
                     var stationNext = stations[i + 1];
-                    toM = (stationCum.Measure + stationNext.Measure) / 2;
+                    toM = (stationCur.Measure + stationNext.Measure) / 2;
                 }
 
-                CheckStationValueInRange(stationValue, stationCum, fromM, toM, mTol, resultMeasures);
+                CheckStationValueInRange(stationValue, stationCur, fromM, toM, mTol, resultMeasures);
             }
 
             return resultMeasures;

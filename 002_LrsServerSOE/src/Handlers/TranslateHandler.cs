@@ -143,7 +143,7 @@ namespace ESRI.Solutions.LRSServer.Handlers
 				.ToHashSet();
 
 			// Initialize ToRouteId cache if needed
-			var toRouteIds = (HashSet<string>)null;
+			HashSet<string> toRouteIds = null;
 			if (_isStationSeries)
 			{
 				toRouteIds = _inputLocations
@@ -260,11 +260,11 @@ namespace ESRI.Solutions.LRSServer.Handlers
 			}
 
 			// Trace the intermediate route shapes
-			var intermediateShapesList = _sourceLineCache.Get(fromRouteData.LineId).ToList();
+			var lineRoutes = _sourceLineCache.Get(fromRouteData.LineId).ToList();
 			var sourceRouteFromLineOrder = fromRouteData.LineOrder.Value;
 			var sourceRouteToLineOrder = toRouteData.LineOrder.Value;
-			bool passedLineVertex;
-			var intermediateShapes = StationSeriesUtil.GetIntermediateRouteShapes(intermediateShapesList, sourceRouteFromLineOrder, sourceRouteToLineOrder, out passedLineVertex);
+			bool isReverseLineDirection;
+			var intermediateShapes = StationSeriesUtil.GetIntermediateRouteShapes(lineRoutes, sourceRouteFromLineOrder, sourceRouteToLineOrder, out isReverseLineDirection);
 
 			var fromMeasure = inputLoc.FromMeasure ?? double.NaN;
 			var toMeasure = inputLoc.ToMeasure ?? double.NaN;
@@ -272,24 +272,24 @@ namespace ESRI.Solutions.LRSServer.Handlers
 			// Set FromMeasure/ToMeasure if empty
 			if (!inputLoc.HasFromMeasure)
 			{
-				var fromHasInputFromMeasure = passedLineVertex ? fromRouteShape.ToPoint.M : fromRouteShape.FromPoint.M;
-				fromMeasure = fromHasInputFromMeasure;
-				fromHasInputFromMeasure = fromHasInputFromMeasure.Round(_sourceLayerInfo.Network.MeasuresDisplayPrecision);
-				inputLoc.FromMeasure = fromHasInputFromMeasure;
+				var defaultFromMeasure = isReverseLineDirection ? fromRouteShape.ToPoint.M : fromRouteShape.FromPoint.M;
+				fromMeasure = defaultFromMeasure;
+				defaultFromMeasure = defaultFromMeasure.Round(_sourceLayerInfo.Network.MeasuresDisplayPrecision);
+				inputLoc.FromMeasure = defaultFromMeasure;
 			}
 
 			if (!inputLoc.HasToMeasure)
 			{
-				var toHasInputToMeasure = passedLineVertex ? toRouteShape.FromPoint.M : toRouteShape.ToPoint.M;
-				toMeasure = toHasInputToMeasure;
-				toHasInputToMeasure = toHasInputToMeasure.Round(_sourceLayerInfo.Network.MeasuresDisplayPrecision);
-				inputLoc.ToMeasure = toHasInputToMeasure;
+				var defaultToMeasure = isReverseLineDirection ? toRouteShape.FromPoint.M : toRouteShape.ToPoint.M;
+				toMeasure = defaultToMeasure;
+				defaultToMeasure = defaultToMeasure.Round(_sourceLayerInfo.Network.MeasuresDisplayPrecision);
+				inputLoc.ToMeasure = defaultToMeasure;
 			}
 
 			// Create merged feature with trimmed geometry from route from route geometry to right end
 			var fromMeasureLine = fromMeasure;
-			var fromCrossingMeasureLine = passedLineVertex ? fromRouteShape.FromPoint.M : fromRouteShape.ToPoint.M;
-			var toCrossingMeasureLine = passedLineVertex ? toRouteShape.ToPoint.M : toRouteShape.FromPoint.M;
+			var fromCrossingMeasureLine = isReverseLineDirection ? fromRouteShape.FromPoint.M : fromRouteShape.ToPoint.M;
+			var toCrossingMeasureLine = isReverseLineDirection ? toRouteShape.ToPoint.M : toRouteShape.FromPoint.M;
 			var toMeasureLine = toMeasure;
 			var fromRouteSegmentGeom = fromRouteShape.GetSubcurveBetweenMs(fromMeasureLine, fromCrossingMeasureLine);
 			var toRouteSegmentGeom = toRouteShape.GetSubcurveBetweenMs(toCrossingMeasureLine, toMeasureLine);
@@ -393,12 +393,12 @@ namespace ESRI.Solutions.LRSServer.Handlers
 						if (!routePolyline.IsNullOrEmpty())
 						{
 							var intersect = ((ITopologicalOperator)routePolyline).Intersect(sourcePolyline, esriGeometryDimension.esriGeometry1Dimension) as IPolyline;
-							var pointCollection = intersect as IGeometryCollection;
-							if (pointCollection != null && !intersect.IsNullOrEmpty())
+							var geometryCollection = intersect as IGeometryCollection;
+							if (geometryCollection != null && !intersect.IsNullOrEmpty())
 							{
-								for (int p = 0, pcount = pointCollection.GeometryCount; p < pcount; p++)
+								for (int p = 0, pcount = geometryCollection.GeometryCount; p < pcount; p++)
 								{
-									var segment = pointCollection.Geometry[p] as ICurve;
+									var segment = geometryCollection.Geometry[p] as ICurve;
 									if (segment != null)
 									{
 										var fromMeasure = segment.FromPoint.GetMeasure(routePolyline);

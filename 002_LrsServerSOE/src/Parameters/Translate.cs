@@ -4,17 +4,16 @@ using System.Linq;
 using ESRI.ArcGIS.SOESupport;
 using ESRI.Solutions.AdvancedLRS.Core.Utils;
 using ESRI.Solutions.LRSServer.Properties;
-using Constants = ESRI.Solutions.LRSServer;
 
 namespace ESRI.Solutions.LRSServer.Parameters
 {
     class TranslateInputLocation
     {
-        const string _routeIdProperty = Constants.JsonConstants.kRouteId;
-        const string _toRouteIdProperty = Constants.JsonConstants.kToRouteId;
-        const string _measureProperty = Constants.JsonConstants.kMeasure;
-        const string _fromMeasureProperty = Constants.JsonConstants.kFromMeasure;
-        const string _toMeasureProperty = Constants.JsonConstants.kToMeasure;
+        const string _routeIdProperty = JsonConstants.kRouteId;
+        const string _toRouteIdProperty = JsonConstants.kToRouteId;
+        const string _measureProperty = JsonConstants.kMeasure;
+        const string _fromMeasureProperty = JsonConstants.kFromMeasure;
+        const string _toMeasureProperty = JsonConstants.kToMeasure;
 
         /// <summary>
         /// Has the <c>Measure</c> property, and it isn't NaN or infinite (which can't be
@@ -109,15 +108,15 @@ namespace ESRI.Solutions.LRSServer.Parameters
         public JsonObject ToJson()
         {
             var json = new JsonObject();
-            json.AddString(Constants.JsonConstants.kRouteId, RouteId);
-            json.AddStringIfNotEmpty(Constants.JsonConstants.kToRouteId, ToRouteId);
+            json.AddString(JsonConstants.kRouteId, RouteId);
+            json.AddStringIfNotEmpty(JsonConstants.kToRouteId, ToRouteId);
             if (Measure.HasValue && !Measure.Value.IsNaNOrInfinity())
-                json.AddDoubleEx(Constants.JsonConstants.kMeasure, Measure);
+                json.AddDoubleEx(JsonConstants.kMeasure, Measure);
             if (FromMeasure.HasValue && !FromMeasure.Value.IsNaNOrInfinity())
-                json.AddDoubleEx(Constants.JsonConstants.kFromMeasure, FromMeasure);
+                json.AddDoubleEx(JsonConstants.kFromMeasure, FromMeasure);
             if (ToMeasure.HasValue && !ToMeasure.Value.IsNaNOrInfinity())
-                json.AddDoubleEx(Constants.JsonConstants.kToMeasure, ToMeasure);
-            json.AddArray(Constants.JsonConstants.kTranslatedLocations,
+                json.AddDoubleEx(JsonConstants.kToMeasure, ToMeasure);
+            json.AddArray(JsonConstants.kTranslatedLocations,
                           this.TranslatedLocations.Select(item => item.ToJson()).ToArray());
             return json;
         }
@@ -133,14 +132,14 @@ namespace ESRI.Solutions.LRSServer.Parameters
         public JsonObject ToJson()
         {
             var json = new JsonObject();
-            json.AddLong(Constants.JsonConstants.kNetworkLayerId, NetworkLayerId);
-            json.AddString(Constants.JsonConstants.kRouteId, RouteId);
+            json.AddLong(JsonConstants.kNetworkLayerId, NetworkLayerId);
+            json.AddString(JsonConstants.kRouteId, RouteId);
             if (Measure.HasValue && !Measure.Value.IsNaNOrInfinity())
-                json.AddDoubleEx(Constants.JsonConstants.kMeasure, Measure);
+                json.AddDoubleEx(JsonConstants.kMeasure, Measure);
             if (FromMeasure.HasValue && !FromMeasure.Value.IsNaNOrInfinity())
-                json.AddDoubleEx(Constants.JsonConstants.kFromMeasure, FromMeasure);
+                json.AddDoubleEx(JsonConstants.kFromMeasure, FromMeasure);
             if (ToMeasure.HasValue && !ToMeasure.Value.IsNaNOrInfinity())
-                json.AddDoubleEx(Constants.JsonConstants.kToMeasure, ToMeasure);
+                json.AddDoubleEx(JsonConstants.kToMeasure, ToMeasure);
             return json;
         }
     }

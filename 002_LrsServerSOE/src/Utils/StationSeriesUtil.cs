@@ -49,17 +49,17 @@ namespace ESRI.Solutions.LRSServer.Utils
             {
                 return LocatingError.StationOrMeasureNotFound;
             }
-            bool isStartFailed = fromLocError == LocatingError.NoError || fromLocError == LocatingError.StationOrMeasureNotFound;
-            bool isEndFailed = toLocError == LocatingError.NoError || toLocError == LocatingError.StationOrMeasureNotFound;
-            if (isStartFailed && isEndFailed)
+            bool isStartValid = fromLocError == LocatingError.NoError || fromLocError == LocatingError.StationOrMeasureNotFound;
+            bool isEndValid = toLocError == LocatingError.NoError || toLocError == LocatingError.StationOrMeasureNotFound;
+            if (isStartValid && isEndValid)
             {
                 return LocatingError.NoError;
             }
-            if (isStartFailed)
+            if (isStartValid)
             {
                 return LocatingError.EndStationOrMeasureNotFound;
             }
-            if (isEndFailed)
+            if (isEndValid)
             {
                 return LocatingError.StartStationOrMeasureNotFound;
             }
