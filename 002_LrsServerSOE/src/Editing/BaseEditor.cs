@@ -56,8 +56,8 @@ namespace ESRI.Solutions.LRSServer.Editing
         {
           ValidateAttributeType(attributes, field.Name, field.Type);
 
-          bool isNull;
-          values[inx] = attributes.GetAsRowValue(field.Name, field.Type, out isNull);
+          bool isInvalidType;
+          values[inx] = attributes.GetAsRowValue(field.Name, field.Type, out isInvalidType);
         }
       }
 

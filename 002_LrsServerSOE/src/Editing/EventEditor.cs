@@ -402,9 +402,7 @@ namespace ESRI.Solutions.LRSServer.Editing
             var mergeState = new MergeState { NewFromDate = fromDate, NewToDate = toDate };
             if (_isLinearEvent)
             {
-                double fromMeasure2 = fromMeasure.Value;
-                double toMeasure2 = toMeasure.Value;
-                MergeAndRetireMeasureOverlaps(mergeState, attributes, fromRouteId, toRouteId, fromMeasure2, toMeasure2, fromDate, toDate, temporalFilter, options);
+                MergeAndRetireMeasureOverlaps(mergeState, attributes, fromRouteId, toRouteId, fromMeasure.Value, toMeasure.Value, fromDate, toDate, temporalFilter, options);
                 if (mergeState.IsFullyMerged)
                 {
                     _context.LogDebug(GetType().Name, "New event was fully merged into existing event. No new rows to insert.");
@@ -591,7 +589,7 @@ namespace ESRI.Solutions.LRSServer.Editing
                 {
                     int originalOid = row.HasOID ? row.OID : -1;
 
-                    #region Sanity check: DateE is always after DateS
+                    #region Sanity check: to date is always after from date
 
                     DateTime? originalFromDate = row.GetValue(_fromDateField).ToNullableDateTime();
                     DateTime? originalToDate = row.GetValue(_toDateField).ToNullableDateTime();
@@ -1059,13 +1057,13 @@ namespace ESRI.Solutions.LRSServer.Editing
 
             if (_layerInfo.HasReferentLocation)
             {
-                bool isHasChanged;
-                object fromRefMethod = JsonUtil.GetAsRowValue(attributes, _fromReferentMethodField, out isHasChanged);
-                object fromRefLocation = JsonUtil.GetAsRowValue(attributes, _fromReferentLocationField, out isHasChanged);
-                object fromRefOffset = JsonUtil.GetAsRowValue(attributes, _fromReferentOffsetField, out isHasChanged);
-                object toRefMethod = JsonUtil.GetAsRowValue(attributes, _toReferentMethodField, out isHasChanged);
-                object toRefLocation = JsonUtil.GetAsRowValue(attributes, _toReferentLocationField, out isHasChanged);
-                object toRefOffset = JsonUtil.GetAsRowValue(attributes, _toReferentOffsetField, out isHasChanged);
+                bool isInvalidType;
+                object fromRefMethod = JsonUtil.GetAsRowValue(attributes, _fromReferentMethodField, out isInvalidType);
+                object fromRefLocation = JsonUtil.GetAsRowValue(attributes, _fromReferentLocationField, out isInvalidType);
+                object fromRefOffset = JsonUtil.GetAsRowValue(attributes, _fromReferentOffsetField, out isInvalidType);
+                object toRefMethod = JsonUtil.GetAsRowValue(attributes, _toReferentMethodField, out isInvalidType);
+                object toRefLocation = JsonUtil.GetAsRowValue(attributes, _toReferentLocationField, out isInvalidType);
+                object toRefOffset = JsonUtil.GetAsRowValue(attributes, _toReferentOffsetField, out isInvalidType);
 
                 if (measuresReversed)
                 {
@@ -1546,8 +1544,7 @@ namespace ESRI.Solutions.LRSServer.Editing
                         .Select(route => route.Shape.Clone() as IPolyline).Where(geom => !geom.IsNullOrEmpty()).ToList();
 
                     // Cut the "from" route from the from measure to its end, and the "to" route from its start to the to measure
-                    double fromSubCurveMeasure = fromMeasure, toSubCurveMeasure = fromLine.ToPoint.M;
-                    IPolyline geom = fromLine.GetSubcurveBetweenMsWithLocError(fromSubCurveMeasure, toSubCurveMeasure,
+                    IPolyline geom = fromLine.GetSubcurveBetweenMsWithLocError(fromMeasure, fromLine.ToPoint.M,
                                         _mTolerance, out LocatingError fromSubCurveLocError);
 
                     IPolyline toGeom = toLine.GetSubcurveBetweenMsWithLocError(
@@ -1555,7 +1552,7 @@ namespace ESRI.Solutions.LRSServer.Editing
                         toMeasure, _mTolerance, out LocatingError toSubCurveLocError);
 
                     // Mash the three polylines together
-                    IPolyline toPolyline = StationSeriesUtil.ConstructLineGeometry(geom, interiorLines, toGeom, true);
+                    IPolyline combinedPolyline = StationSeriesUtil.ConstructLineGeometry(geom, interiorLines, toGeom, true);
 
                     // Determine the locating error for the combined polyline
                     bool interiorLinesAnySubmittedForGeometry = !interiorLines.IsEmpty();
@@ -1563,9 +1560,9 @@ namespace ESRI.Solutions.LRSServer.Editing
                         fromSubCurveLocError, toSubCurveLocError, geom, toGeom, interiorLinesAnySubmittedForGeometry);
 
                     if (options != null && options.ReverseDirection)
-                        ReverseGeometryDirection(toPolyline);
+                        ReverseGeometryDirection(combinedPolyline);
 
-                    sanitized.Add(new EventTimeSlice(lineTimeSlice, finalLocError, toPolyline));
+                    sanitized.Add(new EventTimeSlice(lineTimeSlice, finalLocError, combinedPolyline));
                 }
 
                 #endregion

@@ -47,15 +47,14 @@ namespace ESRI.Solutions.LRSServer.Parameters
             if (json.TryGetAsLong("id", out id) && id.HasValue)
                 this._layerId = (int)id.Value;
 
-            string name;
-            if ((name = "allowMerge") != null && json.Exists((string)name))
-                json.TryGetAsBoolean((string)name, out _mergeMeasureOverlap);
+            if (json.Exists("allowMerge"))
+                json.TryGetAsBoolean("allowMerge", out _mergeMeasureOverlap);
 
-            if ((name = "retireMeasureOverlap") != null && json.Exists((string)name))
-                json.TryGetAsBoolean((string)name, out _retireMeasureOverlap);
+            if (json.Exists("retireMeasureOverlap"))
+                json.TryGetAsBoolean("retireMeasureOverlap", out _retireMeasureOverlap);
 
-            if ((name = "retireByEventId") != null && json.Exists((string)name))
-                json.TryGetAsBoolean((string)name, out _retireByEventId);
+            if (json.Exists("retireByEventId"))
+                json.TryGetAsBoolean("retireByEventId", out _retireByEventId);
 
             _adds = this.ParseChangeRecords(json, "adds", esriLRSEditType.Add);
             _updates = this.ParseChangeRecords(json, "updates", esriLRSEditType.Update);

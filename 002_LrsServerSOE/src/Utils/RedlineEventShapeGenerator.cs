@@ -256,7 +256,7 @@ namespace ESRI.Solutions.LRSServer.Utils
             var deltaX = (point2.X) - (point1.X);
 
             //need special treatment if denominator is 0
-            if (deltaX == default)
+            if (deltaX == 0)
                 deltaX = .000000001;
 
             return deltaY / deltaX;
