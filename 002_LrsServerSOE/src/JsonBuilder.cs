@@ -50,9 +50,9 @@ namespace ESRI.Solutions.LRSServer
 				error.AddArray("details", new object[0]);
 			else
 				error.AddArray("details", details);
-			var success = new JsonObject();
-			success.AddJsonObject("error", error);
-			return success;
+			var result = new JsonObject();
+			result.AddJsonObject("error", error);
+			return result;
 		}
 
 		/// <summary>

@@ -34,8 +34,7 @@ namespace ESRI.Solutions.LRSServer
   public class LRSServer : IServerObjectExtension, IRESTRequestHandler
   {
     /// <summary>
-    /// The name used in the NameValueCollection bound
-    /// variables of a given REST request.
+    /// The name that labels the log messages of this SOE.
     /// </summary>
     internal const string LogName = "LRSServer";
 
@@ -226,7 +225,7 @@ namespace ESRI.Solutions.LRSServer
                 object propKeys;
                 object propValues;
                 requestProps.GetAllProperties(out propKeys, out propValues);
-                List<string> keys = ((IEnumerable)((Array)propKeys))
+                List<string> keys = ((Array)propKeys)
                   .OfType<string>()
                   .ToList();
 

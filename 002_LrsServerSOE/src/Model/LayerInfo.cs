@@ -309,7 +309,7 @@ namespace ESRI.Solutions.LRSServer.Model
         }
 
         /// <summary>
-        /// Returns the refreshed base Lrs (from LrsManager)
+        /// Returns the refreshed base Lrs (from LrsRepository)
         /// </summary>
         /// <returns></returns>
         public Lrs RefreshLrs()

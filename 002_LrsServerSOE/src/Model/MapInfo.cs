@@ -684,8 +684,7 @@ namespace ESRI.Solutions.LRSServer.Model
 
         private static SubtypesInfo BuildSubtypeInfo(IFeatureClass fc)
         {
-            var subtypesInfo = new SubtypesInfo(fc as ISubtypes, fc.Fields);
-            return subtypesInfo;
+            return new SubtypesInfo(fc as ISubtypes, fc.Fields);
         }
 
         private static bool IsSameDataset(string layerDataset, string lrsDataset, string lrsUserSchemaPrefix)
