@@ -911,7 +911,7 @@ namespace ESRI.Solutions.LRSServer.Handlers
 
             measures.Sort();
 
-            #region from eventLayersRouteIdToEvents
+            #region from locationRouteIdToEvents
 
             List<EventSegment> events;
             if (!hasNoIntersectEvents && locationRouteIdToEvents.TryGetValue(routeId, out events))
@@ -1049,12 +1049,12 @@ namespace ESRI.Solutions.LRSServer.Handlers
 
         // ReSharper disable once SuggestBaseTypeForParameter
         /// <summary>
-        /// Get a MeasureRange from locationRouteIdToMeasures.
+        /// Get a MeasureRange from the unique measures.
         /// </summary>
         /// <param name="measures">Unique measures.</param>
         /// <param name="measureIndex">Measure index.</param>
         /// <param name="hasMeasure">has a unique measure value.</param>
-        /// <returns>FromToMeasure.</returns>
+        /// <returns>The measure range.</returns>
         private MeasureRange GetMeasureRange(IList<double> measures, int measureIndex, bool hasMeasure)
         {
             double fromMeasure;
